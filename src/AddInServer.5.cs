@@ -235,9 +235,6 @@ namespace Calsavel
         private int browserWas = -1;
         private int modalStep = -1;
         private int pressedStep = -2;
-        /// <summary>Saves currently being quietly reverted.</summary>
-        private readonly System.Collections.Generic.HashSet<string> pendingDiscard =
-            new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
         private DateTime lastMeshCheck = DateTime.MinValue;
         /// <summary>Faces of the currently active part that are laminar-mesh sources: the studies of THIS
         /// part that use the laminar layer, plus faces picked since.</summary>

@@ -14,12 +14,12 @@ partial class AddInServer
         {
             return s.browser.OnUi(() =>
             {
-                var o = HeatSetup.Build(Doc, Study.Analyse(Doc));
+                var o = Calsavel.HeatSetup.Build(Doc, Study.Analyse(Doc));
                 // A row key is appended in brackets only where a line has one.
                 return "IN: " + string.Join(" / ", o.In.Select(l => l.Text + (l.RowKey != null ? " [" + l.RowKey + "]" : "")))
                     + " || OUT: " + string.Join(" / ", o.Out.Select(l => l.Text + (l.RowKey != null ? " [" + l.RowKey + "]" : "")))
                     + " || CHECKS: " + string.Join(" / ", o.Checks.Select(c => c.Item2 + ": " + c.Item1))
-                    + $" || room users {o.RoomUsers} · up {HeatSetup.InventorUp(Doc)}";
+                    + $" || room users {o.RoomUsers} · up {Calsavel.HeatSetup.InventorUp(Doc)}";
             });
         }
 
@@ -30,13 +30,13 @@ partial class AddInServer
                 s.Tx(Doc, "contact", () =>
                 {
                     var flow = Store.ReadFlow(Doc);
-                    var list = HeatSetup.ReadContacts(flow);
+                    var list = Calsavel.HeatSetup.ReadContacts(flow);
                     // An existing contact for the same pair is removed first, so each pair is
                     // stored once and the new entry goes to the end of the list.
-                    var old = HeatSetup.Find(list, a, b);
+                    var old = Calsavel.HeatSetup.Find(list, a, b);
                     if (old != null) list.Remove(old);
-                    list.Add(new HeatSetup.Contact { A = a, B = b, Kind = kind, R = r, Mm = mm, K = k });
-                    flow.Contacts = HeatSetup.WriteContacts(list);
+                    list.Add(new Calsavel.HeatSetup.Contact { A = a, B = b, Kind = kind, R = r, Mm = mm, K = k });
+                    flow.Contacts = Calsavel.HeatSetup.WriteContacts(list);
                     Store.WriteFlow(Doc, flow);
                     return 0;
                 });

@@ -18,7 +18,7 @@ namespace Calsavel;
 /// and every hop onto Inventor's thread funnels through here.</summary>
 [GuidAttribute("7BA4C44D-3880-4484-BE52-4474542A8F75")]
 [ComVisible(true)]
-public class AddInServer : ApplicationAddInServer
+public partial class AddInServer : ApplicationAddInServer
 {
     private const string ClientId = "{7BA4C44D-3880-4484-BE52-4474542A8F75}";
     private Inventor.Application app;
@@ -32,7 +32,7 @@ public class AddInServer : ApplicationAddInServer
     private bool saving;
     /// <summary>Cancelled meshes kept for viewing, deleted once their folder is safe:
     /// not with the process tree still attached, and never one a design point used.</summary>
-    private readonly HashSet<string> pendingDiscard = [];
+    private readonly HashSet<string> pendingDiscard = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Steps 1–4 in pane order: 1 Study, 2 Mesh, 3 Run, 4 Results.</summary>
     private Action[] StepActions => [

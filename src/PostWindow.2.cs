@@ -6,7 +6,6 @@ using Inventor;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using WinForms = System.Windows.Forms;
-using Formula;
 
 namespace Calsavel
 {

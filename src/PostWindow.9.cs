@@ -4,7 +4,6 @@ namespace Calsavel;
 
 public sealed partial class PostWindow : Form
 {
-    readonly Label head;
     /// <summary>
     /// Flow values, whether keyed "flow" or ending in ":flow", are divided by 1000 before FlowText,
     /// so 2500 is passed as 2.5. Any key that matches no case is shown as a plain number with " W"
@@ -46,11 +45,6 @@ public sealed partial class PostWindow : Form
     /// Returns an empty string if every character is invalid or the text is only whitespace.
     /// </summary>
     internal static string SafeFileName(string s) => new string(s.Where(c => !Path.GetInvalidFileNameChars().Contains(c)).ToArray()).Trim();
-
-    /// <summary>
-    /// Resolved at run time, so v needs X, Y and Z members that convert to double.
-    /// </summary>
-    internal static double[] Xyz(dynamic v) => new double[] { v.X, v.Y, v.Z };
 
     public sealed class MeasureDef
     {

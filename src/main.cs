@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
-using Inv = Autodesk.Inventor;
+using Inv = Inventor;
 using Application = System.Windows.Forms.Application;
 using Size = System.Drawing.Size;
 using Control = System.Windows.Forms.Control;
