@@ -1,4 +1,5 @@
 using System.Numerics;
+using System.Runtime.CompilerServices;
 
 namespace Calsavel;
 
@@ -13,6 +14,19 @@ static class BclGaps
             for (; value != 0; value &= value - 1) n++;
             return n;
         }
+    }
+
+    /// <summary>Sets the key's value, replacing one already there.</summary>
+    public static void AddOrUpdate<TKey, TValue>(this ConditionalWeakTable<TKey, TValue> table, TKey key, TValue value)
+        where TKey : class where TValue : class
+    {
+        table.Remove(key);
+        table.Add(key, value);
+    }
+
+    extension(nint)
+    {
+        public static nint Zero => 0;
     }
 
     extension(GC)
@@ -33,4 +47,10 @@ static class BclGaps
 readonly struct GcMemory(long total)
 {
     public long TotalAvailableMemoryBytes => total;
+}
+
+/// <summary>The float maths net48 lacks.</summary>
+static class MathF
+{
+    public static float Max(float a, float b) => Math.Max(a, b);
 }

@@ -32,7 +32,10 @@ public static class Cpu
             var m = new MemStatus { Length = (uint)Marshal.SizeOf<MemStatus>() };
             // Converts bytes to GB, so 17179869184 bytes gives 16.0. If the call fails, the GC's
             // total available memory is used instead.
-            return GlobalMemoryStatusEx(ref m) ? m.TotalPhys / (1024.0*1024.0*1024.0)
+            bool ok;
+            // Off Windows (Mono) there is no kernel32 to ask, and the GC's figure is used.
+            try { ok = GlobalMemoryStatusEx(ref m); } catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { ok = false; }
+            return ok ? m.TotalPhys / (1024.0*1024.0*1024.0)
                  : GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024.0*1024.0*1024.0);
         }
     }

@@ -436,6 +436,6 @@ namespace Calsavel
         /// Sign is 1 when it is not set.
         /// </summary>
         public int Sign { get; set; } = 1;
-        public List<(double, double)> Points => Roles.ParseCurve(Curve);
+        public List<(double q, double dp)> Points => Roles.ParseCurve(Curve);
     }
 }

@@ -10,7 +10,7 @@ using System.Windows.Forms;
 
 namespace Calsavel;
 
-internal static class Ui
+internal static partial class Ui
 {
   public static IWin32Window Owner;
   public static Inventor.Application App;
@@ -86,6 +86,10 @@ internal static class Ui
     catch { }
   }
 
+  // Mono's WinForms has no DpiChanged event: there the form is kept on screen without it.
+  [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+  static void OnDpiChanged(Form f) => f.DpiChanged += (s, e) => f.BeginInvoke(new System.Action(() => KeepOnScreen(f)));
+
   // Anchors to the owner's screen, falling back to the primary screen's working area. No saved
   // rectangle, or one that is off every current screen or too small, gets the centred default
   // at the wanted size.
@@ -94,7 +98,7 @@ internal static class Ui
     f.Shown += (s, e) => KeepOnScreen(f);
     f.ResizeEnd += (s, e) => KeepOnScreen(f);
     // Deferred so it runs after the framework has applied the bounds for the new DPI.
-    f.DpiChanged += (s, e) => f.BeginInvoke(new System.Action(() => KeepOnScreen(f)));
+    try { OnDpiChanged(f); } catch (MissingMemberException) { } catch (TypeLoadException) { }
     Rectangle area;
     try
     { area = Owner != null ? Screen.FromHandle(Owner.Handle).WorkingArea : Screen.PrimaryScreen.WorkingArea; }
@@ -349,7 +353,7 @@ internal static class Ui
     void Drag()
     {
       ReleaseCapture();
-      SendMessage(f.Handle, 0xA1, 2, IntPtr.Zero);
+      SendMessage(f.Handle, 0xA1, (IntPtr)2, IntPtr.Zero);
     }
 
     f.MouseDown += (s, e) =>
