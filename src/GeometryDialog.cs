@@ -6,6 +6,8 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Inventor;
+using Point = System.Drawing.Point;
+using Application = System.Windows.Forms.Application;
 
 namespace Calsavel
 {
@@ -316,11 +318,11 @@ public static class GeometryDialog
             // Openings is always false here, so no fluid body gives ExternalBox. A picked body
             // that encloses the other used bodies gives Internal; excluded and porous bodies are
             // left out of that test.
-            chosen.Type = pick == null ? (chosen.Openings ? FlowType.External : FlowType.ExternalBox)
+            chosen.Type = pick == null ? (chosen.Openings ? FlowType.ExternalAuto : FlowType.ExternalBox)
                 : (used.Count > 1 && Steps.Encloser(used) == pick) ? FlowType.Internal
-                : FlowType.External;
+                : FlowType.ExternalAuto;
             if (mIn != null && pick != null)
-                chosen.Type = mIn.Checked ? FlowType.External : FlowType.Internal;
+                chosen.Type = mIn.Checked ? FlowType.ExternalAuto : FlowType.Internal;
             res = chosen;
         };
         if (TestSnap != null)

@@ -352,7 +352,7 @@ public sealed class MeshWindow : Form
         {
             // The "–" set above stays for every early return: external flow, no ports, or no cell
             // size.
-            if (st is null || st.Ports.Count == 0 || e.CellM <= 0 || st.Type == FlowType.External) return;
+            if (st is null || st.Ports.Count == 0 || e.CellM <= 0 || st.Type == FlowType.ExternalAuto) return;
             // Ports with zero area are ignored, and the smallest remaining one is checked.
             var p = st.Ports.Where(x => x.AreaM2 > 0).OrderBy(x => x.AreaM2).FirstOrDefault();
             if (p is null) return;
@@ -600,7 +600,7 @@ public sealed class MeshWindow : Form
         {
             e = Job.Make(st!, sim, level);
             var fine = st?.Ports.Where(u => u.AreaM2 > 0).OrderBy(u => u.AreaM2).FirstOrDefault();
-            if (fine is not null && st!.Type != FlowType.External && e.CellM > 0)
+            if (fine is not null && st!.Type != FlowType.ExternalAuto && e.CellM > 0)
             {
                 var (d, round) = Narrow(fine);  // die diameter when the port is one (§22.9)
                 SetOpening(t.Add("Smallest opening", ""), fine.Label?.Split(" (")[0] ?? "an opening", d, d / e.CellM, round);
@@ -615,13 +615,13 @@ public sealed class MeshWindow : Form
         foreach (var (_, label) in MeshView.Fields) colourBy.Items.Add(label);
         // Set before SelectedIndexChanged is hooked, so Legend is called explicitly below. Max(0,
         // …) falls back to the first field when the stored key is not in the list.
-        colourBy.SelectedIndex = Math.Max(0, Array.FindIndex(MeshView.Fields, x => x.Key == MeshView.ColourBy));
+        colourBy.SelectedIndex = Math.Max(0, Array.FindIndex(MeshView.Fields, x => x.Field == MeshView.ColourBy));
 
         var legend = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0) };
         legendBar = new Panel { Height = Ui.Px(28), Width = Ui.Px(220), Margin = new Padding(Ui.Px(4), Ui.Px(4), Ui.Px(4), 0) };
         legendBar.Paint += (_, e) =>
         {
-            var f = MeshView.Fields[Math.Max(0, colourBy.SelectedIndex)].Key;
+            var f = MeshView.Fields[Math.Max(0, colourBy.SelectedIndex)].Field;
             // Draws one vertical line per pixel, with the fraction running from 0 to 1. Max(1, …)
             // keeps a 1 px bar from dividing by zero.
             for (int i = 0; i < legendBar.Width; i++)
@@ -679,7 +679,7 @@ public sealed class MeshWindow : Form
 
         colourBy.SelectedIndexChanged += (_, _) =>
         {
-            MeshView.ColourBy = MeshView.Fields[Math.Max(0, colourBy.SelectedIndex)].Key;
+            MeshView.ColourBy = MeshView.Fields[Math.Max(0, colourBy.SelectedIndex)].Field;
             // Refreshes the colouring on the part only when it is already shown; a hidden part
             // stays hidden.
             if (host.Shown?.Invoke() == true) noteL.Text = host.ShowOnPart?.Invoke(job!) ?? "";
@@ -713,7 +713,7 @@ public sealed class MeshWindow : Form
 
     void Legend()
     {
-        var field = MeshView.Fields[Math.Max(0, colourBy.SelectedIndex)].Key;
+        var field = MeshView.Fields[Math.Max(0, colourBy.SelectedIndex)].Field;
         var (cap, lo, hi, auto, any, _) = MeshView.Legend(job!, field);
         legLo.Text = lo;
         legHi.Text = hi + (any ? "" : "  (no data in this mesh)");

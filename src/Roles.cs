@@ -279,7 +279,7 @@ public static class Roles
     public static string NewGroupId() => "g" + Guid.NewGuid().ToString("N")[..10];
 
     // Every tagged edge, with its body and tag.
-    public static IEnumerable<(SurfaceBody, Edge, Tag)> Openings(PartDocument doc)
+    public static IEnumerable<(SurfaceBody Body, Edge Rim, Tag Tag)> Openings(PartDocument doc)
     {
         foreach (SurfaceBody body in doc.ComponentDefinition.SurfaceBodies)
             foreach (Edge e in body.Edges)

@@ -131,7 +131,7 @@ public static class Steps
         if (bIssues.Count > 0 && bIssues.All(Study.IsMissingInletOutlet))
         { steps[Boundaries].State = "todo"; steps[Boundaries].Missing.Add("At least one inlet and one outlet must be defined."); }
         else if (bIssues.Count > 0) { steps[Boundaries].State = "bad"; steps[Boundaries].Missing.AddRange(bIssues); }
-        else if (type == FlowType.External && !Store.Confirmed(doc, "boundaries")) Set(steps[Boundaries], "sug", "open Boundaries and check the wind on the fluid region's sides");
+        else if (type == FlowType.ExternalAuto && !Store.Confirmed(doc, "boundaries")) Set(steps[Boundaries], "sug", "open Boundaries and check the wind on the fluid region's sides");
         else if (bWarn.Count > 0) { steps[Boundaries].State = "warn"; steps[Boundaries].Missing.AddRange(bWarn); }
         else steps[Boundaries].State = "done";
 
@@ -162,7 +162,7 @@ public static class Steps
         //  OK from when the part is opened - the click on that row is what makes it done
         //  (see Store.Confirmed, and control.cs's Go()).
         else if (Store.Confirmed(doc, "fluid")) steps[FluidFlow].State = "done";
-        else Set(steps[FluidFlow], "sug", "suggested: " + Job.Fluid(s).Text + "; open Fluid & flow and click OK to confirm");
+        else Set(steps[FluidFlow], "sug", "suggested: " + Job.Fluid(s).Name + "; open Fluid & flow and click OK to confirm");
 
         // 4 Mesh - if the previews have seen a surface that Edit ▸ Mesh sizing settings has just
         //  moved since, they're no longer what the run makes: the task says so, and comes
@@ -318,7 +318,7 @@ public static class Steps
         // Any change to the text fed into this hash changes every hash, so every stored mesh then
         // reads as "stale".
         sb.Append($"v15|{s.Type}|{level}|fluid:{s.Fluid?.Name}|ex:{string.Join(",", s.Excluded.Select(b => b.Name))}|dir:{Roles.DirString(s.InletDir)}\n");
-        if (s.Type == FlowType.External) sb.Append($"{s.Flow.WindDir}|{s.Flow.Up}|{s.Flow.Ground}\n");
+        if (s.Type == FlowType.ExternalAuto) sb.Append($"{s.Flow.WindDir}|{s.Flow.Up}|{s.Flow.Ground}\n");
         string inners = InnerFans.Signature(doc);                       // the width of each opening's fan: what's made
         // An empty signature adds nothing, so parts without inner fans hash the same with or
         // without this line.

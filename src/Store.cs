@@ -116,7 +116,7 @@ public static class Store
             Rho      = D(d, "rho", 1.204),
             Nu       = D(d, "nu", 1.516e-5),
             TempC    = D(d, "tempC", 20),
-            Boundary = d.GetValueOrDefault("boundary") == nameof(Role.SlipSymmetry) ? Role.SlipSymmetry : Role.NoSlipWall,
+            Boundary = d.GetValueOrDefault("boundary") == nameof(Role.SlipSymmetry) ? Role.SlipSymmetry : Role.Wall,
             Material = d.GetValueOrDefault("material", ""), SolidRho = D(d, "srho", 0), K = D(d, "k", 0),
             Cp = D(d, "cp", 0), Emis = D(d, "emis", 0.9),
             KThrough = D(d, "kthrough", 0), PowerW = D(d, "power", 0),

@@ -6,6 +6,8 @@ public enum BodyRole
     Solid = 1,
     Excluded = 2,
     Porous = 3,
+    Unset = 4,
+    Unclassified = 5,
 }
 
 public enum FlowType

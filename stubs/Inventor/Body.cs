@@ -87,7 +87,25 @@ namespace Inventor
         public string InternalName => "F" + TransientKey;
         public AttributeSets AttributeSets { get; }
         public Edges Edges { get; internal set; } = new Edges();
-        public EdgeLoops EdgeLoops => new EdgeLoops(new[] { new EdgeLoop { Edges = Edges, Parent = this } });
+        /// <summary>The face's edges chained into closed loops; the widest is the outer one.</summary>
+        public EdgeLoops EdgeLoops
+        {
+            get
+            {
+                var left = Edges.List.ToList(); var loops = new List<List<Edge>>();
+                while (left.Count > 0)
+                {
+                    var loop = new List<Edge> { left[0] }; left.RemoveAt(0);
+                    for (int i; (i = left.FindIndex(e => loop.Any(l => Touch(l, e)))) >= 0; left.RemoveAt(i)) loop.Add(left[i]);
+                    loops.Add(loop);
+                }
+                double Size(List<Edge> l) { var b = Box.Of(l.SelectMany(e => e.Pts)); return b.MinPoint.DistanceTo(b.MaxPoint); }
+                var outer = loops.OrderByDescending(Size).First();
+                return new EdgeLoops(loops.Select(l => new EdgeLoop { Edges = new Edges(l), Parent = this, IsOuterEdgeLoop = l == outer }));
+            }
+        }
+        static bool Touch(Edge a, Edge b) =>
+            new[] { a.Pts[0], a.Pts[a.Pts.Count - 1] }.Any(p => new[] { b.Pts[0], b.Pts[b.Pts.Count - 1] }.Any(q => p.DistanceTo(q) < 1e-7));
         public SurfaceEvaluator Evaluator => new SurfaceEvaluator(this);
         public Face() { AttributeSets = new AttributeSets(this); }
 
@@ -152,6 +170,7 @@ namespace Inventor
         internal List<Point> Pts = new List<Point>();
         public object Geometry { get; internal set; }
         public CurveTypeEnum CurveType { get; internal set; }
+        public CurveTypeEnum GeometryType => CurveType;
         public Vertex StartVertex { get; internal set; }
         public Vertex StopVertex { get; internal set; }
         public int TransientKey { get; } = nextKey++;

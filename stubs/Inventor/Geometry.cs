@@ -98,13 +98,13 @@ namespace Inventor
         public Circle(Point c, UnitVector n, double r) { Center = c; Normal = n; Radius = r; }
     }
 
-    public sealed partial class Color
+    public sealed partial class RgbColor
     {
         public byte Red { get; set; }
         public byte Green { get; set; }
         public byte Blue { get; set; }
         public double Opacity { get; set; } = 1;
-        public Color(byte r, byte g, byte b) { Red = r; Green = g; Blue = b; }
+        public RgbColor(byte r, byte g, byte b) { Red = r; Green = g; Blue = b; }
     }
 
     public sealed partial class TransientGeometry
@@ -117,7 +117,7 @@ namespace Inventor
 
     public sealed partial class TransientObjects
     {
-        public Color CreateColor(byte red, byte green, byte blue, double opacity = 1) => new Color(red, green, blue) { Opacity = opacity };
+        public RgbColor CreateColor(byte red, byte green, byte blue, double opacity = 1) => new RgbColor(red, green, blue) { Opacity = opacity };
         public ObjectCollection CreateObjectCollection(object seed = null) { var c = new ObjectCollection(); if (seed != null) c.Add(seed); return c; }
         public NameValueMap CreateNameValueMap() => new NameValueMap();
     }

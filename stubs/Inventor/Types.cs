@@ -15,7 +15,7 @@ namespace Inventor
     public enum PartFeatureExtentDirectionEnum { kPositiveExtentDirection, kNegativeExtentDirection, kSymmetricExtentDirection }
     public enum PartFeatureOperationEnum { kJoinOperation, kCutOperation, kIntersectOperation, kNewBodyOperation }
     public enum SelectionFilterEnum { kPartFaceFilter, kPartEdgeFilter, kPartEdgeLinearFilter, kWorkAxisFilter, kWorkPlaneFilter }
-    public enum SurfaceTypeEnum { kPlaneSurface, kCylinderSurface, kUnknownSurface }
+    public enum SurfaceTypeEnum { kPlaneSurface, kCylinderSurface, kConeSurface, kTorusSurface, kUnknownSurface }
     public enum SweepTypeEnum { kPathSweepType }
     public enum UnitsTypeEnum { kMillimeterLengthUnits, kCentimeterLengthUnits, kMeterLengthUnits, kInchLengthUnits, kFootLengthUnits, kYardLengthUnits, kMileLengthUnits, kMilLengthUnits }
     public enum ValueTypeEnum { kStringType, kDoubleType, kIntegerType, kInt32Type }
