@@ -112,7 +112,7 @@ public static class BoundaryModel
             new[] { box.MaxPoint.X, box.MaxPoint.Y, box.MaxPoint.Z });
     }
 
-    public static List<BRow> Build(PartDocument doc, Study st, ISet<string>? expanded)
+    public static List<BRow> Build(PartDocument doc, Study st, ISet<string>? expanded = null)
     {
         var rows = new List<BRow>();
         // This maps each face key to true if any issue that lists the face is blocking, and to
@@ -352,14 +352,14 @@ public static class BoundaryModel
                         + (st.WindProfile && st.InletVelocity > 0 ? $" (= {Units.Show(Q.WindSpeed, st.InletVelocity, us)} at {Units.Show(Q.Length, st.ProfileZref, us)})" : "");
                 if (t.Kind == "flow")
                 {
-                    var qty = st.Type == FlowType.Internal ? Q.Velocity : Q.WindSpeed;
+                    var qty = st.Type == FlowType.Internal ? Q.Speed : Q.WindSpeed;
                     // Dividing flow rate by area gives the mean speed, for example 0.02 m³/s over
                     // 0.04 m² gives 0.5 m/s. This is skipped when the area is zero.
                     return Units.Show(Q.FlowRate, t.Value, us) + (areaM2 > 0 ? " (= " + Units.Show(qty, t.Value / areaM2, us) + ")" : "");
                 }
                 if (t.Kind == "ptotal") return "total " + Units.Show(Units.PressureOf(st), t.Value, us);
                 if (t.Kind == "fan") return FanEditor.Summary(t.FanCurve, us);
-                return Units.Show(st.Type == FlowType.Internal ? Q.Velocity : Q.WindSpeed, t.Value, us);
+                return Units.Show(st.Type == FlowType.Internal ? Q.Speed : Q.WindSpeed, t.Value, us);
             case Role.Outlet:        return Units.Show(Units.PressureOf(st), t.Value, st.US);
             case Role.Ground:
                 var tr = Terrain.Of(t.Terrain ?? "II");

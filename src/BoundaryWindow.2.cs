@@ -193,7 +193,7 @@ namespace Calsavel
                     string g = m.Faces.Count > 1 ? Roles.NewGroupId() : null;
                     foreach (var f in m.Faces) { Roles.Write(f, mt); Roles.SetGroup(f, m.Faces.Count > 1 ? g : Roles.NewGroupId()); }
                 }
-            }, target: multi[0].Faces.FirstOrDefault());
+            }, keepFace: multi[0].Faces.FirstOrDefault());
             // Multi-selection and the as-one choice are reset once the edit is queued.
             multi.Clear();
             oneBoundary.Visible = false;
@@ -477,7 +477,7 @@ namespace Calsavel
             ResumeLayout(true);
             // Layout resumes even without a handle. Redraw and repaint need one.
             if (!IsHandleCreated) return;
-            try { SendMessage(Handle, 0x000B, new nint(1), nint.Zero); } catch { }
+            try { SendMessage(Handle, 0x000B, (nint)1, nint.Zero); } catch { }
             Invalidate(true);
             Update();
         }

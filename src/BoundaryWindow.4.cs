@@ -292,8 +292,8 @@ public sealed partial class BoundaryWindow
     }
 
     /// <summary>The room temperature: the flow's own, else the fluid's.</summary>
-    double RoomC => study?.Flow?.RoomC is double r ? r : Job.Fluid(study!).T;
-    bool st0FluidWall(BRow r) => study!.Fluid != null && r.Body != null && r.Body.Name == study.Fluid.Name;
+    double RoomC => study?.Flow?.RoomC is double r ? r : Job.Fluid(study!).Item4;
+    bool StFluidWall(BRow r) => study!.Fluid != null && r.Body != null && r.Body.Name == study.Fluid.Name;
     S.RadioButton[] CRadios => new[] { cPerfect, cPaste, cMetal, cPad, cR };
 
     // The solid-solid contact box, for a meeting of two bodies.

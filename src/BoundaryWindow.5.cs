@@ -395,7 +395,7 @@ public sealed partial class BoundaryWindow : Form
                     return;
                 }
                 //  The body's kind: the second entry is Inside, any other Outside.
-                Role role = type.SelectedIndex == 1 ? Role.Inside : Role.Outside;
+                Role role = type.SelectedIndex == 1 ? Role.SlipSymmetry : Role.Wall;
                 Edit("body boundary", () =>
                 {
                     // The role tag is written first, then the solid's own values, within the same

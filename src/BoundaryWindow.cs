@@ -82,14 +82,14 @@ public sealed partial class BoundaryWindow : Form {
         Padding = new Padding(4, 6, 0, 0), Visible = false };
     readonly ToolTip tips = new() { AutoPopDelay = 20000, InitialDelay = 300 };       // a fan's full name, where a chip has no room for it
     readonly TableLayoutPanel ed;
-    readonly List<BRow> rows = [];            // the boundaries on offer: one per entire body, and one per split-off face
+    List<BRow> rows = [];                     // the boundaries on offer: one per entire body, and one per split-off face
     readonly HashSet<string> expanded = [];   // the bodies whose split-off faces are shown under their row
     /// <summary>
     /// Empty until the first load, so the first Reload always builds the Type list.
     /// </summary>
     string kindsLoaded = "";                  // what the Type list was loaded for: rebuilding it (a curves folder read) is not repeated
     readonly System.Windows.Forms.Timer fade = new() { Interval = 6000 };                       // the hint strip forgets its message after six seconds
-    readonly List<BRow> merging = [];          // boundaries picked, between pressing Merge and finishing the pick
+    List<BRow> merging = [];                   // boundaries picked, between pressing Merge and finishing the pick
     readonly List<BRow> multi = [];           // rows whose type is set as one of several rows chosen at once
     readonly CheckBox oneBoundary = new() { Text = "Make them one boundary", AutoSize = true, Visible = false };   // for a merge done over several picks
     readonly Label refuseL = new() { AutoSize = true, ForeColor = Color.FromArgb(198, 40, 40), Visible = false,   // why the form would not close (a missing fan curve, say), in red beside Apply and OK and again under the list
@@ -245,7 +245,7 @@ public sealed partial class BoundaryWindow : Form {
             double pct = v;
             // A preset only writes the intensity while the current type is Inlet; for any other
             // type the click does nothing.
-            lk.LinkClicked += (_, _) => { if (CurrentType()?.Role == Role.Inlet) turbI.Text = Num.Clean(pct); };
+            lk.LinkClicked += (_, _) => { if (CurrentType()?.Role == Role.Inlet) turbI.Text = Fmt.Sig4(pct); };
             tips.SetToolTip(lk, tip2);
             presets.Controls.Add(lk);
         }
@@ -277,7 +277,7 @@ public sealed partial class BoundaryWindow : Form {
 
         footer.Cursor = Cursors.Hand; footer.Click += (_, _) => {
             var d = app.ActiveDocument as PartDocument;
-            UserSettings.OpenInBrowser(d == null ? BuildCfd.DefaultCaseFolder() : BuildCfd.CaseFolderOf(d));
+            Web.OpenExternal(d == null ? Job.Root() : Studies.StudyFolder(d));
         };
         var cols = new TableLayoutPanel { ColumnCount = 1, AutoSize = true, Dock = DockStyle.Fill };
         var nav = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight };
@@ -288,7 +288,7 @@ public sealed partial class BoundaryWindow : Form {
         // nothing outside the form.
         applyBtn.Click += (_, _) => { if (TryCloseOut()) onChanged(); };   // keep the form open, so the next boundary can be edited right away
         // Step 2 is marked done only after a successful close-out, never on a refused OK.
-        okBtn.Click += (_, _) => { if (TryCloseOut()) { Ui.MarkStep(doc, 2); DialogResult = DialogResult.OK; Close(); } };
+        okBtn.Click += (_, _) => { if (TryCloseOut()) { try { Tx("boundaries", () => Store.Confirm(doc, "boundaries", true)); } catch { } DialogResult = DialogResult.OK; Close(); } };
         // DropWork runs before the flags are set. KeepOnCancel is cleared so FormClosing takes the
         // full teardown path rather than the keep path.
         cancelBtn.Click += (_, _) => { DropWork(); KeepOnCancel = false; DialogResult = DialogResult.Cancel; Close(); };
@@ -299,7 +299,7 @@ public sealed partial class BoundaryWindow : Form {
         colourTick.Checked = UserSettings.Load().BoundaryColours;
         // The model's colours are redrawn at once from the new tick, and the choice is saved so
         // the next window starts with it.
-        colourTick.CheckedChanged += (_, _) => { PushEditSelection(); UserSettings.Save(s => s.BoundaryColours = colourTick.Checked); };
+        colourTick.CheckedChanged += (_, _) => { PushEditSelection(); var st = UserSettings.Load(); st.BoundaryColours = colourTick.Checked; st.Save(); };
         cols.Controls.Add(colourTick, 0, 2);
         // GoBack is handed this form and runs before Close, so it can finish any unapplied
         // boundary while the form still exists.
@@ -325,14 +325,14 @@ public sealed partial class BoundaryWindow : Form {
         // A click in the list closes the edit box; the null check covers a box that was never
         // opened.
         list.MouseDown += (_, e) => editBox?.Close();
-        type.SelectionChangeCommitted += (_, _) => OnTypeChanged();
+        type.SelectionChangeCommitted += (_, _) => TypeChosen();
         kind.SelectionChangeCommitted += (_, _) => { OnKindChanged(); OnChanged(); };
         terrain.SelectionChangeCommitted += (_, _) => ApplyTerrain();
         dir.SelectionChangeCommitted += (_, _) => OnChanged();
         value.TextChanged += (_, _) => { UpdateHints(); OnChanged(); };
         turbI.TextChanged += (_, _) => { if (!Loading) { PushNudge(); OnChanged(); } };
         turbLen.TextChanged += (_, _) => { if (!Loading) { PushNudge(); OnChanged(); } };
-        turbReset.LinkClicked += (_, _) => { if (!Loading) { FillTurbulence(Selected); PushNudge(); OnChanged(); } };
+        turbReset.LinkClicked += (_, _) => { if (!Loading) { FillTurb(null); PushNudge(); OnChanged(); } };
         vec.TextChanged += (_, _) => { UpdateHints(); OnChanged(); };
         // Enter steps the value with NudgeStep(1), F3 picks a range and Shift+F3 picks a source.
         // Each clears ToolTime first and suppresses the key so the text box gets no beep or
@@ -341,16 +341,15 @@ public sealed partial class BoundaryWindow : Form {
         // In the vector box Enter picks a range; ToolTime is left as it is here.
         vec.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { PickRange(); e.Handled = e.SuppressKeyPress = true; } };
 
-        pickBtn.Click += (_, _) => BeginPick();
+        pickBtn.Click += (_, _) => StartPick();
         finishBtn.Click += (_, _) => FinishPick();
         cancelPickBtn.Click += (_, _) => CancelPick(this);
         allBtn.Click += (_, _) => ShowAllFaces();
         splitBtn.Click += (_, _) => SplitBody();
         mergeBtn.Click += (_, _) => MergeRows();
-        // Recipes are matched by reference, so a boundary equal in content but not the same object
-        // as a row's recipe stays in the list.
-        removeBtn.Click += (_, _) => { boundaries.RemoveAll(b => rows.Any(r => ReferenceEquals(r.Recipe, b))); OnChanged(); };   // its split-out faces go with it
-        openingBtn.Click += (_, _) => PickOpening();
+        // A face row goes back to its body's type, an opening loses its tag.
+        removeBtn.Click += (_, _) => { var r = Cur; if (r != null) Edit("remove", () => { if (r.Kind == "opening") BoundaryModel.SetTag(doc, r, null); else BoundaryModel.Remove(r); }, keepFace: r.Faces.FirstOrDefault()); };   // its split-out faces go with it
+        openingBtn.Click += (_, _) => StartOpeningPick();
         // Done closes all three satellite boxes but only hides this form, so its state survives
         // for the next time it is shown.
         doneBtn.Click += (_, _) => { if (editBox is { IsDisposed: false }) editBox.Close(); if (vaneBox is { IsDisposed: false }) vaneBox.Close(); if (carteBox is { IsDisposed: false }) carteBox.Close(); Hide(); };
@@ -358,7 +357,7 @@ public sealed partial class BoundaryWindow : Form {
         // only when neither is open. Enter finishes a pick only while pickBtn is disabled, that
         // is, while a pick is under way. Ctrl+R remeasures only when manifold holds something.
         // SuppressKeyPress keeps the key from reaching the focused control as well.
-        KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) { ToolTime = false; if (editBox is { IsDisposed: false }) editBox.Close(); else if (vaneBox is { IsDisposed: false }) vaneBox.Close(); else Hide(); e.Handled = e.SuppressKeyPress = true; } else if (e.KeyCode == Keys.Return && !pickBtn.Enabled) { ToolTime = false; FinishPick(); e.Handled = true; } else if (e.Control && e.KeyCode == Keys.R && manifold.Any()) { ToolTime = false; RemeasureAll(); e.Handled = e.SuppressKeyPress = true; } };   // Enter ends the pick instead of minimising the window
+        KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) { ToolTime = false; if (editBox is { IsDisposed: false }) editBox.Close(); else if (vaneBox is { IsDisposed: false }) vaneBox.Close(); else Hide(); e.Handled = e.SuppressKeyPress = true; } else if (e.KeyCode == Keys.Return && !pickBtn.Enabled) { ToolTime = false; FinishPick(); e.Handled = true; } else if (e.Control && e.KeyCode == Keys.R && rows.Any()) { ToolTime = false; Reload(curKey); e.Handled = e.SuppressKeyPress = true; } };   // Enter ends the pick instead of minimising the window
         try {
             // One highlight set is made for the document and coloured with the editing colour at
             // full opacity. If the host refuses it, hl stays unset and the form still opens.
@@ -380,7 +379,7 @@ public sealed partial class BoundaryWindow : Form {
         // On first show the overview is rebuilt at the final size, then the window is moved within
         // the floor bounds for its preferred size. The Ctrl+click hint appears only when the
         // session starts at step 2, for four seconds.
-        Shown += (_, _) => { BuildOverview(Order().ToList()); Toward(Ui.FloorWindow(new Rectangle(Point.Empty, PreferredSize))); if (startStep == 2) NotificationBar.Nudge(this, Loc.T("Ctrl+click chooses more than one face. That is how you measure a junction, and how you pick a flange to repeat."), 4000); };
+        Shown += (_, _) => { BuildOverview(Order().ToList()); Ui.KeepOnScreen(this); if (startStep == 2) NotificationBar.Nudge(this, "Ctrl+click chooses more than one face. That is how you measure a junction, and how you pick a flange to repeat.", 4000); };
         FormClosing += (_, e) => {
             // A Cancel with KeepOnCancel set leaves before anything is torn down: the satellite
             // boxes stay open and Dismantled is never set; only NoWork is raised.

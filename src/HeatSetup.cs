@@ -141,7 +141,7 @@ public static class HeatSetup
             return ov;
         bool us = st.US;
         string Ded(double c) => Units.Show(Q.Temperature, c, us);
-        double roomC = f.RoomC ?? Job.Fluid(st).TC;
+        double roomC = f.RoomC ?? Job.Fluid(st).Item4;
         bool anchor = false;
         double wayOutW = 0; bool anyWayOut = false;
 
@@ -154,7 +154,7 @@ public static class HeatSetup
         foreach (var p in st.Inlets)
         {
             anchor = true;
-            ov.In.Add(new Line { In = true, Text = (p.Label ?? p.Patch).Split(" (")[0] + ": the fluid comes in at " + Ded(p.TempC ?? Job.Fluid(st).TC), RowKey = RowOf(rows, p.Faces) });
+            ov.In.Add(new Line { In = true, Text = (p.Label ?? p.Patch).Split(" (")[0] + ": the fluid comes in at " + Ded(p.TempC ?? Job.Fluid(st).Item4), RowKey = RowOf(rows, p.Faces) });
         }
 
         // the cooling the fluid takes away starts as what comes in warming it: mdot·cp·dT
@@ -243,7 +243,7 @@ public static class HeatSetup
         else ov.Checks.Add(("A temperature is set: " + (st.Inlets.Any() ? "the inlets'" : "on the faces to the surroundings") + ".", "green"));
         // With no way out, the warning appears only when something adds heat: power, a non-inlet
         // input line, or inlets at differing temperatures.
-        if (!anyWayOut && (ov.PowerW > 0 || ov.In.Any(l => !l.Text.Contains("comes in")) || st.Inlets.Select(p => p.TempC ?? Job.Fluid(st).TC).Distinct().Count() > 1))
+        if (!anyWayOut && (ov.PowerW > 0 || ov.In.Any(l => !l.Text.Contains("comes in")) || st.Inlets.Select(p => p.TempC ?? Job.Fluid(st).Item4).Distinct().Count() > 1))
             ov.Checks.Add(("The heat has no way out: add an outlet, or give faces to the room air, a breeze, a liquid or a temperature.", "red"));
         else if (anyWayOut)
             ov.Checks.Add(("The heat can leave: " + string.Join(", ", new[] { st.Outlets.Any() ? "through the outlets" : null, ov.Out.Any(l => l.RowKey != null && !l.Hint && !st.Outlets.Any(p => RowOf(rows, p.Faces) == l.RowKey)) ? "through faces to the surroundings" : null }.Where(x => x != null)) + ".", "green"));

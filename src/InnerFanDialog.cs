@@ -100,7 +100,7 @@ namespace Calsavel {
                     return;
                 }
                 FanPreview.Cut cut = FanPreview.CutOf(doc, probe);
-                var targs = InnerFans.Geometry(doc, probe); int sections = targs == null ? 0 : FanPreview.Section(doc, targs.Value.target, targs.Value.axis).Count;
+                var targs = InnerFans.Geometry(doc, probe); int sections = targs == null ? 0 : FanPreview.Section(doc, targs.Value.origin, targs.Value.normal).Count;
                 cutL.ForeColor = Ui.Note;
                 // The factors take cut.A in square metres: 0.01 m² reads as 100 cm², or 15.5 in²
                 // when us is set.

@@ -82,6 +82,64 @@ public sealed class Tagger
     /// </summary>
     public void Stop() { try { ie?.Stop(); } catch { } }
 
+    /// <summary>
+    /// Starts picking: faces (and, for a flow inside the part without a fluid body, opening edges)
+    /// in the model, a mini-toolbar with one button per role in its colour, Clear, the value box and
+    /// a status line. The faces show their colours at once. Esc, or the toolbar's Cancel, ends it.
+    /// </summary>
+    public void Start()
+    {
+        Active?.Stop();
+        var st = Study.Analyse(doc);
+        // Wind round solid bodies: their faces are walls until retagged.
+        auto = st.Type == FlowType.ExternalAuto;
+        ie = app.CommandManager.CreateInteractionEvents();
+        se = ie.SelectEvents;
+        se.SingleSelectEnabled = true;
+        se.AddSelectionFilter(SelectionFilterEnum.kPartFaceFilter);
+        if (st.Type == FlowType.Internal && st.Fluid == null) se.AddSelectionFilter(SelectionFilterEnum.kPartEdgeFilter);
+        se.OnSelect += OnSelect;
+        ie.KeyboardEvents.OnKeyPress += k => { if (k == 27) OnEscape(); };
+        ie.OnTerminate += OnEnd;
+
+        mt = app.CommandManager.CreateMiniToolbar();
+        mt.ShowOK = mt.ShowApply = false;
+        mt.ShowCancel = true;
+        mt.OnCancel += OnEscape;
+        info = new MiniToolbarLabel_ { C = mt.Controls.AddLabel("lam_info", "Click a face", "") };
+        mt.Controls.AddNewLine();
+        foreach (var (role, colour) in Palette)
+        {
+            var ri = Roles.Info(role);
+            MiniToolbarButton b;
+            // A host that takes no picture on a button gets plain ones; the status line then names the colours.
+            try { b = mt.Controls.AddButton("lam_" + role, ri.Label, "Set the face to " + ri.Label, Swatch(colour, 16), Swatch(colour, 32)); }
+            catch { plainButtons = true; b = mt.Controls.AddButton("lam_" + role, ri.Label, "Set the face to " + ri.Label + " (" + ColourName(role) + ")"); }
+            var r = role;
+            b.OnClick += _ => Apply(r);
+            roleButtons.Add(b);
+        }
+        clearBtn = mt.Controls.AddButton("lam_clear", "Clear", "Take the face's type off");
+        clearBtn.OnClick += _ => OnClear();
+        mt.Controls.AddNewLine();
+        mt.Controls.AddLabel("lam_vlabel", "Value:", "The inlet's velocity (m/s) or the outlet's pressure (Pa)");
+        valueBox = mt.Controls.AddTextBox("lam_value", Roles.Info(Role.Inlet).Default.ToString("g", CultureInfo.InvariantCulture), "The inlet's velocity (m/s) or the outlet's pressure (Pa)");
+        mt.Visible = false;      // floated under the pointer once a face is clicked
+        Active = this;
+        ie.Start();
+        Recolour();
+    }
+
+    /// <summary>The picking ended (Esc, Cancel, or another command): the toolbar and the colours go.</summary>
+    private void OnEnd()
+    {
+        try { mt?.Delete(); } catch { }
+        foreach (var s in sets.Values) { try { s.Clear(); s.Delete(); } catch { } }
+        sets.Clear();
+        if (Active == this) Active = null;
+        try { onEnd?.Invoke(); } catch { }
+    }
+
     private void OnSelect(ObjectsEnumerator just, SelectionDeviceEnum dev, Inventor.Point model, Point2d view, Inventor.View v)
     {
         try
