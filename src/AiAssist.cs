@@ -70,7 +70,7 @@ public static class AiAssist
                 return;
             }
             // While nothing has picked it up and no watcher is alive, the answering PC is off.
-            if (elapsed >= 20 && !warnedOff && !File.Exists(Path.Combine(dir, "taken")) && !RunState.Watcher().On)
+            if (elapsed >= 20 && !warnedOff && !File.Exists(Path.Combine(dir, "taken")) && !RunState.Watcher().alive)
             {
                 warnedOff = true;
                 t.Stop(); t.Dispose();

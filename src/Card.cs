@@ -170,7 +170,7 @@ internal static class Card
     }
 
     /// <summary>A two-column button bar: the fixed block on the left, actions on the right.</summary>
-    public static Control Buttons(Control[] left, Control[] right)
+    public static Control Buttons(Control[] left, params Control[] right)
     {
         var bar = new TableLayoutPanel
         {

@@ -26,7 +26,7 @@ namespace Calsavel
                     int cols = width < Ui.Px(600) ? 2 : 4;
                     if (cols != chipCols && chipRows.Count > 0)
                         dvc(cols);
-                    TextBox brief = duz.dun.brief;
+                    TextBox brief = window.brief;
                     Size text = TextRenderer.MeasureText(brief.Text + "W", brief.Font, new Size(Math.Max(50, width - Ui.Px(8)), 0), TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl);
                     int lines = Math.Max(3, Math.Min(10, text.Height / Math.Max(1, brief.Font.Height) + 1));
                     float briefHeight = lines * brief.Font.Height + Ui.Px(10);
@@ -75,8 +75,8 @@ namespace Calsavel
             internal void FitNote(object s, LayoutEventArgs e)
             {
                 int width = Math.Max(Ui.Px(160), mrow.ClientSize.Width - Ui.Px(14));
-                if (duz.dun.aiNote.MaximumSize.Width != width)
-                    duz.dun.aiNote.MaximumSize = new Size(width, 0);
+                if (window.aiNote.MaximumSize.Width != width)
+                    window.aiNote.MaximumSize = new Size(width, 0);
             }
 
             internal void PlaceSplitter(object s, EventArgs e)
@@ -85,7 +85,7 @@ namespace Calsavel
                 {
                     split.Panel1MinSize = Ui.Px(440);
                     split.Panel2MinSize = Ui.Px(420);
-                    split.SplitterDistance = Math.Max(Ui.Px(440), Math.Min(duz.dun.ClientSize.Width - Ui.Px(420), (int)(duz.dun.ClientSize.Width * frac)));
+                    split.SplitterDistance = Math.Max(Ui.Px(440), Math.Min(window.ClientSize.Width - Ui.Px(420), (int)(window.ClientSize.Width * frac)));
                 }
                 catch
                 {
@@ -94,8 +94,8 @@ namespace Calsavel
 
             internal void KeepSplitFraction(object s, SplitterEventArgs e)
             {
-                if (duz.dun.ClientSize.Width > 0)
-                    duz.dun.splitFrac = (double)split.SplitterDistance / duz.dun.ClientSize.Width;
+                if (window.ClientSize.Width > 0)
+                    window.splitFrac = (double)split.SplitterDistance / window.ClientSize.Width;
             }
         }
 
@@ -109,7 +109,7 @@ namespace Calsavel
             internal void Checked(object s, EventArgs e)
             {
                 if (!box.Checked) return;
-                PostWindow window = page.duz.dun;
+                PostWindow window = page.window;
                 if (key.Contains("video") && !window.formats["mp4"].Checked && !window.formats["gif"].Checked)
                     window.formats["mp4"].Checked = true;
                 if (box.Text == "2-page summary" || box.Text == "Full technical report")
@@ -161,7 +161,7 @@ namespace Calsavel
 
             internal string FilmText(JsonElement x)
             {
-                double? h = bbi(x, "");
+                double? h = Num(x, "h_W_m2K");
                 if (!h.HasValue)
                     return "";
                 double value = h.Value;
@@ -240,7 +240,7 @@ namespace Calsavel
                 string source = File.Exists(Path.Combine(dir, "source.txt")) ? File.ReadAllText(Path.Combine(dir, "source.txt")).Trim() : null;
                 window.previousId = source;
                 window.previousBrief = RequestText(rq);
-                if (bbk(rq, "formats") == null && rq.ValueKind == JsonValueKind.Object && rq.TryGetProperty("formats", out JsonElement formats))
+                if (Str(rq, "formats") == null && rq.ValueKind == JsonValueKind.Object && rq.TryGetProperty("formats", out JsonElement formats))
                 {
                     foreach (KeyValuePair<string, CheckBox> kv in window.formats)
                         kv.Value.Checked = formats.EnumerateArray().Any(x => x.GetString() == kv.Key);
@@ -421,7 +421,7 @@ namespace Calsavel
                 t.Layout += delegate (object s, LayoutEventArgs e)
                 {
                     int width = Math.Max(Ui.Px(200), t.ClientSize.Width - t.Padding.Horizontal - Ui.Px(4));
-                    bbq(t, width);
+                    FitWidths(t, width);
                     if (window.exploreStatus.MaximumSize.Width != width - Ui.Px(140))
                         window.exploreStatus.MaximumSize = new Size(Math.Max(Ui.Px(160), width - Ui.Px(140)), 0);
                 };

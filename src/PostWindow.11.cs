@@ -57,7 +57,7 @@ public sealed partial class PostWindow
         => run.GetProperty("results").TryGetProperty(key, out _);
 
     /// <summary>Shows the mesh view or the results view and waits until it has loaded.</summary>
-    private async Task ShowViewAsync(bool mesh)
+    private async Task SetMode(bool mesh)
     {
         UiContext();
         if (mesh && meshDir == null)

@@ -6,6 +6,7 @@ using Inventor;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using WinForms = System.Windows.Forms;
+using Application = Inventor.Application;
 
 namespace Calsavel
 {
@@ -131,7 +132,7 @@ namespace Calsavel
                 { Tag = c.GetProperty("job").GetString() };
                 foreach (string k in cols)
                     it.SubItems.Add(res.TryGetProperty(k, out var n) && n.ValueKind == JsonValueKind.Number
-                        ? Unit(k, n.GetDouble(), us)
+                        ? MetricText(k, n.GetDouble(), us)
                         : has ? "" : c.TryGetProperty("status", out var st) ? st.GetString() : "…");
                 if (best == v) { it.BackColor = System.Drawing.Color.FromArgb(232, 245, 233); it.Font = new System.Drawing.Font(paramList.Font, System.Drawing.FontStyle.Bold); }
                 if (!has) it.ForeColor = Card.Grey;
@@ -202,7 +203,7 @@ namespace Calsavel
             if (current == null || current.IsDisposed) return "no window";
             // Names are comma-separated and trimmed, and empty entries are dropped. A name with no
             // matching chip is ignored.
-            var wanted = (labels ?? "").Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries);
+            var wanted = (labels ?? "").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
             // Everything is unticked first, so only the named chips end up ticked.
             foreach (var c in current.chipButtons) c.Checked = false;
             foreach (string w in wanted)
@@ -282,7 +283,7 @@ namespace Calsavel
                 foreach (string d in Directory.GetDirectories(current.OutRoot))
                     lines.Add(Path.GetFileName(d) + ": " + string.Join(", ", Directory.GetFiles(d).Select(Path.GetFileName)));
             foreach (WinForms.Control row in current.outputs.Controls)
-                lines.Add("row: " + string.Join(" | ", RowTexts(row)));
+                lines.Add("row: " + string.Join(" | ", TextsOf(row)));
             return string.Join("\n", lines);
         }
 

@@ -179,7 +179,7 @@ public sealed partial class PostWindow : Form
         // One mph or ft/s anywhere leaves the whole sentence untouched, including any m/s figures
         // in it.
         if (t.Contains("mph") || t.Contains("ft/s")) return t;                       // already a US sentence
-        Q axis = Study.Analyse(doc).Type == FlowType.Internal ? Q.PSI : Q.FpsOrMph;
+        Q axis = Study.Analyse(doc).Type == FlowType.Internal ? Q.Speed : Q.WindSpeed;
         // The narrow no-break space is dropped before parsing with invariant culture. For example,
         // "3.5 m/s" becomes the US value followed by " (3.5 m/s)". A number that fails to parse
         // keeps its original text.

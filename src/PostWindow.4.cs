@@ -100,7 +100,7 @@ public sealed partial class PostWindow : Form
             double kTotal = Num(pd, "K_total") ?? 0, rhoA = 0;
             // A missing job.json, folder or density leaves rhoA at 0. That drops the velocity from
             // the K tile rather than failing the window.
-            try { using var jd = JsonDocument.Parse(File.ReadAllText(Path.Combine(run.JobFolder!, "job.json"))); if (jd.RootElement.TryGetProperty("fluid", out var fl) && fl.TryGetProperty("rho", out var rv)) rhoA = rv.GetDouble(); }
+            try { using var jd = JsonDocument.Parse(File.ReadAllText(Path.Combine(run.JobFolder!, "job.json"))); if (jd.RootElement.TryGetProperty("medium", out var fl) && fl.TryGetProperty("density_kg_m3", out var rv)) rhoA = rv.GetDouble(); }
             catch { }
             // If this run also swept the flow rate, its Δp–Q curve verdicts the lumped K — by name.
             if (j.TryGetProperty("sweep", out var sw) && sw.ValueKind == JsonValueKind.Object && Num(sw, "a_Pa_per_ls2") is {} sa)
@@ -199,19 +199,19 @@ public sealed partial class PostWindow : Form
         if (j.TryGetProperty("heat", out var heat) && heat.ValueKind == JsonValueKind.Object)
         {
             // The ambient temperature defaults to 20 °C when the summary states none.
-            var tAmb = HeatNum(heat, "t_amb_c") ?? 20;
+            var tAmb = Num(heat, "t_amb_c") ?? 20;
             // The hottest spot is a maximum, so only its heat-up carries an error bar; everything else is a mean.
             double? hotBand = null;
             // The band percent applies to the heat-up above ambient, not to the absolute
             // temperature. Example: 5 % with a peak of 80 °C over a 20 °C ambient gives ± 3 K.
-            if (hasPrec && prec.TryGetProperty("bands_pct", out var hb) && hb.TryGetProperty("T hot", out var hot) && heat.TryGetProperty("hottest", out var h0) && HeatNum(h0, "T_max_c") is {} hTmax)
+            if (hasPrec && prec.TryGetProperty("bands_pct", out var hb) && hb.TryGetProperty("T hot", out var hot) && heat.TryGetProperty("hottest", out var h0) && Num(h0, "T_max_c") is {} hTmax)
                 hotBand = hot.GetDouble() / 100.0 * Math.Abs(hTmax - tAmb);
             // The hottest spot: its value, and how close that is to the temperature you said matters.
-            if (heat.TryGetProperty("hottest", out var hot2) && hot2.ValueKind == JsonValueKind.Object && HeatNum(hot2, "T_max_c") is {} tmax)
+            if (heat.TryGetProperty("hottest", out var hot2) && hot2.ValueKind == JsonValueKind.Object && Num(hot2, "T_max_c") is {} tmax)
             {
-                bool over = HeatNum(heat, "limit_c") is {} limA && tmax > limA;
-                Tile("Hottest: " + hot2.GetProperty("label").GetString(), Dt(tmax), null, hotBand != null ? "± " + Fd(hotBand.Value, 2) : null, "its mean " + Dt(HeatNum(hot2, "T_avg_c") ?? tmax) + " · ambient " + Dt(tAmb), "hottest", warn: over);
-                if (HeatNum(heat, "limit_c") is {} lim)
+                bool over = Num(heat, "limit_c") is {} limA && tmax > limA;
+                Tile("Hottest: " + hot2.GetProperty("label").GetString(), Dt(tmax), null, hotBand != null ? "± " + Fd(hotBand.Value, 2) : null, "its mean " + Dt(Num(hot2, "T_avg_c") ?? tmax) + " · ambient " + Dt(tAmb), "hottest", warn: over);
+                if (Num(heat, "limit_c") is {} lim)
                     Tile("Margin to your limit", over ? Fd(tmax - lim, 3) + " over" : Fd(lim - tmax, 3), null, null, "limit " + Dt(lim), warn: over);
             }
             // Every face's own temperature (the Max row already states the worst one): its value and its share of the heating.
@@ -224,9 +224,9 @@ public sealed partial class PostWindow : Form
                     foreach (var face in own.Take(5))
                     {
                         var label = "  " + face.GetProperty("label").GetString();
-                        var val = HeatNum(face, "T_max_c") is {} tfh ? Dt(tfh) : "–";
-                        var heatBit = HeatNum(face, "heat_W") is {} qW ? "gives " + Fmt.SigN(qW, 3) + " W" : "";
-                        var meanBit = HeatNum(face, "T_avg_c") is {} tavg ? " · mean " + Dt(tavg) : "";
+                        var val = Num(face, "T_max_c") is {} tfh ? Dt(tfh) : "–";
+                        var heatBit = Num(face, "heat_W") is {} qW ? "gives " + Fmt.SigN(qW, 3) + " W" : "";
+                        var meanBit = Num(face, "T_avg_c") is {} tavg ? " · mean " + Dt(tavg) : "";
                         Tile(label, val, null, null, heatBit + meanBit + Fr(face));
                     }
             }
@@ -237,15 +237,15 @@ public sealed partial class PostWindow : Form
                 {
                     var slMat = sl.TryGetProperty("material", out var slm) && slm.ValueKind == JsonValueKind.String ? slm.GetString() : null;
                     var label = "  " + sl.GetProperty("label").GetString();
-                    var val = HeatNum(sl, "T_max_c") is { } tp ? Dt(tp) : "–";
+                    var val = Num(sl, "T_max_c") is { } tp ? Dt(tp) : "–";
                     // The room figure adds any sun the solid takes in. Example: 10 W to the room
                     // plus 2 W of sun reads "12 W to the room (2 W sun taken in)".
                     Tile(label, val, null, null,
-                         (HeatNum(sl, "T_avg_c") is { } ta ? "mean " + Dt(ta) : "") +
-                         (HeatNum(sl, "T_surface_c") is { } ts ? " · surface " + Dt(ts) : "") +
-                         (HeatNum(sl, "power_W") is { } pw && pw > 0 ? " · makes " + Fmt.SigN(pw, 3) + " W" : "") +
-                         (HeatNum(sl, "heat_W") is { } hw ? " · " + Fmt.SigN(hw, 3) + " W to the fluid" : "") + Fr(sl) +
-                         (HeatNum(sl, "to_room_W") is { } rw2 ? " · " + Fmt.SigN(rw2 + (HeatNum(sl, "sun_W") ?? 0), 3) + " W to the room" + (HeatNum(sl, "sun_W") is { } swh && swh > 0 ? " (" + Fmt.SigN(swh, 3) + " W sun taken in)" : "") : "") +
+                         (Num(sl, "T_avg_c") is { } ta ? "mean " + Dt(ta) : "") +
+                         (Num(sl, "T_surface_c") is { } ts ? " · surface " + Dt(ts) : "") +
+                         (Num(sl, "power_W") is { } pw && pw > 0 ? " · makes " + Fmt.SigN(pw, 3) + " W" : "") +
+                         (Num(sl, "heat_W") is { } hw ? " · " + Fmt.SigN(hw, 3) + " W to the fluid" : "") + Fr(sl) +
+                         (Num(sl, "to_room_W") is { } rw2 ? " · " + Fmt.SigN(rw2 + (Num(sl, "sun_W") ?? 0), 3) + " W to the room" + (Num(sl, "sun_W") is { } swh && swh > 0 ? " (" + Fmt.SigN(swh, 3) + " W sun taken in)" : "") : "") +
                          (slMat != null ? " · " + slMat : ""),
                          "material");
                 }
@@ -257,33 +257,33 @@ public sealed partial class PostWindow : Form
                 foreach (var op in open.Take(4))
                 {
                     var olabel = op.TryGetProperty("label", out var olv) && olv.ValueKind == JsonValueKind.String ? olv.GetString()! : "Outlet";
-                    var mixLo = HeatNum(op, "T_lo_c"); var mixHi = HeatNum(op, "T_hi_c");
+                    var mixLo = Num(op, "T_lo_c"); var mixHi = Num(op, "T_hi_c");
                     var mixTxt = mixLo is { } mlo && mixHi is { } mhi ? Dt(mlo) + " to " + Dt(mhi) + " across it" : "flow-weighted";
-                    var mixDeg = HeatNum(op, "mixing") is { } mx ? " · mixing " + Fmt.F(mx, "0.00") + " (1 = even)" : "";
-                    var mixFin = mixTxt + mixDeg + " · comes in at " + Dt(HeatNum(heat, "T_in_c") ?? tAmb);
+                    var mixDeg = Num(op, "mixing") is { } mx ? " · mixing " + Fmt.F(mx, "0.00") + " (1 = even)" : "";
+                    var mixFin = mixTxt + mixDeg + " · comes in at " + Dt(Num(heat, "T_in_c") ?? tAmb);
                     // T_c must be present on every open outlet, because .Value on a missing number
                     // throws.
-                    Tile(open.Count > 1 ? olabel + ": leaves at" : "The fluid leaves at", Dt(HeatNum(op, "T_c")!.Value), null, null, mixFin, "outletMix");
+                    Tile(open.Count > 1 ? olabel + ": leaves at" : "The fluid leaves at", Dt(Num(op, "T_c")!.Value), null, null, mixFin, "outletMix");
                 }
 
                 // Shown only with gravity on and an outflow above zero. Multiplying kg/s by 1000
                 // gives g/s, e.g. 0.0025 becomes 2.5 g/s.
                 if (heat.TryGetProperty("gravity", out var gr) && gr.ValueKind == JsonValueKind.True)
-                    if (HeatNum(heat, "flow_out_kg_s") is double gmOut && gmOut > 0)
+                    if (Num(heat, "flow_out_kg_s") is double gmOut && gmOut > 0)
                         Tile("Flow out", Fmt.SigN(gmOut * 1000, 3) + " g/s", null, null, "with gravity on: includes what the warm fluid rising draws through", "natConv");
             }
             // A heat input of 1e-9 W or less in size shows no balance tiles. A balance under 0.1 %
             // reads "in = out", and one over 5 % warns.
-            if (HeatNum(heat, "heat_in_W") is { } hi && Math.Abs(hi) > 1e-9)
+            if (Num(heat, "heat_in_W") is { } hi && Math.Abs(hi) > 1e-9)
             {
                 var nodiff = heat.TryGetProperty("radiation", out var rd) && rd.ValueKind == JsonValueKind.True;
                 Tile("Heat in", Fmt.SigN(hi, 3) + " W",
                     null, null,
-                    Fmt.SigN(HeatNum(heat, "carried_out_W") ?? 0, 3) + " W carried out with the flow" + (nodiff ? " · " + Fmt.SigN(HeatNum(heat, "radiated_out_W") ?? 0, 3) + " W radiated out" : ""),
+                    Fmt.SigN(Num(heat, "carried_out_W") ?? 0, 3) + " W carried out with the flow" + (nodiff ? " · " + Fmt.SigN(Num(heat, "radiated_out_W") ?? 0, 3) + " W radiated out" : ""),
                     "heatBalance");
                 // The answer the balance figures support when the run is in steady flow: a number in W is
                 // not an answer until you know whether it has stopped growing — this is how you know.
-                if (HeatNum(heat, "balance_pct") is { } hbal)
+                if (Num(heat, "balance_pct") is { } hbal)
                     Tile("Heat balance", hbal < 0.1 ? "in = out" : "within " + Fmt.F(hbal, "0.#") + " %",
                          null, null, hbal <= 5 ? "the heat has found its way out" : "not settled yet: let it run longer",
                          "heatBalance", warn: hbal > 5);

@@ -23,11 +23,11 @@ public sealed partial class PostWindow : Form
             };
         // The local results folder is tried before the job folder, and the first ready one is
         // shown.
-        if (dirs.FirstOrDefault(d => Studies.View3dState(d).Ready) is { } ready)
+        if (dirs.FirstOrDefault(d => Studies.View3dState(d).ok) is { } ready)
         {
             viewer = Web.Viewer(ready, Study.Analyse(doc).UpAxis, json => viewJson = json,
-                unitsUs: Units.US(doc),
-                onMessage: OnViewerMessage);
+                us: Units.US(doc),
+                onMsg: OnViewerMessage);
             viewer.Dock = DockStyle.Fill;
             // the mesh view is loaded the first time the user asks for it, not here
             meshDir = MeshDir(r); meshViewer = null; meshReady = false; meshMode = false; lastMeshJson = null;
@@ -115,7 +115,7 @@ public sealed partial class PostWindow : Form
     }
 
     void Tile(string label, string value, string? si = null, string? band = null, string? def = null,
-        string? info = null, bool bad = false)
+        string? kind = null, bool warn = false)
     {
         // every result is a row of one shared table (name, value, band, definition), whose
         // header row stands where a title would
@@ -155,11 +155,11 @@ public sealed partial class PostWindow : Form
         int rowH = Info.Mark("band", null).GetPreferredSize(Size.Empty).Height + Ui.Px(2);
         n.MinimumSize = new(0, rowH);
         n.TextAlign = ContentAlignment.MiddleLeft;
-        resTab.Controls.Add(info != null ? Info.Labelled(n, info) : n, 0, r);
+        resTab.Controls.Add(kind != null ? Info.Labelled(n, kind) : n, 0, r);
         resTab.Controls.Add(new Label
         {
             Text = value, AutoSize = true, Font = new("Segoe UI", 10f, FontStyle.Bold),
-            ForeColor = bad ? Color.FromArgb(183, 28, 28) : Color.FromArgb(30, 110, 200),
+            ForeColor = warn ? Color.FromArgb(183, 28, 28) : Color.FromArgb(30, 110, 200),
             Margin = new(0, Ui.Px(2), Ui.Px(10), Ui.Px(2)),
             Anchor = AnchorStyles.Left
         }, 1, r);
@@ -436,6 +436,7 @@ public sealed partial class PostWindow : Form
         }
 
         var bar = new FlowLayoutPanel { AutoSize = true, WrapContents = true, MaximumSize = new(RowW, 0) };
+        var rb = new RunBar { window = this, dir = dir, bar = bar, rq = rq };
         var recorded = Recorded(dir);
         bool recordedKnown = recorded != null;
         // With no record of what was made, every file in the folder is listed, sorted by name.
@@ -474,13 +475,13 @@ public sealed partial class PostWindow : Form
             bool exists = File.Exists(path);   // recorded names may point elsewhere by now
             // "Show in folder" points at the first listed file that still exists.
             if (!exists) gone = true; else first ??= path;
-            bar.Controls.Add(Ui.Button(label, () => OpenFile(path), exists));
+            rb.AddButton(label, () => OpenFile(path), exists);
         }
 
         if (recordedKnown)
         {
             // recorded files may have been moved since: offer the reveal only when something is actually there
-            if (first != null) bar.Controls.Add(Ui.Button("Show in folder", () => RevealOrOpen(first), true));
+            if (first != null) { rb.first = first; rb.AddButton("Show in folder", () => Guard(rb.ShowFirst)); }
             if (gone) row.Controls.Add(new Label
             {
                 AutoSize = true, MaximumSize = new(RowW, 0), ForeColor = Ui.Note,
@@ -488,11 +489,11 @@ public sealed partial class PostWindow : Form
             });
         }
         else
-            bar.Controls.Add(Ui.Button("Show in folder", () => Shell(dir), true));
+            rb.AddButton("Show in folder", () => Guard(rb.OpenFolder));
 
         // "Change it…" is offered only with AI reports on and a report.json in the post folder.
         if (UserSettings.Load().AiReports == "yes" && File.Exists(Path.Combine(dir, "report.json")))
-            bar.Controls.Add(Ui.Button("Change it…", () => Ui.Guard(() => { ChangeModel(dir); return Task.CompletedTask; }), true));
+            rb.AddButton("Change it…", () => Guard(rb.MakeAgain));
 
         row.Controls.Add(bar);
         return row;

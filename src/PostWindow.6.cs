@@ -41,12 +41,12 @@ public sealed partial class PostWindow : Form
         measureBox = BuildMeasure();
         r1.Controls.Add(measureBox);
 
-        pathPic.Click += (_, _) => { if (pathPic.Image is Image im) ShowBig(im); };
+        pathPic.Click += (_, _) => { if (pathPic.Image != null) OpenFile(pathFile); };
         tip.SetToolTip(pathPic, "The flow sweep or the parameter study: the pressure drop of each case against its flow, and the fitted system curve Δp = a·Q². Click to open it full size.");
         r1.Controls.Add(pathPic);
 
         var compareBtn = new LinkLabel { Text = "Compare this run with another (A vs B)…", AutoSize = true, Margin = new Padding(0, 2, 0, 4) };
-        compareBtn.LinkClicked += (_, _) => ComparePick();
+        compareBtn.LinkClicked += (_, _) => Guard(() => CompareWindow.Open(doc));
         r1.Controls.Add(compareBtn);
 
         r1.Controls.Add(new Label { Text = "", AutoSize = true, Margin = new Padding(0) });
@@ -60,7 +60,7 @@ public sealed partial class PostWindow : Form
         r1.Controls.Add(qualityHost);
 
         r1.Controls.Add(NextBar("Next: Explore and pick the report's pictures ›", 1));
-        r1.Layout += (_, _) => PlacePath();
+        r1.Layout += new uk { window = this, r1 = r1 }.FitResult;
         resultPage.Controls.Add(r1);
 
         // ---------- Page ② Explore: the cut and the views of the study ----------
@@ -85,7 +85,7 @@ public sealed partial class PostWindow : Form
         var pickRow = new FlowLayoutPanel { AutoSize = true, WrapContents = true, Margin = new Padding(0) };
         // The same button finishes the pick, and only the exact text "Pick" starts a new one.
         pickBtn.Click += (_, _) => { if (pickBtn.Text.Equals("Pick")) StartPick(); else FinishPick(); };
-        pickCancel.Click += (_, _) => { EndPick(); pickStatus.Text = ""; FillPlanes(); };
+        pickCancel.Click += (_, _) => { StopPick(null); pickStatus.Text = ""; FillPlanes(); };
         tip.SetToolTip(pickBtn, "Then click in Inventor: a work plane, a flat face, one or two cylindrical faces (or work axes), or three vertices / work points. Something already selected is used at once.");
         var aboutCut = Info.Mark("cutFromInventor");
         aboutCut.Margin = new Padding(Ui.Px(4), Ui.Px(7), 0, 0);
@@ -106,21 +106,21 @@ public sealed partial class PostWindow : Form
         var copyBtn = new Button { Text = "Copy to clipboard", AutoSize = true };
         addBtn.Click += (_, _) => AddView(toReport: true);
         keepBtn.Click += (_, _) => SaveCurrentView();
-        pngBtn.Click += (_, _) => _ = SaveViewPng();
-        copyBtn.Click += (_, _) => _ = CopyViewPng();
+        pngBtn.Click += (_, _) => _ = GuardAsync(() => SavePicture(false));
+        copyBtn.Click += (_, _) => _ = GuardAsync(() => SavePicture(true));
         tip.SetToolTip(addBtn, "Names this view, keeps it with the study and makes it a figure in the report (③ sets the order and the captions).");
         tip.SetToolTip(keepBtn, "Saved with the study, not in the report; tick it in the list below to add it.");
         tip.SetToolTip(pngBtn, "A 3840 × 2160 picture of the 3D view as it is now, with the legend, a title and a caption, saved to the report folder.");
         tip.SetToolTip(copyBtn, "The same picture on the clipboard: paste it into Word, PowerPoint or an e-mail.");
-        report.Controls.Add(MoreRow("This view:", new[] { addBtn, keepBtn }));
-        report.Controls.Add(MoreRow("Picture of this view:", new[] { pngBtn, copyBtn }));
+        report.Controls.Add(ChipRow("This view:", new[] { addBtn, keepBtn }));
+        report.Controls.Add(ChipRow("Picture of this view:", new[] { pngBtn, copyBtn }));
 
         var statusRow = new FlowLayoutPanel { AutoSize = true, WrapContents = true, Margin = new Padding(0) };
         exploreStatus.MaximumSize = new Size(Ui.Px(520), 0);
-        picOpen.LinkClicked += (_, _) => { if (picOpen.Tag is string p && File.Exists(p)) OpenPath(p); };
+        picOpen.LinkClicked += (_, _) => { if (picOpen.Tag is string p && File.Exists(p)) OpenFile(p); };
         // Both links read the path stored on picOpen.Tag and do nothing once that file no longer
         // exists.
-        picFolder.LinkClicked += (_, _) => { if (picOpen.Tag is string p && File.Exists(p)) ShowInFolder(p); };
+        picFolder.LinkClicked += (_, _) => { if (picOpen.Tag is string p && File.Exists(p)) Guard(new RunBar { first = p }.ShowFirst); };
         statusRow.Controls.Add(exploreStatus);
         statusRow.Controls.Add(picOpen);
         statusRow.Controls.Add(picFolder);
@@ -181,7 +181,7 @@ public sealed partial class PostWindow : Form
         {
             var v = viewList.SelectedItems.Cast<ListViewItem>().FirstOrDefault()?.Tag as SavedView;
             if (v == null) return;
-            if (!Confirmed($"Delete the view \"{v.Name}\"?", "calsavel-delete")) return;
+            if (!Ui.Confirm("delete view", $"Delete the view \"{v.Name}\"?", "Delete", "Keep", this)) return;
             // Removing a ticked view also drops it from the figures. The remaining views keep
             // their Order values, gaps included, until the next move renumbers them.
             store.Views.Remove(v);
@@ -193,7 +193,7 @@ public sealed partial class PostWindow : Form
         report.Controls.Add(NextBar("Next: Arrange the report ›", 2));
 
         explorePage.Controls.Add(report);
-        Ui.GrowText(report);
+        new uk { window = this }.FitExplore(report);
 
         // ---------- The report's figures: what to add, in which order, with which caption ----------
         var side = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(Ui.Px(6)) };
@@ -281,7 +281,7 @@ public sealed partial class PostWindow : Form
             Text = "The figures are made from these views when you click Make it in ④, in this order, with these captions; the writing follows the outline." });
         side.Controls.Add(NextBar("Next: Make the report ›", 3));
         trayPage.Controls.Add(side);
-        Ui.GrowText(side);
+        new uk { window = this }.FitExplore(side);
 
         reportPage.Text = StageNames[3];
 
@@ -296,7 +296,7 @@ public sealed partial class PostWindow : Form
         };
         verdictLine.Click += (_, _) =>
         {
-            GoStage(2);
+            tabs.SelectedTab = resultPage;
             if (qualityHost.Tag is Control bar)
                 bar.Focus();    // the prompt box sits in the same results page, under the checks
         };

@@ -413,7 +413,7 @@ static void UiContext()
         // Off the UI thread the call is run again on the viewer's thread and its task awaited
         // there.
         if (wv != null && wv.InvokeRequired)
-            return await wv.Invoke(() => Call(js, id, ms));
+            return await (Task<string>)wv.Invoke(() => Call(js, id, ms));
         UiContext();
         if (wv?.CoreWebView2 == null || !ActiveReady)
             throw new InvalidOperationException("The 3D view is not ready yet.");
@@ -466,12 +466,12 @@ var done = await Task.WhenAny(tcs.Task, Task.Delay(ms));
         {
             string dir = UserSettings.Load().ReportDir;
             Directory.CreateDirectory(dir);
-            string stem = Clean($"{Studies.PartName(doc)} · {Studies.Active(doc)?.Name} · {name} · {run?.Label}");
+            string stem = SafeFileName($"{Studies.PartName(doc)} · {Studies.Active(doc)?.Name} · {name} · {run?.Label}");
             string path = Path.Combine(dir, stem + ".png");
             // Names that are taken get " (2)", " (3)" and so on.
             for (int i = 2; File.Exists(path); i++) path = Path.Combine(dir, $"{stem} ({i}).png");
             Disk.WriteAllBytes(path, png);
-            lastPicture = path;
+            lastPicture = path; picOpen.Tag = path;
             // Trimming the backslash lets GetFileName return the folder's own name.
             exploreStatus.Text = $"Saved the picture (3840 × 2160) in {Path.GetFileName(dir.TrimEnd('\\'))}:";
             tip.SetToolTip(exploreStatus, path);

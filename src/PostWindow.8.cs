@@ -12,6 +12,7 @@ using Microsoft.Web.WebView2.WinForms;
 using Inventor;
 using Application = System.Windows.Forms.Application;
 using View = Inventor.View;
+using Point = Inventor.Point;
 namespace Calsavel;
 
 /// <summary>The result window: check the result, explore it in the 3D view and pick cuts, arrange the report
@@ -269,12 +270,12 @@ public sealed partial class PostWindow : Form
             if (o is WorkPlane wp)
             {
                 var pl = wp.Plane;
-                root = P(pl.RootPoint); normal = Norm(Vec(pl.Normal)); what = wp.Name;
+                root = P(pl.RootPoint); normal = Norm(Xyz(pl.Normal)); what = wp.Name;
                 // A work plane wins over everything else picked, and anything after it in the list
                 // is ignored.
                 break;
             }
-            if (o is WorkAxis wk) { var ln = wk.Line; axes.Add((P(ln.RootPoint), Norm(Vec(ln.Direction))!, wk.Name)); continue; }
+            if (o is WorkAxis wk) { var ln = wk.Line; axes.Add((P(ln.RootPoint), Norm(Xyz(ln.Direction))!, wk.Name)); continue; }
             if (o is WorkPoint wpt) { points.Add(P(wpt.Point)); continue; }
             if (o is Vertex vx) { points.Add(P(vx.Point)); continue; }
             if (o is Face f)
@@ -287,7 +288,7 @@ public sealed partial class PostWindow : Form
                 else if (f.SurfaceType == SurfaceTypeEnum.kCylinderSurface)
                 {
                     dynamic s = f.Geometry; // its axis, as the part carries it (lengths cm)
-                    axes.Add((P((Inventor.Point)s.BasePoint), Norm(Vec((object)s.AxisVector))!, "cylinder"));
+                    axes.Add((P((Inventor.Point)s.BasePoint), Norm(Xyz((object)s.AxisVector))!, "cylinder"));
                 }
             }
         }

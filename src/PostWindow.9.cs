@@ -9,7 +9,7 @@ public sealed partial class PostWindow : Form
     /// so 2500 is passed as 2.5. Any key that matches no case is shown as a plain number with " W"
     /// appended.
     /// </summary>
-    static string MetricText(string k, double v, ref vg a) { return (k) switch { "dp" => Units.Show(Q.Pressure, v, a.us), "drag" => Units.Show(Q.Force, v, a.us), "tmax" => Units.Show(Q.Temperature, v, a.us), "flow" => FlowText(v / 1000, a.us), _ when k.EndsWith(":flow") => FlowText(v / 1000, a.us), _ when k.EndsWith(":force") => Units.Show(Q.Force, v, a.us), _ when k.EndsWith(":pt") => Units.Show(Q.Pressure, v, a.us), _ when k.EndsWith(":T") => Units.Show(Q.Temperature, v, a.us), _ => Fmt.Sig4(v) + " W" }; }
+    static string MetricText(string k, double v, bool us) { return (k) switch { "dp" => Units.Show(Q.Pressure, v, us), "drag" => Units.Show(Q.Force, v, us), "tmax" => Units.Show(Q.Temperature, v, us), "flow" => FlowText(v / 1000, us), _ when k.EndsWith(":flow") => FlowText(v / 1000, us), _ when k.EndsWith(":force") => Units.Show(Q.Force, v, us), _ when k.EndsWith(":pt") => Units.Show(Q.Pressure, v, us), _ when k.EndsWith(":T") => Units.Show(Q.Temperature, v, us), _ => Fmt.Sig4(v) + " W" }; }
     /// <summary>
     /// A Panel's own Text is skipped, but its children are still walked. Parent text comes before
     /// child text, depth first.

@@ -293,9 +293,9 @@ public sealed partial class PostWindow : Form
                 double[] c = a.Skip(1).Take(6).Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
                 w.MStore.Items.Add(new MeasureDef
                 {
-                    Id = "m" + Guid.NewGuid().ToString("N")[..8], Kind = "cut", P0 = c[..3], N = c[3..6],
+                    Id = "m" + Guid.NewGuid().ToString("N")[..8], Kind = "cut", P0 = c.Take(3).ToArray(), N = c.Skip(3).Take(3).ToArray(),
                     Pick = a.Length > 7 ? a[7] : "nearest",
-                    Name = "Cut at " + string.Join(" ", c[..3].Select(x => x.ToString(CultureInfo.InvariantCulture)))
+                    Name = "Cut at " + string.Join(" ", c.Take(3).Select(x => x.ToString(CultureInfo.InvariantCulture)))
                 });
                 w.SaveMeasures(); w.FillMeasures();
                 w.Measure(w.MStore.Items.Where(d => !w.measured.ContainsKey(d.Id)).ToList(), false, null);

@@ -53,7 +53,7 @@ public static class RunDialog
         return outp;
     }
 
-    public static (Button run, RadioButton steady, RadioButton transient, CheckBox conv, ComboBox level, Form form) Test;
+    public static (Button Button, RadioButton Steady, RadioButton Transient, CheckBox Stop, ComboBox Minutes, Form Form) Test;
 
     // Test-only: run something once the dialog is on screen.
     public static Action OnShown;
