@@ -46,6 +46,8 @@ namespace Calsavel
             string.IsNullOrWhiteSpace(ReportFolder) || !Directory.Exists(ReportFolder)
             ? Ui.Downloads : ReportFolder;
         public string ExamplesUrl { get; set; }
+        /// <summary>The licence server's address, or empty for <see cref="Licence.DefaultUrl"/>.</summary>
+        public string LicenceUrl { get; set; }
         public Dictionary<string, string> Windows { get; set; } = null;  // window ↔ doc pairings
         public bool AlwaysSaveFirst { get; set; }    // an open part is saved before a solve
 
