@@ -65,7 +65,7 @@ public partial class AddInServer : ApplicationAddInServer
                     catch { }
                 }
                 // a flow that keeps mixing has no steady answer: the window says so, and offers up
-                if (run.Verdict.State == "unsteady" && active?.JobFolder != null
+                if (run.Verdict.verdict == "unsteady" && active?.JobFolder != null
                     && !System.IO.File.Exists(System.IO.Path.Combine(active.JobFolder, "unsteady")))
                 {
                     // The marker file in the job folder keeps the toast to one per job folder,
@@ -95,7 +95,7 @@ public partial class AddInServer : ApplicationAddInServer
                 }
                 if (runWindow != null) runWindow.PartChanged = partChanged;
                 var tip = run.Line
-                          + (run.Verdict.State == "unsteady"
+                          + (run.Verdict.verdict == "unsteady"
                               ? "\n≈ Transient flow detected: the run window offers a transient simulation." : "")
                           + "\nClick for the run window (progress, Stop).";
                 if (shownRunTip != tip)
@@ -133,7 +133,7 @@ public partial class AddInServer : ApplicationAddInServer
         h = HandlingCodeEnum.kEventNotHandled;
         if (t != EventTimingEnum.kAfter) return;
         try { if (doc is PartDocument apd) MeshView.Repair(apd); } catch { }
-        try { TutorBar.Sync(TutorWanted(), true); } catch { }
+        try { TutorBar.Sync(InCalsavel(), true); } catch { }
         RefreshSoon();
         try
         {
@@ -179,7 +179,7 @@ public partial class AddInServer : ApplicationAddInServer
         try { highlight?.Clear(); } catch { }
         // every job folder a study points at — not just the active one
         var deadJobs = new HashSet<string>(Studies.Runs(doc, id).Select(r => r.JobFolder)
-            .Append(Store.ReadMeshJobOf(doc, id).JobFolder).Where(j => j != null), StringComparer.OrdinalIgnoreCase);
+            .Append(Store.ReadMeshJobOf(doc, id).Job).Where(j => j != null), StringComparer.OrdinalIgnoreCase);
         // Setting watchDone skips the end-of-watch refresh for a job that no longer exists. Paths
         // compare case-insensitively.
         if (watchFolder != null && deadJobs.Contains(watchFolder)) { watchFolder = null; watchDone = true; }
@@ -217,7 +217,7 @@ public partial class AddInServer : ApplicationAddInServer
         if (t == EventTimingEnum.kAfter)
         {
             // the faded editor has nothing left to edit once its document is gone
-            try { TutorBar.Sync(TutorWanted(), true); } catch { }
+            try { TutorBar.Sync(InCalsavel(), true); } catch { }
         }
     }
 

@@ -215,7 +215,7 @@ public partial class AddInServer : ApplicationAddInServer
         }
     }
 
-    private void Show(string title, string text, bool ok) => Ui.Notice(title, text, ok, null);
+    private void Show(string title, string text, bool ok = true) => Ui.Notice(title, text, ok, null);
 
     /// <summary>Run ``f`` as one undoable transaction on the part.</summary>
     private T Tx<T>(PartDocument doc, string name, Func<T> f)
@@ -269,8 +269,8 @@ public partial class AddInServer : ApplicationAddInServer
         };
         string note = $"The part is in {unitName}; Calsavel converts it, so the results are right whatever the part's units.";
         if (issues.Count > 0)
-            return new CheckReport(false, issues.Select(i => auf(i, true)).ToList(), note, null);
-        return new CheckReport(true, findings.Select(f => auf(f.Message, false)).ToList(), note,
+            return new CheckReport(false, issues.Select(i => MakeCheck(i, true)).ToList(), note, null);
+        return new CheckReport(true, findings.Select(f => MakeCheck(f.Message, false)).ToList(), note,
             findings.Any(f => f.Faces.Count > 0) ? on =>
             {
                 try

@@ -115,7 +115,7 @@ namespace Calsavel
                 // original expression, so the merged chart can place the case and name the user's
                 // own value.
                 JobState j = Tx(doc, "run", () => Job.Submit(doc, variant, sim, rw, est, false,
-                    paramStudy: (id, idx, pp.Values.Length, pp.Name, pp.Unit, v, pp.Values, pp.Aim, pp.AimLabel, original)));
+                    param: new { id, index = idx, count = pp.Values.Length, name = pp.Name, unit = pp.Unit, value = v, values = pp.Values, aim = pp.Aim, aimLabel = pp.AimLabel, original }));
                 // Keeps the first queued job. Later jobs do not replace it.
                 last ??= j;
                 queued++;
@@ -266,7 +266,7 @@ namespace Calsavel
                 new("Fan inside the part, on a work plane",
                     "Adds a fan where a work plane cuts the flow (also: right-click a work plane)",
                     "fan inside plane work plane inline axial blower ventilator propeller duct fan",
-                    () => OnPart(d => { EditInnerFan(d); Refresh(); })),
+                    () => WithPart(d => { EditInnerFan(d, -1); Refresh(); })),
                 new("Fan at an inlet", "2 Boundaries › an inlet › Kind: Fan (its curve)",
                     "fan inlet curve blower ventilator supply", () => OpenStep(1)),
                 new("2 Boundaries: inlets, outlets, walls", "Velocities, flow rates, pressures, fans at the openings",
@@ -294,13 +294,13 @@ namespace Calsavel
                     "explore what can calsavel do capabilities features overview possible list help learn tour example examples",
                     () => Explore.Show(key => OpenExample(key))),
                 new("Compare two runs", "Side by side: two runs or studies, with what differs",
-                    "compare comparison difference versus vs a b variant", () => OnPart(d => CompareWindow.Open(d))),
+                    "compare comparison difference versus vs a b variant", () => WithPart(d => CompareWindow.Open(d))),
                 new("New study", "A new study on this part", "new study start begin",
-                    () => OnPart(d => NewStudyOn(d))),
+                    () => WithPart(d => NewStudyOn(d))),
                 new("Simulate an assembly: derive it into a part", "In the assembly: CalsavelCFD › Simulate this assembly (Inventor's Derive, each component a body)",
                     "assembly assemblies iam components derive derived combine parts", AssemblyRoute),
                 new("Copy this study", "A variant of the active study with the same set-up",
-                    "copy duplicate variant clone study", () => OnPart(d => browser.DuplicateStudy(d, Studies.ActiveId(d)))),
+                    "copy duplicate variant clone study", () => WithPart(d => browser.DuplicateStudy(d, Studies.ActiveId(d)))),
                 new("Settings: units, cores, results folder", "Calsavel's settings", "setting settings unit units imperial inch metric cores processors folder ai",
                     () => SettingsDialog.Show(ReapplyIcons)),
                 new("Examples", "Ready-made studies to try", "example examples sample tutorial demo learn",

@@ -292,12 +292,14 @@ namespace Calsavel
         /// Refresh and pending navigation run even when CloseStepWindows refuses and the step is
         /// not opened.
         /// </summary>
-        private void OpenStep(int k)
+        private bool OpenStep(int k)
         {
-            if (CloseStepWindows(k))
+            bool open = CloseStepWindows(k);
+            if (open)
                 RunStep(k);
             Refresh();
             RunPendingNav();
+            return open;
         }
         /// <summary>
         /// The action runs only with a part active. Otherwise a message appears under "find" and
@@ -456,12 +458,12 @@ namespace Calsavel
                     var solids = all.Where(b => result.Roles[b] != BodyRole.Excluded).ToList();
                     // The type follows these rules. With no own fluid body it is Internal when
                     // openings were chosen, otherwise External. With an own fluid body it is
-                    // Pressure only when more than one non-excluded body exists and Steps.Encloser
+                    // ExternalBox only when more than one non-excluded body exists and Steps.Encloser
                     // picks the fluid body, otherwise Internal. The fluid body is counted among
                     // the solids here, so a fluid plus one solid already counts as two.
-                    result.Type = result.Fluid == null ? (result.Openings ? FlowType.Internal : FlowType.External)
+                    result.Type = result.Fluid == null ? (result.Openings ? FlowType.Internal : FlowType.ExternalAuto)
                         : solids.Count > 1 && Steps.Encloser(solids) == result.Fluid
-                            ? FlowType.Pressure : FlowType.Internal;
+                            ? FlowType.ExternalBox : FlowType.Internal;
                     // Create, activate, load template defaults and apply the plan all run in one
                     // "new study" transaction. Apply comes after Defaults, so the plan is written
                     // last.

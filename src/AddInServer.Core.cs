@@ -344,7 +344,7 @@ public partial class AddInServer : ApplicationAddInServer
                     var g = InnerFans.Geometry(Doc, f);
                     // location then direction, each in G4, e.g. location 0, 0.05, 0 and direction
                     // 0, 0, 1 give "0,0.05,0,0,0,1"; no geometry gives "none".
-                    return InnerFans.Line(Doc, f, false) + " @ " + (g != null ? string.Join(",", g.Value.location.Concat(g.Value.direction).Select(x => x.ToString("G4"))) : "none");
+                    return InnerFans.Line(Doc, f, false) + " @ " + (g != null ? string.Join(",", g.Value.origin.Concat(g.Value.normal).Select(x => x.ToString("G4"))) : "none");
                 }));
             });
         }
@@ -361,7 +361,7 @@ public partial class AddInServer : ApplicationAddInServer
         /// <summary>
         /// pending messages are handled before the step is opened.
         /// </summary>
-        public string OpenStepLater(int k) { return s.browser.OnUi(() => { Application.DoEvents(); return OpenStep(k) ? "open" : "scroll in model browser"; }); }
+        public string OpenStepLater(int k) { return s.browser.OnUi(() => { Application.DoEvents(); return s.OpenStep(k) ? "open" : "scroll in model browser"; }); }
 
         public string BodyOutside(string body, string mode, double h, double emis, double absorb)
         {

@@ -44,7 +44,7 @@ public partial class AddInServer
             // stand in, as they do for the write.
             var sim = Store.ReadSim(Doc) ?? new SimSettings();
             var a = Study.Analyse(Doc);
-            return Turb.Key(sim.Turbulence) + " → runs " + Turb.Resolve(sim.Turbulence, a) + " · " + Turb.Suggest(a).Note;
+            return Turb.Key(sim.Turbulence) + " → runs " + Turb.Resolve(sim.Turbulence, a) + " · " + Turb.Suggest(a).Why;
         }
         /// <summary>Set one inlet face's own turbulence.</summary>
         public string InletTurb(string bodyName, int faceIndex, double i, double l)

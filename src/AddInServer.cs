@@ -34,12 +34,8 @@ public partial class AddInServer : ApplicationAddInServer
     /// not with the process tree still attached, and never one a design point used.</summary>
     private readonly HashSet<string> pendingDiscard = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Steps 1–4 in pane order: 1 Study, 2 Mesh, 3 Run, 4 Results.</summary>
-    private Action[] StepActions => [
-        StepStudy,
-        () => StepMesh(0),
-        () => StepRun(0),
-        () => StepPost(0)];
+    /// <summary>Steps 1–6 in pane order: 1 Geometry, 2 Boundaries, 3 Fluid & flow, 4 Mesh, 5 Run, 6 Results.</summary>
+    private Action[] StepActions => [Step1, Step2, Step3, StepMesh, StepRun, StepPost];
 
     /// <summary>The parked navigation target from a card's Back, if any. A moment later,
     /// on the UI timer, the step windows past it are closed and that step is opened
@@ -188,7 +184,7 @@ public partial class AddInServer : ApplicationAddInServer
         }
         runWindow?.Hide();
         Refresh();
-        // Step 4 is Results. RunPendingNav closes the windows past it and opens it a moment later.
+        // Step 4 is Mesh. RunPendingNav closes the windows past it and opens it a moment later.
         Ui.PendingNav = 4;
         RunPendingNav();   // land on step 4
     }
@@ -320,7 +316,7 @@ public partial class AddInServer : ApplicationAddInServer
             case "run_fine":
                 {
                     string level = action == "run_fine" ? "Fine" : "Standard";
-                    var est = Job.Make(study, sim, level, local: false);
+                    var est = Job.Make(study, sim, level, quick: false);
                     if (!Ui.Confirm("run on the " + level + " mesh",
                         $"Start a full run on the {level} mesh? " +
                         $"About {Fmt.Sig4(est.Cells / 1e6)} M cells, ~{Fmt.Dur(est.Minutes)} on this PC. " +
@@ -340,7 +336,7 @@ public partial class AddInServer : ApplicationAddInServer
                     // Every path here that starts a run clears the mesh-done watch first.
                     watchFolder = null;
                     KeepSaved(doc, () => Tx(doc, "run", () =>
-                        Job.Submit(doc, study, sim, Steps.AllGoals(study), est, local: false)));
+                        Job.Submit(doc, study, sim, Steps.AllGoals(study), est, meshOnly: false)));
                     ShowRunWindow();   // the run is the window's whole purpose; it opens with the start
                     RunTick();
                     Refresh();
@@ -432,7 +428,7 @@ public partial class AddInServer : ApplicationAddInServer
             Turbulence = sim.Turbulence,
             StopTol = 0.005,   // stop when an outcome has changed by under 0.5% over its last window
         };
-        var ests = levels.Select(l => Job.Make(study, vsim, l, local: false)).ToList();
+        var ests = levels.Select(l => Job.Make(study, vsim, l, quick: false)).ToList();
         // The runs go one after the other, so the total time is the sum of the three estimates.
         double minutes = ests.Sum(e => e.Minutes);
         if (!Ui.Confirm("verify ×3",
@@ -456,7 +452,7 @@ public partial class AddInServer : ApplicationAddInServer
             int member = n + 1;
             var est = ests[n];
             Tx(doc, "verify ×3", () => Job.Submit(doc, study, vsim, Steps.AllGoals(study), est,
-                local: false, verify: (set, member, 3, est.Cells)));
+                meshOnly: false, verify: new { set, member, count = 3, cells = est.Cells }));
         }
         ShowRunWindow();   // the run is the window's whole purpose; it opens with the start
         RunTick();
@@ -525,7 +521,7 @@ public partial class AddInServer : ApplicationAddInServer
             Turbulence = sim.Turbulence,
             StopTol = 0.005,         // the same convergence test as the base, or the two are not comparable
         };
-        var est = Job.Make(study, vsim, Job.LevelFor(target), local: false);
+        var est = Job.Make(study, vsim, Job.LevelFor(target), quick: false);
         string detail = finer
             ? $"Complete the mesh check with one finer mesh: ~{Fmt.Sig4(est.Cells / 1000d)} k cells, about {Fmt.Dur(est.Minutes)}. With three meshes the result's mesh uncertainty is measured, not assumed."
             : $"Check the mesh with one coarser run: ~{Fmt.Sig4(est.Cells / 1000d)} k cells (this run ~{Fmt.Sig4(ours / 1000d)} k), about {Fmt.Dur(est.Minutes)}. " +
@@ -540,8 +536,8 @@ public partial class AddInServer : ApplicationAddInServer
 
         watchFolder = null;
         KeepSaved(doc, () => Tx(doc, "check the mesh", () =>
-            Job.Submit(doc, study, vsim, Steps.AllGoals(study), est, local: false,
-                verify: (set!, finer ? 3 : 2, finer ? 3 : 2, est.Cells, baseJob))));
+            Job.Submit(doc, study, vsim, Steps.AllGoals(study), est, meshOnly: false,
+                verify: new { set = set!, member = finer ? 3 : 2, count = finer ? 3 : 2, cells = est.Cells, @base = baseJob })));
         ShowRunWindow();   // the run is the window's whole purpose; it opens with the start
         RunTick();
         Refresh();
@@ -615,10 +611,10 @@ public partial class AddInServer : ApplicationAddInServer
         var study = Study.Analyse(doc);
         var sim = Store.ReadSim(doc) ?? new SimSettings();
         string level = MeshLevelOf(fromJob) ?? Store.ReadMeshLevel(doc) ?? "Standard";
-        var est = Job.Make(study, sim, level, local: false);
+        var est = Job.Make(study, sim, level, quick: false);
         KeepSaved(doc, () => Tx(doc, "run longer", () =>
-            Job.Submit(doc, study, sim, Steps.AllGoals(study), est, local: false,
-                       fromJob: Path.GetFileName(fromJob))));
+            Job.Submit(doc, study, sim, Steps.AllGoals(study), est, meshOnly: false,
+                       restartFrom: Path.GetFileName(fromJob))));
         watchFolder = null;
         ShowRunWindow();
         RunTick();
@@ -654,15 +650,15 @@ public partial class AddInServer : ApplicationAddInServer
             level = jdoc.RootElement.GetProperty("estimate").GetProperty("fineness").GetString() ?? level;
         }
         catch { } //nv — the mesh as it currently stands is the level to name
-        var est = Job.Make(study, sim, level, local: false);
+        var est = Job.Make(study, sim, level, quick: false);
 
         // The settings are saved in the same transaction as the submit, so the part keeps
         // Transient switched on afterwards.
         Tx(doc, "switch to transient", () =>
         {
             Store.WriteSim(doc, sim);
-            return Job.Submit(doc, study, sim, rw, est, local: false,
-                              fromJob: Path.GetFileName(fromJob));
+            return Job.Submit(doc, study, sim, rw, est, meshOnly: false,
+                              restartFrom: Path.GetFileName(fromJob));
         });
         watchFolder = null;
         ShowRunWindow();   // the run is the window's whole purpose; it opens with the start

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Inventor;
+using Application = Inventor.Application;
 
 namespace Calsavel;
 

@@ -132,7 +132,7 @@ public sealed partial class StudyBrowser
         };
         // Invoke blocks the caller until run returns. An exception comes back as "error: …" text,
         // never as a throw across threads.
-        return ui.InvokeRequired ? ui.Invoke(run) : run();
+        return ui.InvokeRequired ? (string)ui.Invoke(run) : run();
     }
 
     private void Later(Action a)
@@ -456,7 +456,7 @@ public sealed partial class StudyBrowser
         // Geometry first.
         var g = Study.Analyse(doc);
         var place = g.TypeDetected ? "say where the fluid is"
-                  : g.Type == FlowType.External ? "Calsavel builds the fluid"
+                  : g.Type == FlowType.ExternalAuto ? "Calsavel builds the fluid"
                   : g.Fluid != null ? "fluid region " + g.Fluid.Name : "choose where the fluid is";
         var bodies = doc.ComponentDefinition.SurfaceBodies.Count - g.Excluded.Count;
         // The st[0] to st[5] reads expect Steps.Evaluate to return at least six entries, one per
@@ -468,11 +468,11 @@ public sealed partial class StudyBrowser
         // Then its boundaries: the actual faces, each with its condition
         // underneath (inlet v, outlet p, far field, nothing: wall).
         var bState = st[1].State;
-        var bText = bState == "done" ? (g.Type != FlowType.External
+        var bText = bState == "done" ? (g.Type != FlowType.ExternalAuto
             ? (g.Inlets.Count() <= 1 && g.Outlets.Count() <= 1
                 ? (g.Inlets.FirstOrDefault()?.TotalPa != null ? "complete, inlet at total " + Units.Show(Units.PressureOf(g), g.Inlets.First().TotalPa!.Value, g.US)
                    : g.Inlets.FirstOrDefault()?.FanCurve != null ? "complete, a fan at the inlet"
-                   : "complete, inlet " + Units.Show(g.Type == FlowType.Internal ? Q.FanDP : Q.Velocity, g.InletVelocity, g.US) +
+                   : "complete, inlet " + Units.Show(g.Type == FlowType.Internal ? Q.Speed : Q.WindSpeed, g.InletVelocity, g.US) +
                      (g.Outlets.Count() == 1 ? ", outlet " + Units.Show(Units.PressureOf(g), g.OutletPressure, g.US) : ""))
                 : $"complete, {g.Inlets.Count()} inlet{(g.Inlets.Count() > 1 ? "s" : "")}, {g.Outlets.Count()} outlet{(g.Outlets.Count() > 1 ? "s" : "")}")
             : "wind " + Units.Show(Q.WindSpeed, g.Flow.WindSpeed, g.US) + " " + g.Flow.WindDir + (g.Flow.Ground ? ", on the ground" : ", free stream"))
@@ -913,7 +913,7 @@ public sealed partial class StudyBrowser
         var running = Studies.Runs(doc, id).Where(r => RunState.Read(r.JobFolder).Live).ToList();
         if (running.Count > 0)
         {
-            Ui.Notice("delete study", $"\"{st.Name}\" has a run in progress ({running[0].Label}). Stop it in the run window first, then delete the study.", warn: true);
+            Ui.Notice("delete study", $"\"{st.Name}\" has a run in progress ({running[0].Label}). Stop it in the run window first, then delete the study.", ok: false);
             return;
         }
         var folders = Studies.FoldersOf(doc, id);

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows.Forms;
 using Inventor;
+using Point = System.Drawing.Point;
 
 namespace Calsavel
 {

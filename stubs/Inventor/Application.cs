@@ -29,29 +29,60 @@ namespace Inventor
         public TransactionManager TransactionManager { get; } = new TransactionManager();
         public FileManager FileManager { get; } = new FileManager();
         public MeasureTools MeasureTools { get; } = new MeasureTools();
+        public CommandManager CommandManager { get; } = new CommandManager();
+        public UserInterfaceManager UserInterfaceManager { get; } = new UserInterfaceManager();
+        public ApplicationEvents ApplicationEvents { get; } = new ApplicationEvents();
+        public View ActiveView { get; } = new View();
         public string StatusBarText { get; set; } = "";
         public bool Ready => true;
-        public int MainFrameHWND => 0;
+        /// <summary>The host window's handle, set by the host program.</summary>
+        public int MainFrameHWND { get; set; }
         public Application() { Documents = new Documents(this); }
 
-        /// <summary>The document shown in the host's window.</summary>
-        public _Document ActiveDocument { get; set; }
+        private _Document active;
+        /// <summary>The document shown in the host's window; setting it raises the activate event.</summary>
+        public _Document ActiveDocument
+        {
+            get => active;
+            set { if (active == value) return; active = value; if (value != null) ApplicationEvents.Activated(value); }
+        }
+
+        internal void RaiseSaved(_Document d) { ApplicationEvents.Saving(d, EventTimingEnum.kBefore); ApplicationEvents.Saving(d, EventTimingEnum.kAfter); }
+        /// <summary>Tells the add-in the model changed (a modelling or edit command ended).</summary>
+        public void RaiseChanged(_Document d) => ApplicationEvents.Changed(d);
     }
 
     public sealed partial class Documents : IEnumerable
     {
         private readonly Application app;
-        internal readonly List<_Document> Open = new List<_Document>();
+        internal readonly List<_Document> OpenDocs = new List<_Document>();
         internal Documents(Application app) { this.app = app; }
-        public int Count => Open.Count;
-        public IEnumerator GetEnumerator() => Open.ToList().GetEnumerator();
+        public int Count => OpenDocs.Count;
+        public IEnumerator GetEnumerator() => OpenDocs.ToList().GetEnumerator();
+
+        /// <summary>Opens a file in the stand-in's own format, or brings an open one to the front.</summary>
+        public _Document Open(string fullFileName, bool openVisible = true)
+        {
+            var d = OpenDocs.FirstOrDefault(x => string.Equals(x.FullFileName, fullFileName, StringComparison.OrdinalIgnoreCase))
+                ?? PartFile.Load(app, fullFileName);
+            if (openVisible) app.ActiveDocument = d;
+            return d;
+        }
+
+        internal void Close(_Document d)
+        {
+            app.ApplicationEvents.Closing(d, EventTimingEnum.kBefore);
+            OpenDocs.Remove(d);
+            if (app.ActiveDocument == d) app.ActiveDocument = OpenDocs.LastOrDefault();
+            app.ApplicationEvents.Closing(d, EventTimingEnum.kAfter);
+        }
 
         public _Document Add(DocumentTypeEnum type, string template = "", bool createVisible = true)
         {
             _Document d = type == DocumentTypeEnum.kAssemblyDocumentObject ? new AssemblyDocument() : new PartDocument();
             d.App = app;
-            d.DisplayName = (type == DocumentTypeEnum.kAssemblyDocumentObject ? "Assembly" : "Part") + (Open.Count + 1);
-            Open.Add(d);
+            d.DisplayName = (type == DocumentTypeEnum.kAssemblyDocumentObject ? "Assembly" : "Part") + (OpenDocs.Count + 1);
+            OpenDocs.Add(d);
             if (createVisible) app.ActiveDocument = d;
             return d;
         }
@@ -80,7 +111,9 @@ namespace Inventor
     public sealed partial class MeasureTools
     {
         /// <summary>The least distance between the two bodies' facet corners (cm).</summary>
-        public double GetMinimumDistance(object a, object b, InferredTypeEnum ta = InferredTypeEnum.kNoInference, InferredTypeEnum tb = InferredTypeEnum.kNoInference, object context = null)
+        public double GetMinimumDistance(object a, object b, InferredTypeEnum ta, InferredTypeEnum tb, ref object context) => GetMinimumDistance(a, b, ta, tb);
+
+        public double GetMinimumDistance(object a, object b, InferredTypeEnum ta = InferredTypeEnum.kNoInference, InferredTypeEnum tb = InferredTypeEnum.kNoInference)
         {
             IEnumerable<Point> Pts(object o) => o is SurfaceBody s ? s.Faces.List.SelectMany(f => f.Points) : o is Face f ? f.Points : o is Edge e ? e.Pts : new[] { (Point)o };
             var pb = Pts(b).ToList();
