@@ -615,12 +615,12 @@ public static class Job
         object? designSave = meshOnly ? null : KeepDesign(doc, dir);        // geometry only, no computation
         var car = new
         {
-            schema = 2, status = "queued", submitted = DateTime.UtcNow.ToString("u"),
+            schema = 2, status = "queued", created_utc = DateTime.UtcNow.ToString("u"),
             plugin = "Calsavel add-in v" + AddInServer.Ver + " Beta",
             licence = Licence.IsTrial, assembly = string.IsNullOrEmpty(doc.FullFileName) ? Studies.PartName(doc) : doc.FullFileName,
             machine = Environment.MachineName,
             cores = UserSettings.Load().Cores,
-            study = s.Name, runNumber = n, runFolder, studyType = st.Type.ToString(), runType = type,
+            study = s.Name, runNumber = n, run_folder = runFolder, flow_type = st.Type.ToString(), runType = type,
             units = st.US ? "us" : "si",
             medium = new { name = st.Fluid?.Name, fluid = fl.Name, density_kg_m3 = fl.Rho, nu = fl.Nu, tempC = fl.TempC },
             inlet_m_s = st.InletVelocity,
@@ -638,7 +638,7 @@ public static class Job
                     vb0 = st.Flow.WindKind == "en" ? st.Flow.Vb0 : (double?)null, terrain = st.Flow.Terrain },
             numerics = new { transient = sim.Transient, iterations = sim.Iterations, endTimeS = sim.EndTime,
                 turbulence = Turb.Resolve(sim.Turbulence, st),
-                turbulenceRequested = Turb.Key(sim.Turbulence), turbulenceAuto = Turb.Suggest(st).Model },
+                turbulenceRequested = Turb.Key(sim.Turbulence), turbulenceAuto = Turb.Suggest(st).Key },
             turbInlets = TurbInlets(st),      // per-inlet I and L where a user set them, for the solver to honour
             // an inlet at a temperature of its own makes the run thermal, except for wind
             thermal = tp.Count > 0 && type != "wind" ? new {
@@ -647,9 +647,9 @@ public static class Job
                 : null,
             stopWhen = sim.Transient || est.Quick ? 0.0 : sim.StopTol,
             results = new { forces = rw.Forces, pressureDrop = rw.PressureDrop, pictures = rw.Pictures, video = rw.Video, report = rw.Report },
-            mesh = new { fineness = est.Fineness, target = est.Target, quick = est.Quick, level = est.CellM, cells = est.Cells, memGB = Math.Round(est.MemGB, 1), est = Math.Round(est.Minutes, 1) },
+            estimate = new { fineness = est.Fineness, target = est.Target, quick = est.Quick, level = est.CellM, cells = est.Cells, memGB = Math.Round(est.MemGB, 1), est = Math.Round(est.Minutes, 1) },
             args, mode = meshOnly ? "mesh" : "run",
-            meshFrom = meshFrom ?? (restartFrom == null && mesh.Item3 == "ok" ? System.IO.Path.GetFileName(mesh.Item1) : null),
+            mesh_job = meshFrom ?? (restartFrom == null && mesh.Item3 == "ok" ? System.IO.Path.GetFileName(mesh.Item1) : null),
             sweep, param, restart = restartFrom, verify, record = designSave,
             measures = meshOnly ? null : PostWindow.StudyMeasures(System.IO.Path.GetDirectoryName(runFolder)!)
                 .Select(d => new { id = d.Id, name = d.Name, kind = d.Kind, patches = d.Patches,
