@@ -177,6 +177,10 @@ public partial class AddInServer : ApplicationAddInServer
             bnd.CommandControls.AddButton(q);
         }
 
+        bnd.CommandControls.AddButton(Button("Calsavel.Tag", "Tag faces…", "The selected faces' boundary type and value", null, TagFaces));
+        bnd.CommandControls.AddButton(Button("Calsavel.Tagger", "Tag by clicking", "Click faces in the model and tag each from the mini toolbar", null,
+            () => { if (StudyPart() is { } d) new Tagger(app, d, Refresh).Start(); }));
+
         var tools = lamTab.RibbonPanels.Add("Tools", "Calsavel.Tools", ClientId);
         tools.CommandControls.AddButton(Button("Calsavel.Find", "Find", "Where do I …? Find a command, or ask the tutor",
             s => SimpleIcon("find", s), Finder.Show));
@@ -221,6 +225,22 @@ public partial class AddInServer : ApplicationAddInServer
 
     /// <summary>The quick button of boundary type n (QuickTypes' order).</summary>
     private ButtonDefinition SetBoundaryFor(int n) => setBoundaryN[n];
+
+    /// <summary>The selected faces' boundary type and value, from the tag dialog.</summary>
+    private void TagFaces()
+    {
+        var doc = StudyPart(); if (doc == null) return;
+        var faces = MenuFaces(doc);
+        if (faces.Count == 0) { Show("tag faces", "Select one or more faces first (Ctrl+click adds more).", false); return; }
+        using var d = new TagDialog(faces.Count, Roles.Read(faces[0]));
+        if (d.ShowDialog(Ui.Owner) != WinForms.DialogResult.OK) return;
+        Tx(doc, "tag faces", () =>
+        {
+            foreach (var f in faces) { if (d.ClearTags) Roles.Clear(f); else Roles.Write(f, d.SelectedRole, d.Value); }
+            return 0;
+        });
+        browser.Refresh(doc);
+    }
 
     /// <summary>Opens step k (0 to 5) as its button does.</summary>
     private void RunStep(int k)

@@ -119,6 +119,9 @@ public static class SettingsDialog
         Row("Examples from", With(examples, "Empty: Calsavel's own examples."));
         var licence = new TextBox { Width = Ui.Px(300), Text = us.LicenceUrl ?? "" };
         Row("Licence server", With(licence, "Empty: " + Licence.DefaultUrl));
+        var repair = new Button { Text = "Repair the engine…", AutoSize = true };
+        repair.Click += (s, e) => EngineInfo.Repair(f);
+        Row("Solver engine", With(repair, EngineInfo.Line().line));
 
         var bar = Ui.Buttons(f, out _);
         g.Controls.Add(bar);
