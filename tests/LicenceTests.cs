@@ -12,6 +12,7 @@ public class LicenceTests : IDisposable
     public LicenceTests()
     {
         _ = Sandbox.Root;
+        SynchronizationContext.SetSynchronizationContext(null);   // no host window to open the licence window in
         var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
         int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
         server = Process.Start(new ProcessStartInfo("mono", $"\"{System.IO.Path.Combine(AppContext.BaseDirectory, "LicenceServer.exe")}\" {port}")

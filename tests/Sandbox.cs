@@ -17,11 +17,18 @@ static class Sandbox
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", System.IO.Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("CALSAVEL_JOBS", Jobs);
+        Environment.SetEnvironmentVariable("HOME", System.IO.Path.Combine(Root, "home"));
+        // Nothing reaches out past this machine: the examples and licence addresses point at a
+        // closed local port unless a test starts its own server.
+        new UserSettings { ExamplesUrl = "http://127.0.0.1:9/", LicenceUrl = "http://127.0.0.1:9/" }.Save();
     }
 
+    /// <summary>A host application, on a thread that works as the host's UI thread: the add-in's
+    /// awaits come back to it as they do inside the host.</summary>
     public static Application App()
     {
         _ = Root;
+        SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
         return new Application();
     }
 

@@ -151,7 +151,12 @@ namespace Inventor
 
     public sealed partial class Ribbons : Items<Ribbon>
     {
-        internal Ribbons() { foreach (var n in new[] { "ZeroDoc", "Part", "Assembly", "Drawing" }) List.Add(new Ribbon { InternalName = n }); }
+        internal Ribbons()
+        {
+            foreach (var n in new[] { "ZeroDoc", "Part", "Assembly", "Drawing" }) List.Add(new Ribbon { InternalName = n });
+            // The host's own tabs that add-ins put their entries on.
+            foreach (var r in List.Skip(1).Take(2)) { r.RibbonTabs.Add("3D Model", "id_TabModel", "").Active = true; r.RibbonTabs.Add("Environments", "id_TabEnvironments", ""); }
+        }
         public Ribbon this[string internalName] => List.First(r => r.InternalName == internalName);
     }
 
