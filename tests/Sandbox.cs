@@ -1,5 +1,8 @@
 using Inventor;
 
+// The add-in keeps its windows and hooks in statics, as one add-in in one host does: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Calsavel.Tests;
 
 /// <summary>
@@ -18,9 +21,10 @@ static class Sandbox
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("CALSAVEL_JOBS", Jobs);
         Environment.SetEnvironmentVariable("HOME", System.IO.Path.Combine(Root, "home"));
-        // Nothing reaches out past this machine: the examples and licence addresses point at a
-        // closed local port unless a test starts its own server.
-        new UserSettings { ExamplesUrl = "http://127.0.0.1:9/", LicenceUrl = "http://127.0.0.1:9/" }.Save();
+        // Nothing reaches out past this machine: the examples come from an empty local folder and
+        // the licence address is a closed local port, unless a test starts its own server.
+        Directory.CreateDirectory(System.IO.Path.Combine(Root, "examples"));
+        new UserSettings { ExamplesUrl = System.IO.Path.Combine(Root, "examples"), LicenceUrl = "http://127.0.0.1:9/" }.Save();
     }
 
     /// <summary>A host application, on a thread that works as the host's UI thread: the add-in's
