@@ -252,13 +252,12 @@ public sealed partial class PostWindow : Form
         // Inventor gives lengths in centimetres and the 3D view works in metres. For example, a
         // root point at (250, 0, -40) cm becomes [2.5, 0, -0.4].
         static double[] P(Inventor.Point cf) => new[] { cf.X / 100.0, cf.Y / 100.0, cf.Z / 100.0 };
-        static double[] Cross(double[] h, double[] p) =>
-            new[] { h[1] * p[2] - h[2] * p[1], h[2] * p[0] - h[0] * p[2], h[0] * p[1] - h[1] * p[0] };
-        static double[] Sub(double[] z, double[] d) => new[] { z[0] - d[0], z[1] - d[1], z[2] - d[2] };
+        static double[] Cross(double[] h, double[] p) => Geometry.Cross(h, p);
+        static double[] Sub(double[] z, double[] d) => Geometry.Sub(z, d);
         static double Len(double[] v) => Math.Sqrt(v[0] * v[0] + v[1] * v[1] + v[2] * v[2]);
         // A vector shorter than 1e-12 has no direction, so Norm gives null. Callers use that null
         // to spot degenerate picks: coincident axes, or three points on one line.
-        static double[]? Norm(double[] v) { double n = Len(v); return n < 1e-12 ? null : new[] { v[0] / n, v[1] / n, v[2] / n }; }
+        static double[]? Norm(double[] v) => Geometry.Unit(v);
         static string A(double[] a) => "[" + string.Join(",", a.Select(x => x.ToString("R", CultureInfo.InvariantCulture))) + "]";
         if (!viewerReady) { PickSay("The 3D view is not ready yet."); return false; }
         var axes = new List<(double[] Root, double[] Dir, string Name)>();

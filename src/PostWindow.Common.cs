@@ -33,7 +33,7 @@ public sealed partial class PostWindow : Form
     {
         // Returns null for a vector shorter than 1e-12, so a degenerate direction gives no normal
         // instead of dividing by almost zero.
-        static double[]? Unit(double[] q) { double l = Math.Sqrt(q[0] * q[0] + q[1] * q[1] + q[2] * q[2]); return l < 1e-12 ? null : [q[0] / l, q[1] / l, q[2] / l]; }
+        static double[]? Unit(double[] q) => Geometry.Unit(q);
         if (o is WorkPlane wp)
         {
             Plane p = wp.Plane;
