@@ -83,7 +83,7 @@ public static class EngineInfo
     // Returns the zip path.
     public static string SupportBundle(string? jobFolder)
     {
-        var zip = Path.Combine(Ui.Downloads, $"Calsavel support {DateTime.Now:yyyy-MM-dd HH.mm}.zip");
+        var zip = Path.Combine(Directory.CreateDirectory(Ui.Downloads).FullName, $"Calsavel support {DateTime.Now:yyyy-MM-dd HH.mm}.zip");
         using var z = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create);
         void Add(string? path, string name)
         {

@@ -456,7 +456,7 @@ namespace Calsavel
             resTable = new Card.Table(110, 0, 0)
             { Visible = false, Margin = new Padding(0, Ui.Px(4), 0, Ui.Px(6)), Dock = DockStyle.Top };
             foreach (Control c in new Control[] { title, line, stages, wait, bar, changedLine, pauseBox, verdictBox, resTable, convLabel,
-                detail, chart, allRes, meshText, legendBox })
+                detail, supportLink, chart, allRes, meshText, legendBox })
                 grid.Controls.Add(c);
             this.grid = grid;
             ui.Controls.Add(tail);

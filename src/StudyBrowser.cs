@@ -433,6 +433,7 @@ public sealed partial class StudyBrowser
 
         // New study sits below the studies, out of the way.
         roots.Add(new Row { Key = "new", Label = "New study…", Icon = "add", Node = new Node { Kind = "new" } });
+        roots.Add(new Row { Key = "licence", Label = Licence.Line(), Icon = Licence.NeedsAttention() ? "warn" : "done", Node = new Node { Kind = "licence" } });
         return roots;
     }
 
