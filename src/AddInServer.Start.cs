@@ -125,6 +125,7 @@ public partial class AddInServer : ApplicationAddInServer
             foreach (var d in defs) try { d.Delete(); } catch { }
             defs.Clear(); menuDefs.Clear(); iconFns.Clear(); quickDefs.Clear(); setBoundaryN.Clear();
             faceBar?.Dismiss();
+            TutorBar.Sync(false);
         }
         catch (Exception e) { Log.Write("stop: " + e.Message); }
         Finder.Commands = () => [];

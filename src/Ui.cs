@@ -352,8 +352,13 @@ internal static partial class Ui
     f.FormClosed += (s, e) => dragTip.Dispose();
     void Drag()
     {
-      ReleaseCapture();
-      SendMessage(f.Handle, 0xA1, (IntPtr)2, IntPtr.Zero);
+      // Off Windows (Mono) there is no user32 to hand the drag to: the panel stays where it is.
+      try
+      {
+        ReleaseCapture();
+        SendMessage(f.Handle, 0xA1, (IntPtr)2, IntPtr.Zero);
+      }
+      catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { }
     }
 
     f.MouseDown += (s, e) =>
