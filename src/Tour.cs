@@ -392,7 +392,7 @@ namespace Calsavel
             try { stops[at].Do?.Invoke(tdoc); }
             catch (Exception ex) { Log.Write("tour stop: " + ex.Message); }
             // This brings the panel back to the front after the slide has opened a dialog or ①.
-            try { panel.Activate(); } catch { }
+            try { panel.Activate(); panel.BringToFront(); } catch { }
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace Inventor
         public string FullFileName { get; set; } = "";
         public string FullDocumentName => FullFileName;
         public string DisplayName { get; set; } = "";
-        public string InternalName { get; } = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
+        public string InternalName { get; internal set; } = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
         public virtual DocumentTypeEnum DocumentType => DocumentTypeEnum.kUnknownDocumentObject;
         public bool Dirty { get; set; }
         public bool RequiresUpdate => false;

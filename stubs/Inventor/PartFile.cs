@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's files: parts and assemblies saved in the stand-in's own plain JSON
-// format under the .ipt/.iam name — attribute sets, bodies (faces with their triangles and
-// geometry, edges with their polylines), parameters, work features and components.
+// format under the .ipt/.iam name — the document's internal name (it stays with the file),
+// attribute sets, bodies (faces with their triangles and geometry, edges with their polylines),
+// parameters, work features and components.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -120,7 +121,7 @@ namespace Inventor
         internal static void Save(_Document d, string path)
         {
             if (string.IsNullOrEmpty(path)) throw new InvalidOperationException("The document has no file name yet: use SaveAs.");
-            var o = new JsonObject { ["kind"] = d is AssemblyDocument ? "assembly" : "part", ["units"] = d.UnitsOfMeasure.LengthUnits.ToString(), ["attrs"] = Attrs(d.AttributeSets) };
+            var o = new JsonObject { ["kind"] = d is AssemblyDocument ? "assembly" : "part", ["id"] = d.InternalName, ["units"] = d.UnitsOfMeasure.LengthUnits.ToString(), ["attrs"] = Attrs(d.AttributeSets) };
             if (d is PartDocument p)
             {
                 var def = p.ComponentDefinition;
@@ -173,6 +174,7 @@ namespace Inventor
                 d = p;
             }
             ReadAttrs(o["attrs"], d.AttributeSets);
+            if (o["id"] != null) d.InternalName = (string)o["id"];
             d.UnitsOfMeasure.LengthUnits = (UnitsTypeEnum)Enum.Parse(typeof(UnitsTypeEnum), (string)o["units"]);
             d.App = app; d.FullFileName = System.IO.Path.GetFullPath(path); d.DisplayName = System.IO.Path.GetFileName(path); d.Dirty = false;
             app.Documents.OpenDocs.Add(d);
