@@ -43,7 +43,8 @@ public sealed partial class PostWindow : Form
                 return;
             }
 
-            _ = AllowSetForegroundWindow(-1); // any process may take the foreground
+            // Any process may take the foreground; off Windows (Mono) there is no user32 to ask.
+            try { _ = AllowSetForegroundWindow(-1); } catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { }
             _ = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(p) { UseShellExecute = true });
 
             // The program opens its window a moment later: look for it by title for a few seconds.
