@@ -49,7 +49,7 @@ public partial class AddInServer : ApplicationAddInServer
             Finder.StudyText = () => app.ActiveDocument is PartDocument d && Studies.HasAny(d) ? Study.Analyse(d).Report() : null;
             Finder.UnitsText = () => app.ActiveDocument is PartDocument d && Units.US(d) ? "US" : "SI";
             Finder.OpenSettings = () => SettingsDialog.Show(ReapplyIcons);
-            PostWindow.Act = (a, job) => QualityAction(a, job);
+            PostWindow.Act = (a, job) => Guard(() => QualityAction(a, job));
             RunWindow.UseDock = true;
 
             browser = new StudyBrowser(app, ClientId)

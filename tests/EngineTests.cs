@@ -7,10 +7,10 @@ namespace Calsavel.Tests;
 /// <summary>Jobs the add-in writes, answered by the solver engine's stand-in and read back.</summary>
 public class EngineTests
 {
-    /// <summary>The engine stand-in, run until nothing queued can move.</summary>
-    internal static void Engine()
+    /// <summary>The engine stand-in with options (--pause), run until nothing queued can move.</summary>
+    internal static void Engine(string options = "")
     {
-        var p = Process.Start(new ProcessStartInfo("mono", $"\"{System.IO.Path.Combine(AppContext.BaseDirectory, "Engine.exe")}\" --once --root \"{Sandbox.Jobs}\"")
+        var p = Process.Start(new ProcessStartInfo("mono", $"\"{System.IO.Path.Combine(AppContext.BaseDirectory, "Engine.exe")}\" --once --root \"{Sandbox.Jobs}\" {options}")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
         p.StandardOutput.ReadToEnd();
         Assert.True(p.WaitForExit(120000), "engine stand-in did not finish");

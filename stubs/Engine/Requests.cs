@@ -1,14 +1,17 @@
 // Stand-in for the solver engine and its job watcher: the requests the add-in drops in the jobs
 // root - _measure/<id>/request.json (measurements on a run) and _ai/<id>/request.json (the AI
-// checks of a set-up or a result) - answered with response.json from the run's own data; and the
-// reports a finished run asks for in <job>/reports/<id>/request.json, made step by step with
-// status.json as the add-in follows them. The "AI" here is a set of plain rules over the numbers.
+// checks of a set-up or a result, a fan's datasheet read) - answered with response.json from the
+// run's own data; and the reports a finished run asks for in <job>/reports/<id>/request.json, made
+// step by step with status.json as the add-in follows them. The "AI" here is a set of plain rules
+// over the numbers.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace Calsavel.Engine;
 
@@ -112,6 +115,18 @@ static class Requests
                         Add("important", "Unusual drag coefficient", $"Cd = {Json.R(cd, 3)} on {b.Key} is outside the usual 0.05 to 2.5: check the speed and the reference area.", "usual Cd of bodies");
             if (cells is double c && c < 50_000) Add("note", "Coarse mesh", $"{c:N0} cells: check the result on a finer mesh before reporting it.", "mesh size");
             return new Dictionary<string, object> { ["summary"] = findings.Any(x => (string)x["level"] == "important") ? "Look at the points marked before you report this result." : "The result looks plausible for this kind of study.", ["findings"] = findings };
+        }
+        if (action == "read_fan_curve")
+        {
+            // A datasheet as text (or a PDF's plain text strings): each line of its table a flow and a pressure, in the units it names.
+            string file = Path.Combine(reqDir, Path.GetFileName(Json.Str(rq, "file") ?? "")), text = File.Exists(file) ? File.ReadAllText(file) : "";
+            if (text.StartsWith("%PDF")) text = string.Join("\n", Regex.Matches(text, @"\((.*?)\)\s*Tj").Cast<Match>().Select(m => m.Groups[1].Value));
+            string low = text.ToLowerInvariant().Replace('³', '3');
+            double qk = low.Contains("m3/h") ? 1 / 3600.0 : low.Contains("l/s") ? 1e-3 : low.Contains("cfm") ? 4.71947e-4 : 1, pk = low.Contains("inh2o") ? 249.089 : low.Contains("mmh2o") ? 9.80665 : 1;
+            var curve = text.Split('\n').Select(l => Regex.Matches(l, @"-?\d+(\.\d+)?").Cast<Match>().Select(m => double.Parse(m.Value, CultureInfo.InvariantCulture)).ToList())
+                .Where(n => n.Count == 2).Select(n => new[] { Json.R(n[0] * qk), Json.R(n[1] * pk) }).ToList();
+            if (curve.Count < 2) throw new JobFailure("no fan curve the stand-in can read in " + Path.GetFileName(file) + " (it reads a table of flow and pressure as text)", action, "");
+            return new Dictionary<string, object> { ["fans"] = new[] { new Dictionary<string, object> { ["name"] = Path.GetFileNameWithoutExtension(file), ["curve"] = curve } } };
         }
         throw new JobFailure("the stand-in does not know the request " + action, action, "");
     }
