@@ -196,12 +196,5 @@ namespace Inventor
             length = 0;
             for (int i = (int)Math.Floor(from); i < (int)Math.Ceiling(to) && i + 1 < edge.Pts.Count; i++) length += edge.Pts[i].DistanceTo(edge.Pts[i + 1]);
         }
-
-        /// <summary>The polyline's points as x, y, z triples.</summary>
-        public void GetStrokes(double tolerance, out int vertexCount, out double[] vertexCoordinates)
-        {
-            vertexCount = edge.Pts.Count;
-            vertexCoordinates = edge.Pts.SelectMany(p => p.ToArray()).ToArray();
-        }
     }
 }

@@ -63,8 +63,6 @@ namespace Microsoft.Web.WebView2.Core
         /// <summary>No script runs here: every script answers as one without a result.</summary>
         public Task<string> ExecuteScriptAsync(string script) => Task.FromResult("null");
 
-        /// <summary>What the page would post with window.chrome.webview.postMessage.</summary>
-        public void PostFromPage(string message) => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(message));
     }
 
     public sealed class CoreWebView2WebMessageReceivedEventArgs : EventArgs
