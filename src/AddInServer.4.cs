@@ -426,7 +426,7 @@ namespace Calsavel
             Refresh();                   // new study appears in the body
             try { TutorBar.Sync(open: true); } catch { }
             string name = Studies.Active(doc).Name;
-            string story = r.Type == FlowType.ExternalBox
+            string story = r.Type != FlowType.Internal
                 ? $"{name} is created. Let's set up the pre-processing.\n\nFirst define the study boundaries: set the wind on the fluid region's upstream side (velocity or the EN 1991-1-4 profile, and its direction) and what the floor is (ground with its terrain, or open air)."
                 : $"{name} is created. Let's set up the pre-processing.\n\nFirst define the study boundaries: give each face of '{r.Fluid.Name}' its type: where the flow comes in (Inlet), where it leaves (Outlet), and what the other sides are (wall, slip or open). Faces you leave without a type are walls.";
             try { app.StatusBarText = "CalsavelCFD · " + name + " · Next: Boundaries"; } catch { }

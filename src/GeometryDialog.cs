@@ -315,14 +315,14 @@ public static class GeometryDialog
             if (pick == null && !chosen.Roles.Values.Any(x => x == BodyRole.Solid))
             { Ui.Notice("note", "At least one body must be a solid body (all are excluded).", true, f); f.DialogResult = DialogResult.None; return; }
             var used = bodies.Where(b => chosen.Roles[b] != BodyRole.Excluded && chosen.Roles[b] != BodyRole.Porous).ToList();
-            // Openings is always false here, so no fluid body gives ExternalBox. A picked body
-            // that encloses the other used bodies gives Internal; excluded and porous bodies are
-            // left out of that test.
-            chosen.Type = pick == null ? (chosen.Openings ? FlowType.ExternalAuto : FlowType.ExternalBox)
-                : (used.Count > 1 && Steps.Encloser(used) == pick) ? FlowType.Internal
-                : FlowType.ExternalAuto;
+            // Openings is always false here, so no fluid body gives ExternalAuto. A picked body
+            // that encloses the other used bodies gives ExternalBox, any other Internal; excluded
+            // and porous bodies are left out of that test.
+            chosen.Type = pick == null ? (chosen.Openings ? FlowType.Internal : FlowType.ExternalAuto)
+                : (used.Count > 1 && Steps.Encloser(used) == pick) ? FlowType.ExternalBox
+                : FlowType.Internal;
             if (mIn != null && pick != null)
-                chosen.Type = mIn.Checked ? FlowType.ExternalAuto : FlowType.Internal;
+                chosen.Type = mIn.Checked ? FlowType.Internal : FlowType.ExternalBox;
             res = chosen;
         };
         if (TestSnap != null)

@@ -109,6 +109,47 @@ public class SetupJobsTests
     }
 
     [Fact]
+    public void Job3TheRibbonsNewStudyDialogStoresTheFlowTypeTheChoicesMean()
+    {
+        var app = Sandbox.App();
+        var doc = Sandbox.NewPart(app);
+        Sandbox.Box(doc, "Air", -50, -50, 0, 150, 50, 80);
+        Sandbox.Box(doc, "House", 0, -10, 0, 20, 10, 15);
+        Sandbox.Box(doc, "Shed", 30, 0, 0, 35, 5, 5);
+        var (_, addIn, _) = AddInTests.Start(doc);
+        IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control c) => c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(k => All(k).Prepend(k));
+        // The dialog gets the choices starting so, then its Create study; its follow-ups get Later.
+        string[] choices = { };
+        using var answer = new System.Windows.Forms.Timer { Interval = 50 };
+        answer.Tick += (_, _) =>
+        {
+            foreach (var f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => f.Visible && f.Modal).ToList())
+            {
+                var buttons = All(f).OfType<System.Windows.Forms.Button>().ToList();
+                if (buttons.FirstOrDefault(b => b.Text == "Create study") is { } go)
+                {
+                    foreach (var c in choices) All(f).OfType<System.Windows.Forms.RadioButton>().Single(r => r.Text.StartsWith(c)).Checked = true;
+                    go.PerformClick();
+                }
+                else if (buttons.FirstOrDefault(b => b.Text == "Later") is { } later) later.PerformClick();
+                else f.Close();
+            }
+        };
+        answer.Start();
+        FlowType Made(params string[] chosen)
+        {
+            choices = chosen;
+            app.CommandManager.ControlDefinitions["Calsavel.NewStudy"].Execute();
+            return Store.ReadFlow(doc)!.Type;
+        }
+        Assert.Equal(FlowType.ExternalAuto, Made("The flow around a part", "Calsavel shall build"));
+        Assert.Equal(FlowType.Internal, Made("The flow inside a part", "I've modelled the fluid"));
+        Assert.Equal(FlowType.ExternalBox, Made("The flow around a part", "I've modelled the fluid"));
+        Assert.Equal(3, Studies.All(doc).Count);
+        addIn.Deactivate();
+    }
+
+    [Fact]
     public void Job4StepTwoAndTheRightClickQuickTypesWriteTheFaceTypes()
     {
         var app = Sandbox.App();

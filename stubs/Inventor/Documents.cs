@@ -69,19 +69,20 @@ namespace Inventor
     public sealed partial class UnitsOfMeasure
     {
         public UnitsTypeEnum LengthUnits { get; set; } = UnitsTypeEnum.kMillimeterLengthUnits;
-        static readonly Dictionary<UnitsTypeEnum, (string Name, double Cm)> Lengths = new Dictionary<UnitsTypeEnum, (string, double)>
+        // Name is the abbreviation that values and parameters carry; Word is the unit's name.
+        static readonly Dictionary<UnitsTypeEnum, (string Name, string Word, double Cm)> Lengths = new Dictionary<UnitsTypeEnum, (string, string, double)>
         {
-            [UnitsTypeEnum.kMillimeterLengthUnits] = ("mm", 0.1), [UnitsTypeEnum.kCentimeterLengthUnits] = ("cm", 1),
-            [UnitsTypeEnum.kMeterLengthUnits] = ("m", 100), [UnitsTypeEnum.kInchLengthUnits] = ("in", 2.54),
-            [UnitsTypeEnum.kFootLengthUnits] = ("ft", 30.48), [UnitsTypeEnum.kYardLengthUnits] = ("yd", 91.44),
-            [UnitsTypeEnum.kMileLengthUnits] = ("mi", 160934.4), [UnitsTypeEnum.kMilLengthUnits] = ("mil", 0.00254),
+            [UnitsTypeEnum.kMillimeterLengthUnits] = ("mm", "millimeter", 0.1), [UnitsTypeEnum.kCentimeterLengthUnits] = ("cm", "centimeter", 1),
+            [UnitsTypeEnum.kMeterLengthUnits] = ("m", "meter", 100), [UnitsTypeEnum.kInchLengthUnits] = ("in", "inch", 2.54),
+            [UnitsTypeEnum.kFootLengthUnits] = ("ft", "foot", 30.48), [UnitsTypeEnum.kYardLengthUnits] = ("yd", "yard", 91.44),
+            [UnitsTypeEnum.kMileLengthUnits] = ("mi", "mile", 160934.4), [UnitsTypeEnum.kMilLengthUnits] = ("mil", "mil", 0.00254),
         };
-        public string GetStringFromType(UnitsTypeEnum type) => Lengths.TryGetValue(type, out var u) ? u.Name : type.ToString();
+        public string GetStringFromType(UnitsTypeEnum type) => Lengths.TryGetValue(type, out var u) ? u.Word : type.ToString();
 
         /// <summary>A model value (cm for lengths, rad for angles) as text in the unit: "12.5 mm".</summary>
         public string GetStringFromValue(double value, object unit)
         {
-            string u = unit as string ?? (unit is UnitsTypeEnum t ? GetStringFromType(t) : "");
+            string u = unit as string ?? (unit is UnitsTypeEnum t && Lengths.TryGetValue(t, out var k) ? k.Name : "");
             var len = Lengths.Values.FirstOrDefault(l => l.Name == u);
             double v = len.Name != null ? value / len.Cm : u == "deg" ? value * 180 / Math.PI : value;
             return v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + (u == "ul" || u == "" ? "" : " " + u);
