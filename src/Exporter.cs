@@ -80,7 +80,7 @@ public static class Exporter
     Disk.WriteAllText (System.IO.Path.Combine (outDir, "study.json"), JsonSerializer.Serialize (new {
       version = 1, addin = "Calsavel add-in v" + AddInServer.Ver, exported = DateTime.UtcNow.ToString ("u"),
       part = string.IsNullOrEmpty (doc.FullFileName) ? Studies.PartName (doc) : doc.FullFileName,
-      fluid = st.Fluid.Name, solids = st.Solids.Select (b => b.Name),
+      fluid = st.Fluid?.Name, solids = st.Solids.Select (b => b.Name),
       inlet_mode = st.InletVelocity, ground_side = st.GroundSide, inlet_dir = st.InletDir, outlet_pressure = st.OutletPressure, excluded = st.Excluded.Select (b => b.Name),
       fluid_mat = new { name = Job.Fluid (st).Name, nu = Job.Fluid (st).Nu, rho = Job.Fluid (st).Rho },
       inlet_velocity = string.Format (C, "--U {0:g}", st.InletVelocity),

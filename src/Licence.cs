@@ -276,7 +276,7 @@ public static class Licence
     {
         Log.Write("licence: " + why);
         var ctx = SynchronizationContext.Current;
-        if (asking || ctx == null || !Environment.UserInteractive) return;
+        if (asking || ctx is not WindowsFormsSynchronizationContext) return;
         asking = true;
         ctx.Post(_ =>
         {

@@ -151,9 +151,12 @@ public class RunJobsTests : IDisposable
         int jobs = JobCount;
         string? dialog = null;
         RunDialog.OnShown = () => { dialog = string.Join(" | ", PostWindow.TextsOf(RunDialog.Test.Form)); RunDialog.Test.Button.PerformClick(); };
+        Expect("Licence", "Close");
         app.CommandManager.ControlDefinitions["Calsavel.Step5"].Execute();
         Assert.Contains("No licence on this PC", dialog);
         Assert.EndsWith("licence: Runs need a licence: start the free trial or enter a key.", LastLog);
+        Pump(() => said.ContainsKey("Licence"));                          // the licence window says why
+        Assert.Contains("Licence | Runs need a licence: start the free trial or enter a key.", said["Licence"]);
         Assert.Empty(Studies.Runs(doc));
         Assert.Equal(jobs, JobCount);
     }
@@ -187,8 +190,9 @@ public class RunJobsTests : IDisposable
         int jobs = JobCount;
         var page = Controls(Post()).OfType<WebView2>().Single(v => v.CoreWebView2?.Source?.EndsWith("Quality.html") == true);
         Expect("check the mesh", "Run the coarser mesh");
+        Expect("Licence", "Close");
         page.CoreWebView2.Navigate("calsavel://check_mesh");
-        Pump(() => !PostWindow.IsOpen);
+        Pump(() => !PostWindow.IsOpen && said.ContainsKey("Licence"));
         Assert.Contains("Check the mesh with one coarser run", said["check the mesh"]);
         Assert.EndsWith("licence: Runs need a licence: start the free trial or enter a key.", LastLog);
         Assert.Single(Studies.Runs(doc));
@@ -308,8 +312,10 @@ public class RunJobsTests : IDisposable
 
         Roles.Write(outlet, Role.Outlet, 0);
         RunDialog.OnShown = () => { RunDialog.TestSweep.Checked = true; RunDialog.Test.Button.PerformClick(); };
+        Expect("Licence", "Close");
         app.CommandManager.ControlDefinitions["Calsavel.Step5"].Execute();
         Assert.EndsWith("licence: These 3 runs need a licence: start the free trial or enter a key.", LastLog);
+        Pump(() => said.ContainsKey("Licence"));
         Assert.Empty(Studies.Runs(doc));
     }
 
@@ -379,8 +385,10 @@ public class RunJobsTests : IDisposable
         Assert.True(PostWindow.IsOpen);
 
         Expect("verify ×3", "Start the three runs");
+        Expect("Licence", "Close");
         PostWindow.Act("verify", run);
         Assert.False(PostWindow.IsOpen);
+        Pump(() => said.ContainsKey("Licence"));
         Assert.EndsWith("licence: These 3 runs need a licence: start the free trial or enter a key.", LastLog);
 
         var sim = Store.ReadSim(doc) ?? new SimSettings(); sim.Transient = true; Store.WriteSim(doc, sim);

@@ -146,9 +146,11 @@ public class ToolsJobsTests
             Assert.Contains("the licence server said: The licence server refused the activate", window());
             Assert.Contains($"Licence server: http://127.0.0.1:{port}/", window());
 
-            // Without a licence a run is blocked at the gate (no window from the gate in a test).
-            SynchronizationContext.SetSynchronizationContext(null);
+            // Without a licence a run is blocked at the gate, and the licence window says why.
+            var gate = CloseWhenShown("Licence");
             Assert.StartsWith("blocked · No licence on this PC", api.LicenceBeforeRun());
+            Pump(() => gate() != null);
+            Assert.Contains("Runs need a licence: start the free trial or enter a key.", gate());
         }
         finally { addIn.Deactivate(); try { server.Kill(); } catch { } System.IO.File.WriteAllText(SettingsFile, was); }
     }
@@ -283,6 +285,24 @@ public class ToolsJobsTests
         var study = JsonNode.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "study.json")))!;
         Assert.DoesNotContain(study["wall_models"]!.AsArray(), w => (string)w!["body"]! == "Fin");
         Assert.Equal("Stand", (string)Assert.Single(study["excluded"]!.AsArray())!);
+    }
+
+    [Fact]
+    public void AStudyWhoseFluidCalsavelBuildsIsExportedWithItsStudyFile()
+    {
+        var doc = Sandbox.NewPart(Sandbox.App());
+        Sandbox.Box(doc, "Plate", 0, 0, 0, 20, 1, 20);
+        var (_, addIn, api) = AddInTests.Start(doc);
+        try
+        {
+            Assert.EndsWith("· ExternalAuto", api.NewStudy11("Plate", "auto", null, null));
+            string dir = System.IO.Path.Combine(Sandbox.Root, "export wind");
+            Assert.Equal("OK " + dir, api.ExportTo(dir));
+            var study = JsonNode.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "study.json")))!;
+            Assert.Null(study["fluid"]);
+            Assert.Equal("Plate", (string)Assert.Single(study["solids"]!.AsArray())!);
+        }
+        finally { addIn.Deactivate(); }
     }
 
     [Fact]
