@@ -145,8 +145,10 @@ static class Reports
         string status = Json.Str(st, "status"), stage = Json.Str(st, "stage");
         if (status == "done" || status == "failed") return false;
         var sum = Json.Read(Path.Combine(job, "results", "summary.json"));
-        string study = Json.Str(Json.Read(Path.Combine(job, "job.json")), "study");
-        string title = (study != null ? study + ": " : "") + (Json.Str(sum, "headline") ?? "Result").Split('·')[0].Trim();
+        // titled "<part>.ipt: <what>" as the add-in expects (it names the file by part and study itself), no names when anonymised
+        string part = Json.Str(Json.Read(Path.Combine(job, "job.json")), "assembly");
+        string title = (part != null && !Json.Bool(rq, "anonymise") ? Path.GetFileNameWithoutExtension(part) + ".ipt: " : "")
+            + (Json.Str(sum, "headline") is { Length: > 0 } hl ? hl : "Result").Split('·')[0].Trim();
         void Status(string s, string sg, string step, object more = null)
         {
             var d = new Dictionary<string, object> { ["status"] = s, ["stage"] = sg, ["step"] = step, ["title"] = title, ["updated_utc"] = Json.Utc(),
