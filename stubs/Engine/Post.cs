@@ -146,11 +146,23 @@ static class Post
             ("Residuals", $"{Math.Max(rp, ru):0e0}", s.Low(it) ? "low" : "flat: " + where),
         };
         var advice = new List<string>();
-        if (level != "good") advice.Add("Run longer: the key result still moves more than ±1 %.");
         if (mesh.Failed > 0) advice.Add("Try another mesh level: the mesh failed a check.");
-        advice.Add("Check the mesh: a finer mesh tells how much the result still depends on it.");
+        // the add-in's quality actions, each where it applies to this run
+        string fine = Json.Str(job?["estimate"], "fineness") ?? "Standard";
+        var vr = job?["verify"];
+        var acts = new List<(string act, string text, string why)>();
+        if (level != "good") acts.Add(("run_longer", "Run longer", "the key result still moves more than ±1 %."));
+        if (!s.Transient && vr == null)
+        {
+            acts.Add(("check_mesh", "Check the mesh", "one coarser run tells how much the result still depends on the mesh."));
+            acts.Add(("verify", "Verify ×3", "three meshes 2.5× apart measure the mesh uncertainty of every key result."));
+        }
+        if (!s.Transient && Json.Num(vr, "count") == 2) acts.Add(("verify_finer", "Complete the mesh check", "one finer mesh beside this coarser one and its base run."));
+        if (fine == "Draft") acts.Add(("run_standard", "Run on the Standard mesh", "this run was on the Draft mesh."));
+        if (fine == "Draft" || fine == "Standard") acts.Add(("run_fine", "Run on the Fine mesh", $"this run was on the {fine} mesh."));
+        if (shed != null && !s.Transient) acts.Add(("transient", "Continue as transient", "the flow is unsteady: " + shed));
         File.WriteAllText(Path.Combine(res, "Quality.html"), Docs.Page("Study quality", q, advice, new string[0],
-            "<p><a href='calsavel://run_longer'>Run longer ›</a><a href='calsavel://check_mesh'>Check the mesh ›</a></p>"));
+            string.Concat(acts.Select(a => $"<p><a href='calsavel://{a.act}'>{Docs.H(a.text)} ›</a>{Docs.H(a.why)}</p>"))));
         // the study's saved measurements, measured on this run
         if (job?["measures"] is JsonArray ms && ms.Count > 0)
             Requests.SaveMeasured(dir, ms.Select(d => Measure.Item(d, m, f)).ToList(), m);
