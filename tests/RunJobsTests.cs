@@ -214,6 +214,32 @@ public class RunJobsTests : IDisposable
     }
 
     [Fact]
+    public void AParameterStudysResultsShowItsCasesAndTheBestOne()
+    {
+        var (doc, mesh) = EngineTests.Meshed();
+        string[] cases = { Run(doc, mesh), Run(doc, mesh) };
+        var longer = Sandbox.Duct(Sandbox.App(), length: 40);                  // the part as the study rebuilds it at L = 400 mm
+        Directory.Delete(Path.Combine(cases[1], "geom"), true);
+        Exporter.RunDuct(longer, Study.Analyse(longer), Path.Combine(cases[1], "geom"));
+        for (int i = 0; i < 2; i++)
+        {
+            var job = Json(Path.Combine(cases[i], "job.json"));
+            job["param"] = new JsonObject { ["id"] = "p1", ["index"] = i, ["count"] = 2, ["name"] = "L", ["unit"] = "mm", ["value"] = 200 * (i + 1),
+                ["values"] = new JsonArray(200, 400), ["aim"] = "dp:min", ["aimLabel"] = "the lowest pressure drop", ["original"] = "200 mm" };
+            File.WriteAllText(Path.Combine(cases[i], "job.json"), job.ToJsonString());
+        }
+        EngineTests.Engine();
+        var s = UserSettings.Load(); s.AiReports = "no"; s.Save();
+        var (app, _) = Start(doc);
+        app.CommandManager.ControlDefinitions["Calsavel.Step6"].Execute();
+        string table = PostWindow.ParamTest();
+        Assert.Contains("Parameter study: L, 2 of 2 cases finished\nL [mm] | Δp ★ | Flow", table);
+        Assert.Contains("\n200  ✓ best | ", table);
+        Assert.Contains("\n400 | ", table);
+        Assert.Contains("Best (the lowest pressure drop): L = 200 mm.", table);
+    }
+
+    [Fact]
     public void AMeasurementIsAnsweredShownAndSaved()
     {
         var (doc, run, app, _) = Finished();

@@ -77,16 +77,16 @@ static class Sandbox
         return f.SurfaceType == SurfaceTypeEnum.kPlaneSurface && Math.Abs(lo - at) < 1e-6 && Math.Abs(hi - at) < 1e-6;
     });
 
-    /// <summary>A 4 × 4 cm square duct of air, 20 cm long along +Z, with an inlet at z = 0 at the
-    /// given speed and an outlet at z = 20, set up as the pressure-drop template sets it.</summary>
-    public static PartDocument Duct(Application app, double speed = 5)
+    /// <summary>A 4 × 4 cm square duct of air, 20 cm (or length) long along +Z, with an inlet at z = 0 at the
+    /// given speed and an outlet at its end, set up as the pressure-drop template sets it.</summary>
+    public static PartDocument Duct(Application app, double speed = 5, double length = 20)
     {
         var doc = NewPart(app);
-        var air = Box(doc, "Air", 0, 0, 0, 4, 4, 20);
+        var air = Box(doc, "Air", 0, 0, 0, 4, 4, length);
         Store.WriteBody(air, new BodyTag { Role = BodyRole.Fluid });
         Templates.Apply(doc, Templates.All[1]);
         Roles.Write(Side(air, 'z', 0), Role.Inlet, speed);
-        Roles.Write(Side(air, 'z', 20), Role.Outlet, 0);
+        Roles.Write(Side(air, 'z', length), Role.Outlet, 0);
         return doc;
     }
 }

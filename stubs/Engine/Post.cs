@@ -166,6 +166,50 @@ static class Post
         // the study's saved measurements, measured on this run
         if (job?["measures"] is JsonArray ms && ms.Count > 0)
             Requests.SaveMeasured(dir, ms.Select(d => Measure.Item(d, m, f)).ToList(), m);
+        // a case of a parameter study: the study as far as its cases have got, this one included
+        if (job?["param"] is JsonObject pa)
+        {
+            sum["param_study"] = ParamStudy(dir, pa);
+            Json.Write(Path.Combine(res, "summary.json"), sum);
+        }
+    }
+
+    /// <summary>The cases of the study (the jobs beside this one with its param id), each with the
+    /// results its own summary has, and the best value by the aim ("dp:min", "m:inlet:flow:max", …).</summary>
+    static Dictionary<string, object> ParamStudy(string dir, JsonObject pa)
+    {
+        string id = Json.Str(pa, "id"), aim = Json.Str(pa, "aim") ?? "", key = aim.Contains(':') ? aim.Substring(0, aim.LastIndexOf(':')) : "";
+        var cases = new List<(double index, JsonNode value, Dictionary<string, double> results, string job, string status)>();
+        foreach (var d in Directory.GetDirectories(Path.GetDirectoryName(dir)))
+        {
+            var j = Json.Read(Path.Combine(d, "job.json"));
+            if (j?["param"] is not JsonObject p || Json.Str(p, "id") != id) continue;
+            var sum = Json.Read(Path.Combine(d, "results", "summary.json"));
+            var r = new Dictionary<string, double>();
+            if (sum?["pressure_drop"] is JsonObject pd && Json.Num(pd, "total_Pa") is double dp)
+            { r["dp"] = dp; r["flow"] = Json.R((Json.Num(pd, "flow_m3_s") ?? 0) * 1000); }
+            if (sum?["forces"] is JsonObject fo && fo.Select(x => Json.Num(x.Value, "drag_N")).FirstOrDefault() is double drag) r["drag"] = drag;
+            if (sum != null && key.StartsWith("m:"))
+            {
+                // a saved measurement as this case measured it: its flow in l/s or its force in N
+                string name = key.Substring(2, key.LastIndexOf(':') - 2);
+                var vals = (Json.Read(Path.Combine(d, "results", "measurements.json"))?["items"] as JsonObject)?
+                    .Select(x => x.Value).FirstOrDefault(x => Json.Str(x, "name") == name)?["values"];
+                double? v = key.EndsWith(":flow") ? Json.Num(vals?["flow_m3_s"], "v") * 1000 : Json.Num(vals?["force_mag_N"], "v");
+                if (v is double x) r[key] = Json.R(Math.Abs(x));
+            }
+            cases.Add((Json.Num(p, "index") ?? 0, p["value"]?.DeepClone(), r, Path.GetFileName(d), Json.Str(j, "status")));
+        }
+        cases = cases.OrderBy(c => c.index).ToList();
+        var ranked = cases.Where(c => c.results.ContainsKey(key)).OrderBy(c => c.results[key] * (aim.EndsWith(":max") ? -1 : 1)).ToList();
+        var ps = new Dictionary<string, object>
+        {
+            ["name"] = Json.Str(pa, "name"), ["unit"] = Json.Str(pa, "unit") ?? "", ["aim"] = aim, ["aim_label"] = Json.Str(pa, "aimLabel"),
+            ["cases"] = cases.Select(c => new Dictionary<string, object>
+                { ["value"] = c.value, ["job"] = c.job, ["status"] = c.status, ["results"] = c.results }).ToList(),
+        };
+        if (ranked.Count > 1) ps["best_value"] = ranked[0].value;   // a best once two cases can be set side by side
+        return ps;
     }
 
     static void WriteView3d(string res, Model m, Flow f)
