@@ -146,14 +146,70 @@ static class Post
             ("Residuals", $"{Math.Max(rp, ru):0e0}", s.Low(it) ? "low" : "flat: " + where),
         };
         var advice = new List<string>();
-        if (level != "good") advice.Add("Run longer: the key result still moves more than ±1 %.");
         if (mesh.Failed > 0) advice.Add("Try another mesh level: the mesh failed a check.");
-        advice.Add("Check the mesh: a finer mesh tells how much the result still depends on it.");
+        // the add-in's quality actions, each where it applies to this run
+        string fine = Json.Str(job?["estimate"], "fineness") ?? "Standard";
+        var vr = job?["verify"];
+        var acts = new List<(string act, string text, string why)>();
+        if (level != "good") acts.Add(("run_longer", "Run longer", "the key result still moves more than ±1 %."));
+        if (!s.Transient && vr == null)
+        {
+            acts.Add(("check_mesh", "Check the mesh", "one coarser run tells how much the result still depends on the mesh."));
+            acts.Add(("verify", "Verify ×3", "three meshes 2.5× apart measure the mesh uncertainty of every key result."));
+        }
+        if (!s.Transient && Json.Num(vr, "count") == 2) acts.Add(("verify_finer", "Complete the mesh check", "one finer mesh beside this coarser one and its base run."));
+        if (fine == "Draft") acts.Add(("run_standard", "Run on the Standard mesh", "this run was on the Draft mesh."));
+        if (fine == "Draft" || fine == "Standard") acts.Add(("run_fine", "Run on the Fine mesh", $"this run was on the {fine} mesh."));
+        if (shed != null && !s.Transient) acts.Add(("transient", "Continue as transient", "the flow is unsteady: " + shed));
         File.WriteAllText(Path.Combine(res, "Quality.html"), Docs.Page("Study quality", q, advice, new string[0],
-            "<p><a href='calsavel://run_longer'>Run longer ›</a><a href='calsavel://check_mesh'>Check the mesh ›</a></p>"));
+            string.Concat(acts.Select(a => $"<p><a href='calsavel://{a.act}'>{Docs.H(a.text)} ›</a>{Docs.H(a.why)}</p>"))));
         // the study's saved measurements, measured on this run
         if (job?["measures"] is JsonArray ms && ms.Count > 0)
             Requests.SaveMeasured(dir, ms.Select(d => Measure.Item(d, m, f)).ToList(), m);
+        // a case of a parameter study: the study as far as its cases have got, this one included
+        if (job?["param"] is JsonObject pa)
+        {
+            sum["param_study"] = ParamStudy(dir, pa);
+            Json.Write(Path.Combine(res, "summary.json"), sum);
+        }
+    }
+
+    /// <summary>The cases of the study (the jobs beside this one with its param id), each with the
+    /// results its own summary has, and the best value by the aim ("dp:min", "m:inlet:flow:max", …).</summary>
+    static Dictionary<string, object> ParamStudy(string dir, JsonObject pa)
+    {
+        string id = Json.Str(pa, "id"), aim = Json.Str(pa, "aim") ?? "", key = aim.Contains(':') ? aim.Substring(0, aim.LastIndexOf(':')) : "";
+        var cases = new List<(double index, JsonNode value, Dictionary<string, double> results, string job, string status)>();
+        foreach (var d in Directory.GetDirectories(Path.GetDirectoryName(dir)))
+        {
+            var j = Json.Read(Path.Combine(d, "job.json"));
+            if (j?["param"] is not JsonObject p || Json.Str(p, "id") != id) continue;
+            var sum = Json.Read(Path.Combine(d, "results", "summary.json"));
+            var r = new Dictionary<string, double>();
+            if (sum?["pressure_drop"] is JsonObject pd && Json.Num(pd, "total_Pa") is double dp)
+            { r["dp"] = dp; r["flow"] = Json.R((Json.Num(pd, "flow_m3_s") ?? 0) * 1000); }
+            if (sum?["forces"] is JsonObject fo && fo.Select(x => Json.Num(x.Value, "drag_N")).FirstOrDefault() is double drag) r["drag"] = drag;
+            if (sum != null && key.StartsWith("m:"))
+            {
+                // a saved measurement as this case measured it: its flow in l/s or its force in N
+                string name = key.Substring(2, key.LastIndexOf(':') - 2);
+                var vals = (Json.Read(Path.Combine(d, "results", "measurements.json"))?["items"] as JsonObject)?
+                    .Select(x => x.Value).FirstOrDefault(x => Json.Str(x, "name") == name)?["values"];
+                double? v = key.EndsWith(":flow") ? Json.Num(vals?["flow_m3_s"], "v") * 1000 : Json.Num(vals?["force_mag_N"], "v");
+                if (v is double x) r[key] = Json.R(Math.Abs(x));
+            }
+            cases.Add((Json.Num(p, "index") ?? 0, p["value"]?.DeepClone(), r, Path.GetFileName(d), Json.Str(j, "status")));
+        }
+        cases = cases.OrderBy(c => c.index).ToList();
+        var ranked = cases.Where(c => c.results.ContainsKey(key)).OrderBy(c => c.results[key] * (aim.EndsWith(":max") ? -1 : 1)).ToList();
+        var ps = new Dictionary<string, object>
+        {
+            ["name"] = Json.Str(pa, "name"), ["unit"] = Json.Str(pa, "unit") ?? "", ["aim"] = aim, ["aim_label"] = Json.Str(pa, "aimLabel"),
+            ["cases"] = cases.Select(c => new Dictionary<string, object>
+                { ["value"] = c.value, ["job"] = c.job, ["status"] = c.status, ["results"] = c.results }).ToList(),
+        };
+        if (ranked.Count > 1) ps["best_value"] = ranked[0].value;   // a best once two cases can be set side by side
+        return ps;
     }
 
     static void WriteView3d(string res, Model m, Flow f)
