@@ -34,7 +34,7 @@ public sealed class FanEditor : FlowLayoutPanel
     readonly List<(string Name, List<(double Q, double Dp)> Curve)> read = new();   // the fans a datasheet held
     string source;                                                   // the datasheet fan the curve came from
     int qi, pi;                                                      // the table's units
-    bool filling;
+    bool filling, committing;                                        // committing: Mono's grid raises CellValueChanged again on the EndEdit of a commit
     Action cancelRead;
 
     /// <summary>Raised when the user changes the curve or its Linear tick.</summary>
@@ -132,7 +132,10 @@ public sealed class FanEditor : FlowLayoutPanel
     /// <summary>Takes the edit in hand into the table and the preview.</summary>
     public void Commit()
     {
+        if (committing) return;
+        committing = true;
         try { grid.EndEdit(); } catch { }
+        finally { committing = false; }
         Redraw();
     }
 
