@@ -328,7 +328,8 @@ public sealed partial class BoundaryWindow : Form {
         type.SelectionChangeCommitted += (_, _) => TypeChosen();
         kind.SelectionChangeCommitted += (_, _) => { OnKindChanged(); OnChanged(); };
         terrain.SelectionChangeCommitted += (_, _) => ApplyTerrain();
-        dir.SelectionChangeCommitted += (_, _) => OnChanged();
+        // An inlet's choice takes effect at once: the vector's box, or the pick of an edge, axis or plane (as F3).
+        dir.SelectionChangeCommitted += (_, _) => { OnChanged(); if (Cur?.Kind == "side") return; SyncEditor(); if (dir.SelectedIndex == 1) PickRange(); };
         value.TextChanged += (_, _) => { UpdateHints(); OnChanged(); };
         turbI.TextChanged += (_, _) => { if (!Loading) { PushNudge(); OnChanged(); } };
         turbLen.TextChanged += (_, _) => { if (!Loading) { PushNudge(); OnChanged(); } };
