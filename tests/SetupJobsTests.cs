@@ -1,4 +1,6 @@
+using System.Windows.Forms;
 using Inventor;
+using Application = Inventor.Application;
 
 namespace Calsavel.Tests;
 
@@ -140,6 +142,70 @@ public class SetupJobsTests
         Quick(side, "Calsavel.QuickSlip").ControlDefinition.Execute();
         Assert.Equal((Role.Outlet, Role.SlipSymmetry), (Roles.Read(outlet)!.Role, Roles.Read(side)!.Role));
         Assert.True(Study.Analyse(doc).Ok);
+    }
+
+    /// <summary>The boundary window of the duct's inlet face, as step 2 opens it and a click on the face picks it.</summary>
+    static (Face inlet, BoundaryWindow w, AddInServer.Api api) InletInStep2()
+    {
+        var app = Sandbox.App();
+        var doc = Sandbox.Duct(app);
+        var (_, _, api) = AddInTests.Start(doc);
+        api.NewStudy11("Duct", "own", "Air", null);
+        var air = doc.ComponentDefinition.SurfaceBodies.Cast<SurfaceBody>().First(b => b.Name == "Air");
+        Face inlet = Sandbox.Side(air, 'z', 0);
+        app.CommandManager.ControlDefinitions["Calsavel.Step2"].Execute();
+        Assert.NotEqual("no row", api.BndClickFace("Air", FaceNo(air, inlet)));
+        return (inlet, BoundaryWindow.Current!, api);
+    }
+
+    static IEnumerable<Control> Controls(Control c) => c.Controls.Cast<Control>().SelectMany(k => Controls(k).Prepend(k));
+
+    /// <summary>The user's choice in a drop-down list: the entry, then the list's commit of it.</summary>
+    static void Choose(Control w, string item)
+    {
+        var list = Controls(w).OfType<ComboBox>().Single(c => c.Visible && c.Items.Contains(item));
+        list.SelectedItem = item;
+        typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .Invoke(list, new object[] { EventArgs.Empty });
+    }
+
+    [Fact]
+    public void Job4AFanCurveIsTypedIntoTheBoundaryWindowsGridCellByCellAndApplied()
+    {
+        var (inlet, w, api) = InletInStep2();
+        Choose(w, "Fan (curve)");
+        var grid = Controls(w).OfType<DataGridView>().Single(g => g.Visible);
+        // Each number typed into its cell, then Tab, as the user types the datasheet's points.
+        var tab = typeof(DataGridView).GetMethod("ProcessDialogKey", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        grid.CurrentCell = grid[0, 0];
+        foreach (var n in new[] { "0", "300", "100", "200", "200", "0" })
+        {
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = n;
+            tab.Invoke(grid, new object[] { Keys.Tab });
+        }
+        Assert.StartsWith("closed", api.BndOk());
+        var tag = Roles.Read(inlet)!;
+        Assert.Equal("fan", tag.Kind);
+        Assert.Equal(new[] { (0.0, 300.0), (100.0, 200.0), (200.0, 0.0) }, tag.FanCurve.Select(p => (Math.Round(p.Q * 3600, 6), p.Dp)));   // m³/h, Pa
+    }
+
+    [Fact]
+    public void Job4TheDirectionListShowsTheVectorsBoxOrStartsThePickOfAnEdgeAxisOrPlane()
+    {
+        var (inlet, w, api) = InletInStep2();
+        var dir = Controls(w).OfType<ComboBox>().Single(c => c.Items.Contains("Vector (x, y, z)"));
+        var ed = (TableLayoutPanel)dir.Parent;
+        var vec = Controls(ed).OfType<TextBox>().Single(t => ed.GetRow(t) == ed.GetRow(dir));
+        Choose(w, "Vector (x, y, z)");
+        Assert.True(vec.Visible);
+        vec.Text = "0, 0.6, 0.8";
+        Controls(w).OfType<Button>().Single(b => b.Visible && b.Text == "Apply").PerformClick();
+        Assert.Equal("0,0.6,0.8", Roles.Read(inlet)!.Dir);
+
+        Choose(w, "Along an edge, axis or plane…");
+        Assert.StartsWith("dir · Click a straight edge", api.BndHint());
+        api.BndClose();
     }
 
     [Fact]
