@@ -28,7 +28,7 @@ public partial class AddInServer : ApplicationAddInServer
     /// <summary>The Calsavel tab (the environment's own), the host tab its entry button sits on,
     /// and the assembly's tab.</summary>
     private RibbonTab lamTab, envHost, asmTab;
-    /// <summary>Picks on the part while in the environment: preselect and double click.</summary>
+    /// <summary>Picks on the part while in the environment: preselect, click and double click.</summary>
     private InteractionEvents envIe;
     private readonly List<ControlDefinition> defs = new();
     private readonly Dictionary<string, ButtonDefinition> menuDefs = new();
@@ -81,6 +81,7 @@ public partial class AddInServer : ApplicationAddInServer
             envIe.Name = "Calsavel.Env";
             envIe.SelectEvents.OnPreSelect += OnPreSelect;
             envIe.SelectEvents.OnStopPreSelect += OnStopPreSelect;
+            envIe.SelectEvents.OnSelect += (just, dev, mp, vp, v) => { ObjectCollection more = null; OnSelectFaces(just, ref more, dev, mp, vp, v); };
 
             refreshTimer = new WinForms.Timer { Interval = 400 };
             refreshTimer.Tick += (_, _) => { refreshTimer.Stop(); Refresh(); };
@@ -334,11 +335,11 @@ public partial class AddInServer : ApplicationAddInServer
             if (clearingOwn || focusingTree || app.ActiveDocument is not PartDocument doc) return;
             var faces = just.Cast<object>().OfType<Face>().ToList();
             if (faces.Count == 0) return;
-            QuickDefs();
             if (OwnClicks(doc))
                 OwnSelect(doc, faces, (WinForms.Control.ModifierKeys & WinForms.Keys.Control) != 0, WinForms.Cursor.Position);
             else
                 SyncFaceMarks(doc, faces[0], doc.SelectSet.Cast<object>().OfType<Face>().ToList());
+            QuickDefs();
         }
         catch (Exception e) { Log.Write("pick: " + e.Message); }
     }

@@ -143,6 +143,23 @@ public class SetupJobsTests
     }
 
     [Fact]
+    public void Job4AClickOnAFaceRightAfterEnteringTheEnvironmentShowsItsFaceBar()
+    {
+        var app = Sandbox.App();
+        var doc = Sandbox.Duct(app);
+        var (_, addIn, _) = AddInTests.Start(doc);
+        var inlet = Sandbox.Side(doc.ComponentDefinition.SurfaceBodies[1], 'z', 0);
+        app.CommandManager.ControlDefinitions["Calsavel.Env"].Execute();
+        try
+        {
+            // The host hands a click on the part to the interaction that runs.
+            app.CommandManager.ActiveInteraction!.SelectEvents.Pick(inlet, inlet.PointOnFace);
+            Assert.Contains(System.Windows.Forms.Application.OpenForms.OfType<FaceBar>(), b => b.Visible);
+        }
+        finally { addIn.Deactivate(); }
+    }
+
+    [Fact]
     public void Job5AFanOnAWorkPlaneIsKeptInThePartAndShownInTheBrowser()
     {
         var app = Sandbox.App();
