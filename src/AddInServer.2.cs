@@ -340,8 +340,9 @@ public partial class AddInServer : ApplicationAddInServer
     void OwnSelect(PartDocument doc, List<Face> clicked, bool ctrl, System.Drawing.Point at)
     {
         // A plain click replaces the selection, while Ctrl+click on a face already held removes
-        // it. A face already held is never added twice.
+        // it. A face already held is never added twice. A face kept from a menu gives way to it.
         if (!ctrl) lamSel.Clear();
+        menuFace = null;
         foreach (var f in clicked)
         {
             int i = lamSel.FindIndex(x => SameFace(x, f));
@@ -529,6 +530,8 @@ public partial class AddInServer : ApplicationAddInServer
             }
             return 0;
         });
+        // Tagged: the faces leave the selection, so the next menu acts on the face under it.
+        try { doc.SelectSet.Clear(); } catch { }
         try { browser.Refresh(doc); } catch { }
         try { if (BoundaryWindow.Current is BoundaryWindow open && !open.IsDisposed) open.Close(); } catch { }
     }

@@ -384,7 +384,7 @@ public partial class AddInServer : ApplicationAddInServer
         var add = new List<ButtonDefinition>();
         if (menuStudy != null) add.AddRange(new[] { menuDefs["rename"], menuDefs["copy"], menuDefs["active"], menuDefs["delete"] });
         if (menuBnd.Count > 0) add.Add(menuDefs["edit"]);
-        if (sel != null && sel.Any(o => o is Face) && Studies.HasAny(doc)) add.AddRange(quickDefs);
+        if ((sel != null && sel.Any(o => o is Face) || lamSel.Count > 0 || menuFace != null) && Studies.HasAny(doc)) add.AddRange(quickDefs);
         foreach (var b in add)
         {
             menu.AddButton(b, false, true, top ?? "", top != null);

@@ -143,6 +143,39 @@ public class SetupJobsTests
     }
 
     [Fact]
+    public void Job4ARightClickOnAFaceOffersTheQuickTypesAndNoStaleFaceIsTagged()
+    {
+        var app = Sandbox.App();
+        var doc = Sandbox.NewPart(app);
+        var air = Sandbox.Box(doc, "Air", 0, 0, 0, 4, 4, 20);
+        var (_, addIn, api) = AddInTests.Start(doc);
+        api.NewStudy11("Duct", "own", "Air", null);
+        Face inlet = Sandbox.Side(air, 'z', 0), outlet = Sandbox.Side(air, 'z', 20), side = Sandbox.Side(air, 'x', 0);
+        app.CommandManager.ControlDefinitions["Calsavel.Env"].Execute();
+        // As the host does: the pointer over a face preselects it, a click goes to the interaction
+        // that runs, a right-click opens the menu on the part's selection.
+        var ie = app.CommandManager.ActiveInteraction!.SelectEvents;
+        CommandControls RightClick(Face f)
+        {
+            ie.Hover(f, f.PointOnFace);
+            return app.CommandManager.UserInputEvents.RightClick(doc.SelectSet.Cast<object>().ToList());
+        }
+        try
+        {
+            // A menu over a face, left without a choice; a click on another face: the ribbon tags that one.
+            Assert.Contains(RightClick(outlet).Cast<CommandControl>(), c => c.InternalName == "Calsavel.QuickWall");
+            ie.Pick(inlet, inlet.PointOnFace);
+            app.CommandManager.ControlDefinitions["Calsavel.QuickWall"].Execute();
+            Assert.Equal((Role.Wall, null), (Roles.Read(inlet)?.Role, Roles.Read(outlet)?.Role));
+
+            // The next face's menu tags that face, not the one just tagged.
+            RightClick(side)["Calsavel.QuickSlip"].ControlDefinition.Execute();
+            Assert.Equal((Role.SlipSymmetry, Role.Wall), (Roles.Read(side)?.Role, Roles.Read(inlet)?.Role));
+        }
+        finally { addIn.Deactivate(); }
+    }
+
+    [Fact]
     public void Job4AClickOnAFaceRightAfterEnteringTheEnvironmentShowsItsFaceBar()
     {
         var app = Sandbox.App();
