@@ -40,6 +40,7 @@ sealed class HostWindow : Form
     private readonly ToolStripStatusLabel statusText = new();
     private readonly Timer tick = new() { Interval = 500 };
     private string shownRibbon = "", shownPane = "", shownModel = "";
+    private PartDocument shownDoc;
 
     public HostWindow(Application app)
     {
@@ -148,7 +149,7 @@ sealed class HostWindow : Form
         if (d.ShowDialog(this) == DialogResult.OK) app.ActiveDocument.SaveAs(d.FileName, false);
     }
 
-    /// <summary>What the stand-in holds, shown again wherever it changed.</summary>
+    /// <summary>What the stand-in holds, shown again wherever it changed: all of it for another document.</summary>
     private void Sync()
     {
         statusText.Text = app.StatusBarText;
@@ -168,11 +169,12 @@ sealed class HostWindow : Form
                 }
         }
         var doc = Part();
+        bool other = doc != shownDoc; shownDoc = doc;
         string panes = doc == null ? "" : string.Join("|", doc.BrowserPanes.Cast<BrowserPane>().Select(p => p.InternalName + p.Visible)) + ">" + doc.BrowserPanes.ActivePane?.InternalName
             + "#" + Describe(doc.BrowserPanes.ActivePane?.TopNode);
-        if (panes != shownPane) { shownPane = panes; BuildBrowser(doc); }
+        if (panes != shownPane || other) { shownPane = panes; BuildBrowser(doc); }
         string m = doc == null ? "" : string.Join("|", doc.ComponentDefinition.SurfaceBodies.Cast<SurfaceBody>().Select(b => b.Name + b.Faces.Count + b.Visible));
-        if (m != shownModel) { shownModel = m; BuildModel(doc); }
+        if (m != shownModel || other) { shownModel = m; BuildModel(doc); }
         foreach (DockableWindow w in app.UserInterfaceManager.DockableWindows)
             foreach (long h in w.Children)
                 if (Control.FromHandle(new IntPtr(h)) is Control c && c.Parent != dock)
