@@ -85,6 +85,8 @@ sealed class HostWindow : Form
         {
             if (e.Node.Tag == null) return;
             model.SelectedNode = e.Node;
+            // The pointer is over it: preselected before the click, as in the graphics window.
+            Try(() => app.CommandManager.ActiveInteraction?.SelectEvents.Hover(e.Node.Tag, At(e.Node.Tag)));
             if (e.Button == MouseButtons.Right) { Try(() => Menu(Part()?.SelectSet.Cast<object>().ToList() ?? new List<object>(), e.Location, model)); return; }
             Try(() => Pick(e.Node.Tag, (ModifierKeys & Keys.Control) != 0));
         };
