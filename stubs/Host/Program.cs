@@ -40,6 +40,7 @@ sealed class HostWindow : Form
     private readonly ToolStripStatusLabel statusText = new();
     private readonly Timer tick = new() { Interval = 500 };
     private string shownRibbon = "", shownPane = "", shownModel = "";
+    private PartDocument shownDoc;
 
     public HostWindow(Application app)
     {
@@ -84,6 +85,8 @@ sealed class HostWindow : Form
         {
             if (e.Node.Tag == null) return;
             model.SelectedNode = e.Node;
+            // The pointer is over it: preselected before the click, as in the graphics window.
+            Try(() => app.CommandManager.ActiveInteraction?.SelectEvents.Hover(e.Node.Tag, At(e.Node.Tag)));
             if (e.Button == MouseButtons.Right) { Try(() => Menu(Part()?.SelectSet.Cast<object>().ToList() ?? new List<object>(), e.Location, model)); return; }
             Try(() => Pick(e.Node.Tag, (ModifierKeys & Keys.Control) != 0));
         };
@@ -148,7 +151,7 @@ sealed class HostWindow : Form
         if (d.ShowDialog(this) == DialogResult.OK) app.ActiveDocument.SaveAs(d.FileName, false);
     }
 
-    /// <summary>What the stand-in holds, shown again wherever it changed.</summary>
+    /// <summary>What the stand-in holds, shown again wherever it changed: all of it for another document.</summary>
     private void Sync()
     {
         statusText.Text = app.StatusBarText;
@@ -168,11 +171,12 @@ sealed class HostWindow : Form
                 }
         }
         var doc = Part();
+        bool other = doc != shownDoc; shownDoc = doc;
         string panes = doc == null ? "" : string.Join("|", doc.BrowserPanes.Cast<BrowserPane>().Select(p => p.InternalName + p.Visible)) + ">" + doc.BrowserPanes.ActivePane?.InternalName
             + "#" + Describe(doc.BrowserPanes.ActivePane?.TopNode);
-        if (panes != shownPane) { shownPane = panes; BuildBrowser(doc); }
+        if (panes != shownPane || other) { shownPane = panes; BuildBrowser(doc); }
         string m = doc == null ? "" : string.Join("|", doc.ComponentDefinition.SurfaceBodies.Cast<SurfaceBody>().Select(b => b.Name + b.Faces.Count + b.Visible));
-        if (m != shownModel) { shownModel = m; BuildModel(doc); }
+        if (m != shownModel || other) { shownModel = m; BuildModel(doc); }
         foreach (DockableWindow w in app.UserInterfaceManager.DockableWindows)
             foreach (long h in w.Children)
                 if (Control.FromHandle(new IntPtr(h)) is Control c && c.Parent != dock)
