@@ -192,7 +192,7 @@ public static class Licence
     public static void Show(string? note)
     {
         using var f = Ui.NewForm("Licence");
-        var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Fill };
+        var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Dock = DockStyle.Fill };
         Label Say(string s, Color c, bool bold = false) => new()
         {
             Text = s, AutoSize = true, UseMnemonic = false, ForeColor = c, MaximumSize = new Size(Ui.Px(440), 0),
@@ -201,7 +201,7 @@ public static class Licence
         Button Btn(string s) => new() { Text = s, AutoSize = true, MinimumSize = new Size(Ui.Px(100), 0) };
         FlowLayoutPanel Row(params Control[] cs)
         {
-            var r = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0) };
+            var r = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Margin = new Padding(0) };
             r.Controls.AddRange(cs);
             return r;
         }
@@ -234,11 +234,13 @@ public static class Licence
         bar.Controls.AddRange(new Control[] { close, release });
         col.Controls.Add(bar);
         f.Controls.Add(col);
+        foreach (var l in col.Controls.OfType<Label>()) Ui.Wrap(l);
 
         var buttons = new[] { activate, send, verify, release };
         void Refresh()
         {
             state.Text = Line();
+            Ui.Wrap(state);
             release.Visible = Read() != null;
         }
         // One server call at a time; its answer goes under the fields, and the state line is read
@@ -246,7 +248,7 @@ public static class Licence
         async void Call(Func<Task<Answer>> call, string done)
         {
             foreach (var b in buttons) b.Enabled = false;
-            said.ForeColor = Ui.Note; said.Text = "Asking the licence server…";
+            said.ForeColor = Ui.Note; said.Text = "Asking the licence server…"; Ui.Wrap(said);
             Answer a;
             try { a = await call(); }
             catch (Exception e) { a = Fail(0, "error", e.Message); }
@@ -254,6 +256,7 @@ public static class Licence
             if (f.IsDisposed) return;
             said.ForeColor = a.Ok ? SystemColors.ControlText : Ui.Amber;
             said.Text = a.Ok ? (string.IsNullOrEmpty(a.Message) ? done : a.Message) : (string.IsNullOrEmpty(a.Message) ? a.Error : a.Message);
+            Ui.Wrap(said);
             foreach (var b in buttons) b.Enabled = true;
             Refresh();
         }

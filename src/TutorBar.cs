@@ -82,7 +82,7 @@ public static class TutorBar
         col.Controls.Add(box);
         col.Controls.Add(answer);
         f.Controls.Add(col);
-        foreach (var l in col.Controls.OfType<Label>()) Wrap(l);
+        foreach (var l in col.Controls.OfType<Label>()) Ui.Wrap(l);
         // After the panel's own placing, and after every drag of the user's.
         f.Shown += (s, e) => Clear(f);
         f.ResizeEnd += (s, e) => Clear(f);
@@ -121,14 +121,10 @@ public static class TutorBar
             if (never == null && found.Count == 0)
                 answer.Controls.Add(Note("Nothing found for that. Try other words: inlet, wall, fan, mesh, run, results, report, settings.", Card.Grey));
         }
-        foreach (var l in answer.Controls.OfType<Label>()) Wrap(l);
+        foreach (var l in answer.Controls.OfType<Label>()) Ui.Wrap(l);
         answer.Visible = answer.Controls.Count > 0;
         answer.ResumeLayout();
     }
-
-    // Mono's layout takes a wrapped label for one line high, so the bar came out too short for its
-    // answers: each label gets the size of its text at the bar's width (once in the bar, in its font).
-    static void Wrap(Label l) { l.AutoSize = false; l.Size = l.GetPreferredSize(new Size(W, 0)); }
 
     static Label Note(string text, Color colour) => new()
     {

@@ -804,7 +804,7 @@ internal static partial class Ui
   {
     using var f = NewForm(title);
     var box = new TextBox { Width = Px(320), Text = value };
-    var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Fill };
+    var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Dock = DockStyle.Fill };
     col.Controls.Add(new Label { Text = prompt, AutoSize = true });
     col.Controls.Add(box);
     col.Controls.Add(Buttons(f, out _));
@@ -818,7 +818,7 @@ internal static partial class Ui
   public static int Ask3(string title, string text, string a, string b, string c, IWin32Window owner = null)
   {
     using var f = NewForm(title);
-    var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Fill };
+    var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Dock = DockStyle.Fill };
     col.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new Size(Px(460), 0),
                                  Padding = new Padding(0, 0, 0, 8) });
     var row = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight };
@@ -835,6 +835,7 @@ internal static partial class Ui
     }
     col.Controls.Add(row);
     f.Controls.Add(col);
+    Wrap((Label)col.Controls[0]);
     f.ShowDialog(owner ?? Owner);
     return res;
   }
@@ -857,9 +858,10 @@ internal static partial class Ui
     f.CancelButton = safe;
     var bar = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Fill };
     bar.Controls.AddRange(new Control[] { safe, danger });
-    var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Fill };
+    var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Dock = DockStyle.Fill };
     col.Controls.AddRange(new Control[] { label, bar });
     f.Controls.Add(col);
+    Wrap(label);
     f.Shown += (s, e) => safe.Focus();
     return f.ShowDialog(owner ?? Owner) == DialogResult.Yes;
   }
@@ -887,9 +889,10 @@ internal static partial class Ui
     f.CancelButton = go;
     var bar = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Fill };
     bar.Controls.Add(go);
-    var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Fill };
+    var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Dock = DockStyle.Fill };
     col.Controls.AddRange(new Control[] { label, bar });
     f.Controls.Add(col);
+    Wrap(label);
     f.Shown += (s, e) => go.Focus();
     f.ShowDialog(owner ?? Owner);
   }
@@ -911,9 +914,10 @@ internal static partial class Ui
     };
     var bar = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Fill };
     bar.Controls.AddRange(new Control[] { no, go });
-    var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Fill };
+    var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Dock = DockStyle.Fill };
     col.Controls.AddRange(new Control[] { label, bar });
     f.Controls.Add(col);
+    Wrap(label);
     f.Shown += (s, e) => go.Focus();
     return f.ShowDialog(Owner) switch
     {
@@ -941,9 +945,10 @@ internal static partial class Ui
     tick.CheckedChanged += (s, e) => no.Enabled = !tick.Checked;
     var bar = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Fill };
     bar.Controls.AddRange(new Control[] { no, go });
-    var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Fill };
+    var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Dock = DockStyle.Fill };
     col.Controls.AddRange(new Control[] { label, tick, bar });
     f.Controls.Add(col);
+    Wrap(label);
     f.Shown += (s, e) => go.Focus();
     var result = f.ShowDialog(Owner);
     // The tick state is returned whatever button closed the dialog.
@@ -968,9 +973,10 @@ internal static partial class Ui
     f.CancelButton = no;
     var bar = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Fill };
     bar.Controls.AddRange(new Control[] { no, go });
-    var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Fill };
+    var col = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Dock = DockStyle.Fill };
     col.Controls.AddRange(new Control[] { label, bar });
     f.Controls.Add(col);
+    Wrap(label);
     f.Shown += (s, e) => go.Focus();
     return f.ShowDialog(Owner) == DialogResult.Yes;
   }
@@ -985,6 +991,10 @@ internal static partial class Ui
   /// Six significant digits: 0.1234567 gives "0.123457".
   /// </summary>
   public static string S(double v) { return v.ToString("g6", CultureInfo.InvariantCulture); }
+
+  // Mono's Label wraps at its MaximumSize when laid out but not in its PreferredSize, so a dialog came
+  // out too short for its text: the label gets the size of its wrapped text (once in the form, in its font).
+  public static void Wrap(Label l) { l.AutoSize = false; l.Size = l.GetPreferredSize(new Size(l.MaximumSize.Width, 0)); }
 
   // Scales a 96 DPI pixel value to the current DPI.
   public static int Px(int at96)
