@@ -119,18 +119,17 @@ public class SetupJobsTests
         Sandbox.Box(doc, "House", 0, -10, 0, 20, 10, 15);
         Sandbox.Box(doc, "Shed", 30, 0, 0, 35, 5, 5);
         var (_, addIn, _) = AddInTests.Start(doc);
-        IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control c) => c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(k => All(k).Prepend(k));
         // The dialog gets the choices starting so, then its Create study; its follow-ups get Later.
         string[] choices = { };
         using var answer = new System.Windows.Forms.Timer { Interval = 50 };
         answer.Tick += (_, _) =>
         {
-            foreach (var f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => f.Visible && f.Modal).ToList())
+            foreach (var f in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal).ToList())
             {
-                var buttons = All(f).OfType<System.Windows.Forms.Button>().ToList();
+                var buttons = Controls(f).OfType<Button>().ToList();
                 if (buttons.FirstOrDefault(b => b.Text == "Create study") is { } go)
                 {
-                    foreach (var c in choices) All(f).OfType<System.Windows.Forms.RadioButton>().Single(r => r.Text.StartsWith(c)).Checked = true;
+                    foreach (var c in choices) Controls(f).OfType<RadioButton>().Single(r => r.Text.StartsWith(c)).Checked = true;
                     go.PerformClick();
                 }
                 else if (buttons.FirstOrDefault(b => b.Text == "Later") is { } later) later.PerformClick();
