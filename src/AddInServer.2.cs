@@ -47,8 +47,26 @@ public partial class AddInServer : ApplicationAddInServer
             var run = RunState.Read(active?.JobFolder);
             // Keeps the previous live state so the end-of-run branch below runs once, on the tick
             // where the run stops being live.
-            bool was = runLive;
+            bool was = liveParts.Remove(doc);
+            // Another part's live run no longer owns the run button: it is drawn afresh for this one.
+            if (runLive && !run.Live) { shownRun = null; shownRunTip = null; shownState[4] = null; }
             runLive = run.Live;
+            // A part left while its run was live: its end is reported here once that run stops.
+            foreach (var other in liveParts.ToList())
+            {
+                try
+                {
+                    var oa = Studies.LastRun(other);
+                    var os = RunState.Read(oa?.JobFolder);
+                    if (os.Live) continue;
+                    liveParts.Remove(other);
+                    shownRun = null; shownRunTip = null; shownState[4] = null;
+                    Notify(oa, os);
+                    Refresh();
+                }
+                catch { liveParts.Remove(other); }
+            }
+            if (run.Live) liveParts.Add(doc);
             if (run.Live)
             {
                 // The icon is redrawn only when this pair changes, not on every tick.
@@ -125,6 +143,9 @@ public partial class AddInServer : ApplicationAddInServer
         }
         catch { /* never let a timer crash Inventor */ }
     }
+
+    // parts whose last run was live when last seen
+    readonly HashSet<PartDocument> liveParts = new();
 
     // back on a document: repair the mesh view, re-sync the tutorial bar, and close an editor
     // that belongs to another document
