@@ -153,6 +153,7 @@ public sealed partial class BoundaryWindow : Form
         if (mat.SelectedIndex == mat.Items.Count - 1)
         {
             st.Material = "Custom";
+            st.KThrough = 0;
             Num(kBox.Text, out st.K);
             Num(rhoBox.Text, out st.SolidRho);
             Num(cpBox.Text, out st.Cp);
@@ -222,7 +223,7 @@ public sealed partial class BoundaryWindow : Form
     void KindsFor(Role? role, BRow r)
     {
         //  the list is rebuilt only when the set of kinds changes
-        string want = role == Role.Wall && HeatHere ? "wall" : "inlet";
+        string want = role == Role.Wall && HeatHere ? "wall" : "inlet" + (r == null || r.Indent == 0 ? "" : "-indented");
         // A list cleared elsewhere has no items, so it is rebuilt even when the key matches.
         if (kindsLoaded == want && kind.Items.Count > 0)
             return;
@@ -313,6 +314,7 @@ public sealed partial class BoundaryWindow : Form
             typeL.Text = "Inlet:";
             kind.Visible = true;
             kind.Items.Clear();
+            kindsLoaded = null;
             kind.Items.AddRange(new object[] { "Wind EN 1991-1-4 (v_b,0)", "Uniform velocity" });
             // Any wind kind but "en" shows as uniform velocity. The value box shows v_b,0 or the
             // wind speed to match.
