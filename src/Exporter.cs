@@ -420,7 +420,7 @@ public static class Exporter
     double ex = b[0] - a[0], ey = b[1] - a[1], ez = b[2] - a[2], fx = c[0] - a[0], fy = c[1] - a[1], fz = c[2] - a[2];
     double nx = ey * fz - ez * fy, ny = ez * fx - ex * fz, nz = ex * fy - ey * fx;
     // A degenerate triangle gets a zero normal instead of a division by zero.
-    double mag = Math.Sqrt (nx * nx + ny * ny + nz * nz); if (mag == 0) mag = 1;
-    return (new[] { nx / mag, ny / mag, nz / mag }, mag / 2.0);
+    double mag = Math.Sqrt (nx * nx + ny * ny + nz * nz); double area = mag / 2.0; if (mag == 0) mag = 1;
+    return (new[] { nx / mag, ny / mag, nz / mag }, area);
   }
 }
