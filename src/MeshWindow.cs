@@ -200,6 +200,7 @@ public sealed class MeshWindow : Form
         body = g;
         Controls.Add(g);
         ResumeLayout(true);
+        if (stage == "generating") Tick();
     }
 
     /// <summary>Target cells from 20 k to the hard cap: logarithmic in the slider.</summary>
@@ -475,12 +476,11 @@ public sealed class MeshWindow : Form
         };
         g.Controls.Add(Card.Buttons(null, cancel));
         AcceptButton = null;
-        Tick();
     }
 
     void Tick()
     {
-        // This also covers the call from BuildGenerating and any ticks after the job has ended.
+        // This also covers the call from Build and any ticks after the job has ended.
         if (IsDisposed || stage != "generating" || job is null) return;
         var r = RunState.Read(job);
         // Every fourth tick, check whether the part changed since the job started.
