@@ -325,6 +325,9 @@ public sealed partial class PostWindow : Form
     /// </summary>
     ViewStore Store => store ??= LoadStore();
 
+    // Set when the study's views file exists but could not be read, so it is kept aside before a save.
+    bool storeUnreadable;
+
     string StudyFolder()
     {
         // The run folder's parent is the study folder. Any failure falls back to the active
@@ -341,12 +344,13 @@ public sealed partial class PostWindow : Form
         // storeFile is set only here, and SaveStore writes to it, so Store must have been read
         // before any save.
         storeFile = Path.Combine(StudyFolder(), "Calsavel views.json");
+        storeUnreadable = false;
         try
         {
             if (File.Exists(storeFile))
                 return JsonSerializer.Deserialize<ViewStore>(File.ReadAllText(storeFile)) ?? new ViewStore();
         }
-        catch (Exception ex) { Log.Write("views: " + ex.Message); }
+        catch (Exception ex) { Log.Write("views: " + ex.Message); storeUnreadable = true; }
         return new ViewStore();
     }
 
@@ -354,6 +358,7 @@ public sealed partial class PostWindow : Form
     {
         try
         {
+            if (storeUnreadable) { File.Copy(storeFile, storeFile + ".unreadable", true); storeUnreadable = false; }
             Directory.CreateDirectory(Path.GetDirectoryName(storeFile)!);
             Disk.WriteAllText(storeFile, JsonSerializer.Serialize(store,
                 new JsonSerializerOptions { WriteIndented = true }));
