@@ -543,7 +543,7 @@ namespace Calsavel
                 // The worst of the other watched quantities, when it stands out.
                 if (w0.ValueKind == System.Text.Json.JsonValueKind.Object
                     && w0.EnumerateObject().Where(x => x.Name != "Δp" && x.Name != "Cd")
-                        .OrderByDescending(x => x.Value.GetDouble()).FirstOrDefault() is var worst && worst.Name != null
+                        .OrderByDescending(x => x.Value.GetDouble()).FirstOrDefault() is var worst && worst.Value.ValueKind != System.Text.Json.JsonValueKind.Undefined
                     && worst.Value.GetDouble() > Math.Max(1, band ?? 0))
                 {
                     double v = worst.Value.GetDouble();
