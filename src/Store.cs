@@ -105,8 +105,9 @@ public static class Store
     {
         // Fall back to the unscoped set: old documents, and passive parts.
         var d = ReadAll(b.AttributeSets, BodyKey(b)) ?? ReadAll(b.AttributeSets, BodySet);
-        // The body carries no tag in the active study and none in the unscoped set.
-        if (d == null) return null;
+        // The body carries no tag in the active study and none in the unscoped set, or its tag
+        // in the active study was cleared.
+        if (d == null || d.Count == 0) return null;
         // Only the exact text "SlipSymmetry" gives a slip boundary. Anything else, a missing key
         // included, reads as a no-slip wall, and an unknown role reads as Unclassified.
         var t = new BodyTag
@@ -164,6 +165,8 @@ public static class Store
     {
         var key = BodyKey(b);
         if (b.AttributeSets.NameIsUsed[key]) b.AttributeSets.get_Item(key).Delete();
+        // An empty set keeps ReadBody from falling back to the unscoped tags in a later study.
+        if (key != BodySet && b.AttributeSets.NameIsUsed[BodySet]) b.AttributeSets.Add(key, false);
     }
 
     /// <summary>BCs are per study: copy them from one study to another, so a new
@@ -200,10 +203,10 @@ public static class Store
     /// <summary>Is any body tagged for this study?</summary>
     public static bool AnyBodyRole(PartDocument doc, string id)
     {
-        // The presence of the set is what counts, whatever role it holds, Unclassified included.
+        // A set with any keys is what counts, whatever role it holds, Unclassified included.
         var key = Key(BodySet, id);
         foreach (SurfaceBody b in doc.ComponentDefinition.SurfaceBodies)
-            if (b.AttributeSets.NameIsUsed[key]) return true;
+            if (b.AttributeSets.NameIsUsed[key] && b.AttributeSets.get_Item(key).Count > 0) return true;
         return false;
     }
 
