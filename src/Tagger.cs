@@ -150,7 +150,7 @@ public sealed class Tagger
             bool isEdge = current is Edge;
             // An edge is accepted only when it bounds a flat opening loop.
             if (isEdge && Geometry.OpeningLoop((Edge)current!) == null)
-            { info.Set("Not a flat opening — pick the rim of a pipe end"); return; }
+            { current = null; info.Set("Not a flat opening — pick the rim of a pipe end"); return; }
             var tag = isEdge ? Roles.Read((Edge)current!) : Roles.Read((Face)current!);
             // Edges are always an opening, so only the opening roles are offered for them.
             Role[] allowed = isEdge
