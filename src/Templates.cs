@@ -51,6 +51,7 @@ public static class Templates
         // The template's Medium must exactly match a preset name, or First throws.
         var m = Medium.Presets.First(p => p.Name == t.Medium);
         var flow = Store.ReadFlow(doc) ?? new FlowSettings();
+        bool switched = flow.Type != t.Type;
         flow.Type = t.Type;
         flow.Medium = m.Name; flow.Rho = m.Rho; flow.Nu = m.Nu; flow.TempC = m.TempC; flow.MediumSet = true;
         // Other use cases leave the stored wind fields as they were.
@@ -60,10 +61,14 @@ public static class Templates
             flow.WindKind = t.WindKind; flow.Vb0 = t.Vb0;
         }
         Store.WriteFlow(doc, flow);
+        // Switching use case starts unconfirmed, as in Defaults.
+        if (switched)
+            foreach (string key in new[] { "fluid", "goals", "mesh", "boundaries" })
+                Store.Confirm(doc, key, false);
         // Templates always give a steady run with their own iteration count, 1500 unless set.
         Store.WriteSim(doc, new SimSettings { Transient = false, Iterations = t.Iterations });
-        // Results settings are replaced as a whole. Unlike Defaults, confirmations are left as
-        // they are.
+        // Results settings are replaced as a whole. Unless the use case changed, confirmations
+        // are left as they are.
         Store.WriteResults(doc, new ResultsWanted { Forces = t.Forces, PressureDrop = t.PressureDrop, Pictures = t.Pictures });
     }
 }
