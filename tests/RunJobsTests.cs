@@ -183,6 +183,34 @@ public class RunJobsTests : IDisposable
     }
 
     [Fact]
+    public void TheEndOfARunIsToldWhileAnotherPartIsActive()
+    {
+        var (doc, mesh) = EngineTests.Meshed();
+        var (app, api) = Start(doc);
+        Run(doc, mesh);
+        api.RunStatus();                                                  // the tick sees the run live
+        Sandbox.Duct(app);                                                // another part, made active
+        int Told() => File.ReadAllLines(Log.FilePath).Count(l => l.EndsWith("notice: The run is finished"));
+        int told = Told();
+        api.RunStatus();
+        EngineTests.Engine();
+        api.RunStatus();
+        Assert.Equal(told + 1, Told());
+    }
+
+    [Fact]
+    public void TheRunWindowShowsTheResultsOfARunWhoseBandsHoldOnlyThePressureDrop()
+    {
+        var (_, run, app, api) = Finished();
+        string file = Path.Combine(run, "results", "summary.json");
+        var sum = Json(file);
+        sum["convergence"]!["precision"]!["bands_pct"] = new JsonObject { ["Δp"] = 0.5 };
+        File.WriteAllText(file, sum.ToJsonString());
+        api.ShowRunWindow();
+        Assert.Contains("Pressure drop | " + Fmt.Sig4(sum["pressure_drop"]!["total_Pa"]!.GetValue<double>()) + " Pa | Good", Shown(RunPane(app)));
+    }
+
+    [Fact]
     public void AQualityLinkReachesTheGateAndStopsThere()
     {
         var (doc, run, app, _) = Finished();
