@@ -1,5 +1,5 @@
 // Part of the CAD host stand-in: the curve evaluator's strokes between two parameters, the form
-// the host's API has (Calsavel.Geometry and PostWindow.7 call it so).
+// the host's API has (Calsavel.Geometry and PostWindow.Viewer call it so).
 using System;
 using System.Linq;
 
