@@ -10,8 +10,8 @@ namespace Calsavel;
 
 /// <summary>
 /// The Mesh window (step 4). Two faces: the settings the engineer picks
-/// from before meshing, and the generation with its proof once it is chosen
-/// (development.md §18.15). Neither is a modal: they stay open while the
+/// from before meshing, and the generation with its proof once it is chosen.
+/// Neither is a modal: they stay open while the
 /// model is handled, floating over Inventor, and close when the engineer
 /// goes on to the next step or presses Escape.
 /// </summary>
@@ -116,7 +116,7 @@ public sealed class MeshWindow : Form
         }
         catch { }
         Shown += (_, _) => Ui.KeepOnScreen(this);
-        // Escape closes the window (development.md §18.15).
+        // Escape closes the window.
         KeyPreview = true;
         KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) { e.Handled = true; Close(); } };
 
@@ -177,7 +177,7 @@ public sealed class MeshWindow : Form
     }
 
     /// <summary>The report line under the header, so the engineer sees what
-    /// each setting is applied to (§22.24).</summary>
+    /// each setting is applied to.</summary>
     string SubLine(string? what) =>
         Studies.Active(doc).Name + " · " + FlowSettings.Label(st!.Type).ToLowerInvariant()
         + (string.IsNullOrEmpty(what) ? "" : " · " + what);
@@ -212,7 +212,7 @@ public sealed class MeshWindow : Form
     /// </summary>
     static long N(int t) => (long)Math.Round(20000.0 * Math.Pow(Job.MaxCells / 20000.0, t / 1000.0));
 
-    // ----- face 1: the mesh settings, picked before meshing (§18.15) ----
+    // ----- face 1: the mesh settings, picked before meshing ----
 
     void BuildSettings(TableLayoutPanel g)
     {
@@ -302,7 +302,7 @@ public sealed class MeshWindow : Form
         seg.Select(Array.FindIndex(Job.Marks, m => m.Name == level));
 
         est.Set("~" + Fmt.F(e.Cells / 1000.0, "N0") + " k", note: "the mesher lands near it");
-        RunTime(timeR, e);   // the decision number also has its likely value (§22.4)
+        RunTime(timeR, e);   // the decision number also has its likely value
 
         // Memory against this PC: too tight above 80 % of its memory.
         double avail = Cpu.RamGB;
@@ -314,7 +314,7 @@ public sealed class MeshWindow : Form
                 : "of this PC's " + Fmt.F(avail, "0") + " GB") + (tight ? ": choose fewer cells" : ""));
 
         // The level from the size actually produced, not from the slider,
-        // without calling a near level mismatched (development.md §18.15).
+        // without calling a near level mismatched.
         var near = Job.Marks.OrderBy(m => Math.Abs(Math.Log(Math.Max(1, m.Cells)) - Math.Log(Math.Max(1, e.Cells)))).First();
         // A level is shown by name only when it is a mark. Between marks it reads "near" the
         // closest mark by log distance, with Max(1, …) keeping Log off zero. With marks at 200 k
@@ -327,7 +327,7 @@ public sealed class MeshWindow : Form
     }
 
     /// <summary>Time shown so it cannot be confused with "minutes simulated":
-    /// transient shows the step count, steady shows "at most" (§18.15).</summary>
+    /// transient shows the step count, steady shows "at most".</summary>
     void RunTime(Card.Row r, Job.Estimate e)
     {
         string remote = Job.RemoteSolver();
@@ -343,8 +343,7 @@ public sealed class MeshWindow : Form
     }
 
     /// <summary>Does the mesh at the engine's first cut resolve the smallest
-    /// opening? Cells across the narrowest channel the port admits
-    /// (development.md §18.15 open item 10).</summary>
+    /// opening? Cells across the narrowest channel the port admits.</summary>
     void Resolves(Job.Estimate e)
     {
         if (resolves is null) return;
@@ -357,7 +356,7 @@ public sealed class MeshWindow : Form
             // Ports with zero area are ignored, and the smallest remaining one is checked.
             var p = st.Ports.Where(x => x.AreaM2 > 0).OrderBy(x => x.AreaM2).FirstOrDefault();
             if (p is null) return;
-            var (d, round) = Narrow(p);  // die diameter when the port is one (§22.9)
+            var (d, round) = Narrow(p);  // die diameter when the port is one
             // Cells across = width / first-cut cell size. A 2.4 mm opening with 0.2 mm cells gives
             // 12.
             double across = d / e.CellM;
@@ -369,7 +368,7 @@ public sealed class MeshWindow : Form
     /// <summary>The narrowest the fluid gets across the port, in metres, and
     /// whether that is a full across (a round die) or the narrowest strip
     /// (a die passed tangentially gives an annulus). Falls back to the hole's
-    /// own diameter when its edges cannot be read (§22.9).</summary>
+    /// own diameter when its edges cannot be read.</summary>
     static (double d, bool round) Narrow(Study.Port p)
     {
         double a = p.AreaM2, P = 0;
@@ -397,9 +396,9 @@ public sealed class MeshWindow : Form
         return ((P - Math.Sqrt(disc)) / 4, false);               // tangential: narrowest strip
     }
 
-    /// <summary>"~12 cells across · 2.4 mm opening · Good" (§18.15).
+    /// <summary>"~12 cells across · 2.4 mm opening · Good".
     /// <paramref name="round"/> marks whether the opening is across (round) or
-    /// the narrowest it gets (development.md §22.9).</summary>
+    /// the narrowest it gets.</summary>
     void SetOpening(Card.Row r, string name, double d, double n, bool round = true)
     {
         string cells = "~" + Fmt.F(Math.Max(1, Math.Round(n)), "0") + " cells across";
@@ -427,7 +426,7 @@ public sealed class MeshWindow : Form
         Build();
     }
 
-    // ----- face 2a: generating (§18.15) ---------------------------------
+    // ----- face 2a: generating ---------------------------------
 
     void BuildGenerating(TableLayoutPanel g)
     {
@@ -467,7 +466,7 @@ public sealed class MeshWindow : Form
         var cancel = Card.Secondary("Cancel meshing");
         cancel.Click += (_, _) =>
         {
-            // Cancelled is not a failure (§19.8): back to the settings.
+            // Cancelled is not a failure: back to the settings.
             host.Cancel?.Invoke(job!);
             // Goes back to settings at once, without waiting for the poll to see the cancel.
             stage = "settings";
@@ -502,7 +501,7 @@ public sealed class MeshWindow : Form
             bar.Value = (int)Math.Round(1000 * Math.Min(1, Math.Max(r.Live ? 0.02 : 0, r.Overall)));
             var why = r.WaitReason ?? "";
             // The reason is on the line already: do not say it twice
-            // (development.md §18.15.9: one wait line, not two mechanisms).
+            // (one wait line, not two mechanisms).
             wait.Text = why.Length > 0 && r.Line.IndexOf(why, StringComparison.OrdinalIgnoreCase) < 0 ? why : "";
             if (steps is not null && r.Status == "running")
             {
@@ -542,7 +541,7 @@ public sealed class MeshWindow : Form
         }
     }
 
-    // ----- face 2b: the mesh's own proof (§18.15) ------------------------
+    // ----- face 2b: the mesh's own proof ------------------------
 
     void BuildReady(TableLayoutPanel g)
     {
@@ -594,7 +593,7 @@ public sealed class MeshWindow : Form
             Info.Attach(t.Add("Wall layers", Fmt.F(meanLayers.Value, "0.0") + " of " + wanted,
                 meanLayers >= wanted - 0.5 ? "Good" : meanLayers >= 1.5 ? "Partial" : "Too few").Item, "layers");
         // The first cut's cells across the smallest opening, so the
-        // engineer can judge the level (development.md §18.15).
+        // engineer can judge the level.
         Job.Estimate? e = null;
         try
         {
@@ -602,10 +601,10 @@ public sealed class MeshWindow : Form
             var fine = st?.Ports.Where(u => u.AreaM2 > 0).OrderBy(u => u.AreaM2).FirstOrDefault();
             if (fine is not null && st!.Type != FlowType.ExternalAuto && e.CellM > 0)
             {
-                var (d, round) = Narrow(fine);  // die diameter when the port is one (§22.9)
+                var (d, round) = Narrow(fine);  // die diameter when the port is one
                 SetOpening(t.Add("Smallest opening", ""), fine.Label?.Split(" (")[0] ?? "an opening", d, d / e.CellM, round);
             }
-            RunTime(t.Add("Run time", ""), e);   // step count, or "at most" (§22.3)
+            RunTime(t.Add("Run time", ""), e);   // step count, or "at most"
         }
         catch { }
         g.Controls.Add(t);
@@ -653,8 +652,7 @@ public sealed class MeshWindow : Form
                 int x = (int)Math.Round((legendBar.Width - 1) * (Math.Log(v) - Math.Log(sr[0])) / (Math.Log(sr[1]) - Math.Log(sr[0])));
                 e.Graphics.DrawLine(tick, x, Ui.Px(12) - Ui.Px(4), x, Ui.Px(12));
                 // "0.5", not "0.5 mm" or "0.5 in": the unit is in the
-                // cap, and the row is about leaving the bar readable
-                // (development.md §22.17, follow-up decisions.md §16).
+                // cap, and the row is about leaving the bar readable.
                 string s = Units.Show3(Q.SmallLength, v, us).Split(' ')[0];
                 var sz = TextRenderer.MeasureText(s, font);
                 // Centred on the tick but kept inside the bar.
