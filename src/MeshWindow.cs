@@ -204,13 +204,13 @@ public sealed class MeshWindow : Form
     }
 
     /// <summary>Target cells from 20 k to the hard cap: logarithmic in the slider.</summary>
-    static double T(long n) => 1000.0 * Math.Log(n / 20000.0) / Math.Log(Job.MaxCells / 20000.0);
+    static double SliderFor(long n) => 1000.0 * Math.Log(n / 20000.0) / Math.Log(Job.MaxCells / 20000.0);
 
     /// <summary>
-    /// The inverse of T. Slider 0 gives 20 000 cells and 1000 gives Job.MaxCells. 500 gives their
+    /// The inverse of SliderFor. Slider 0 gives 20 000 cells and 1000 gives Job.MaxCells. 500 gives their
     /// geometric mean, √(20 000 · MaxCells).
     /// </summary>
-    static long N(int t) => (long)Math.Round(20000.0 * Math.Pow(Job.MaxCells / 20000.0, t / 1000.0));
+    static long CellsFor(int t) => (long)Math.Round(20000.0 * Math.Pow(Job.MaxCells / 20000.0, t / 1000.0));
 
     // ----- face 1: the mesh settings, picked before meshing ----
 
@@ -228,7 +228,7 @@ public sealed class MeshWindow : Form
             var m = Job.Marks[i];
             // Marks above the cap are clamped to MaxCells so they pin the slider at its right end.
             // Setting Value raises ValueChanged, which recomputes the level and the estimate.
-            slider.Value = (int)Math.Max(0, Math.Min(1000, Math.Round(T(Math.Min(m.Cells, Job.MaxCells)))));
+            slider.Value = (int)Math.Max(0, Math.Min(1000, Math.Round(SliderFor(Math.Min(m.Cells, Job.MaxCells)))));
         };
         g.Controls.Add(seg);
 
@@ -237,10 +237,10 @@ public sealed class MeshWindow : Form
             Minimum = 0, Maximum = 1000, TickStyle = TickStyle.None, Width = Ui.Px(530),
             SmallChange = 5, LargeChange = 50, BackColor = Card.Bg, Margin = new Padding(0),
         };
-        // Clamped to 0–1000 because TrackBar.Value throws outside Minimum..Maximum, and T is
+        // Clamped to 0–1000 because TrackBar.Value throws outside Minimum..Maximum, and SliderFor is
         // negative below 20 000 cells. This is set before ValueChanged is hooked, so the estimate
         // is filled by the explicit call at the end.
-        slider.Value = (int)Math.Max(0, Math.Min(1000, Math.Round(T(Job.TargetCells(level)))));
+        slider.Value = (int)Math.Max(0, Math.Min(1000, Math.Round(SliderFor(Job.TargetCells(level)))));
         countL = new Label { AutoSize = true, Font = Card.F(10.5f, FontStyle.Bold), ForeColor = Card.Ink,
             Margin = new Padding(Ui.Px(8), Ui.Px(4), 0, 0) };
         var sliderLine = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 0, 0, Ui.Px(4)) };
@@ -286,7 +286,7 @@ public sealed class MeshWindow : Form
 
         slider.ValueChanged += (_, _) =>
         {
-            level = Job.LevelFor(N(slider.Value));
+            level = Job.LevelFor(CellsFor(slider.Value));
             UpdateEstimate();
         };
         UpdateEstimate();
@@ -731,7 +731,7 @@ public sealed class MeshWindow : Form
     public string SetCells(long n)
     {
         if (slider is null) return "not in settings";
-        slider.Value = (int)Math.Max(0, Math.Min(1000, Math.Round(T(n))));
+        slider.Value = (int)Math.Max(0, Math.Min(1000, Math.Round(SliderFor(n))));
         return Dump();
     }
 
