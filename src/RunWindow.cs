@@ -523,8 +523,8 @@ namespace Calsavel
                         "the flow does not go the way the set-up says: check which way the fans blow and the pressures at the openings");
                 }
                 // The pressure drop's own band, when there is one, sets the verdict.
-                var w0 = prec.ValueKind == System.Text.Json.JsonValueKind.Object && prec.TryGetProperty("bands_pct", out var bw) && bw.ValueKind == System.Text.Json.JsonValueKind.Object ? bw : default;
-                double? band = w0.ValueKind == System.Text.Json.JsonValueKind.Object && w0.TryGetProperty("Δp", out var bp) ? (double?)bp.GetDouble() : null;
+                var bands = prec.ValueKind == System.Text.Json.JsonValueKind.Object && prec.TryGetProperty("bands_pct", out var bw) && bw.ValueKind == System.Text.Json.JsonValueKind.Object ? bw : default;
+                double? band = bands.ValueKind == System.Text.Json.JsonValueKind.Object && bands.TryGetProperty("Δp", out var bp) ? (double?)bp.GetDouble() : null;
                 // A Δp band replaces both the basis text and the verdict. Examples: 0.8 gives
                 // Good, 2.5 gives Trends, 4 gives Not settled.
                 if (band is double b)
@@ -541,8 +541,8 @@ namespace Calsavel
                 else if (N(conv, "mean") is double mean)
                     resTable.Add(r.GoalName ?? "Key result", Fmt.Sig4(mean) + (r.GoalUnit != null ? " " + r.GoalUnit : ""), verdict, basis);
                 // The worst of the other watched quantities, when it stands out.
-                if (w0.ValueKind == System.Text.Json.JsonValueKind.Object
-                    && w0.EnumerateObject().Where(x => x.Name != "Δp" && x.Name != "Cd")
+                if (bands.ValueKind == System.Text.Json.JsonValueKind.Object
+                    && bands.EnumerateObject().Where(x => x.Name != "Δp" && x.Name != "Cd")
                         .OrderByDescending(x => x.Value.GetDouble()).FirstOrDefault() is var worst && worst.Value.ValueKind != System.Text.Json.JsonValueKind.Undefined
                     && worst.Value.GetDouble() > Math.Max(1, band ?? 0))
                 {
@@ -556,7 +556,7 @@ namespace Calsavel
                     && heat.TryGetProperty("hottest", out var hy) && hy.ValueKind == System.Text.Json.JsonValueKind.Object && N(hy, "T_max_c") is double T)
                 {
                     var lim = N(heat, "limit_c");
-                    double? hb = w0.ValueKind == System.Text.Json.JsonValueKind.Object && w0.TryGetProperty("T hot", out var th) ? (double?)th.GetDouble() : null;
+                    double? hb = bands.ValueKind == System.Text.Json.JsonValueKind.Object && bands.TryGetProperty("T hot", out var th) ? (double?)th.GetDouble() : null;
                     // A temperature limit decides the grade when there is one, without regard to
                     // the band. For example, T 85 with a limit of 80 gives "Over limit". Without a
                     // limit the band grades it with the same 1/3 cut-offs as above, and with
@@ -639,7 +639,7 @@ namespace Calsavel
                 var sd = N(t, "dp_sd_Pa");             // these two can be absent
                 var se95 = N(t, "dp_se95_Pa");
                 var passesAll = N(t, "passes");
-                var passesDone = N(t, "passes_planned");
+                var passesPlanned = N(t, "passes_planned");
                 var passesAvg = N(t, "passes_averaged");              // those behind the mean, after the start-up
                 if (mean != null)
                 {
@@ -669,7 +669,7 @@ namespace Calsavel
                     // grades "Few".
                     if (passesAll != null)
                         resTable.Add("Passes", Fmt.F(passesAll.Value, "0.0")
-                                + (passesDone != null ? " of " + Fmt.F(passesDone.Value, "0") : ""),
+                                + (passesPlanned != null ? " of " + Fmt.F(passesPlanned.Value, "0") : ""),
                             stUp ? "Start-up" : passesAvg != null && passesAvg.Value >= 1 ? "OK" : "Few",
                             stUp ? "still in the start-up (the first 2 passes are not averaged): a rough value"
                                  : passesAvg != null ? Fmt.F(passesAvg.Value, "0.0") + " averaged (after the first 2: the start-up)"
