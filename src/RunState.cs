@@ -434,11 +434,11 @@ public sealed class RunState
         string extra = "";
         // At least 12 samples, so each quarter has 3 or more.
         if (r.GoalV.Count >= 12) { int n = r.GoalV.Count / 4;
-            double slope = r.GoalV.Skip(r.GoalV.Count - 2 * n).Take(n).Average(), now = r.GoalV.Skip(r.GoalV.Count - n).Average();
+            double before = r.GoalV.Skip(r.GoalV.Count - 2 * n).Take(n).Average(), now = r.GoalV.Skip(r.GoalV.Count - n).Average();
             // Compares the average of the second-to-last quarter with the last quarter. With 40
             // samples averaging 100 and then 110, |110 − 100| / 110 ≈ 9 % is over 3 %, giving
             // "rises steeply".
-            if (Math.Abs(now) > 1e-12 && Math.Abs(now - slope) / Math.Abs(now) > 0.03) extra = $" {(r.GoalName == "Δp" ? "The pressure drop" : r.GoalName ?? "The result")} still {(now > slope ? "rises" : "falls")} steeply."; }
+            if (Math.Abs(now) > 1e-12 && Math.Abs(now - before) / Math.Abs(now) > 0.03) extra = $" {(r.GoalName == "Δp" ? "The pressure drop" : r.GoalName ?? "The result")} still {(now > before ? "rises" : "falls")} steeply."; }
         return $"Iteration {r.Iteration} of {r.Total}: the run is still in its start-up (judged from iteration {MinIt} on).{extra} Stopping now gives a rough value, not one to report. Stop anyway?";
     }
 
@@ -530,8 +530,8 @@ public sealed class RunState
                 case "stopped":
                     // Whether summary.json exists decides whether a stopped run has any result at
                     // all.
-                    bool state = File.Exists(Path.Combine(Folder ?? "", "results", "summary.json"));
-                    if (!state) return MeshKilled ? "Stopped during meshing · no result" : "Stopped before solving · no result";
+                    bool hasSummary = File.Exists(Path.Combine(Folder ?? "", "results", "summary.json"));
+                    if (!hasSummary) return MeshKilled ? "Stopped during meshing · no result" : "Stopped before solving · no result";
                     if (Transient && Passes is double pt)
                         return "Stopped by you after " + Fmt.F(pt, "0.0") + " passes · "
                             + (TSePct is double pct
