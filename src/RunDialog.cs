@@ -293,7 +293,7 @@ public static class RunDialog
         var where = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, Ui.Px(2), 0, Ui.Px(2)) };
         var wPc = new RadioButton { Text = "This PC", AutoSize = true, Checked = true };
         where.Controls.Add(wPc);
-        var wCloud = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, Ui.Px(2), 0, Ui.Px(2)) };
+        var flowRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, Ui.Px(2), 0, Ui.Px(2)) };
         var steady = new RadioButton { Text = "Steady", AutoSize = true, Checked = !sim.Transient };
         var trans = new RadioButton { Text = "Transient (changes in time)", AutoSize = true, Checked = sim.Transient };
         var why = new LinkLabel { Text = "Which one do I need?", AutoSize = true, Padding = new Padding(Ui.Px(8), 4, 0, 0) };
@@ -309,9 +309,9 @@ public static class RunDialog
             + "(a pole, a cylinder, a cable), a jet that flaps or pulses, or when you need peak or fluctuating loads or a shedding frequency. "
             + "It simulates a stretch of real time in small time steps and takes several times longer; the result is a mean plus the swing.",
             "Steady or transient?");
-        wCloud.Controls.AddRange(new Control[] { steady, trans });
+        flowRow.Controls.AddRange(new Control[] { steady, trans });
         left.Controls.Add(Info.Labelled(SL("Flow"), "steady"));
-        left.Controls.Add(wCloud);
+        left.Controls.Add(flowRow);
         var tRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, Ui.Px(2), 0, Ui.Px(2)) };
         var lenBox = new TextBox { Width = Ui.Px(70) };
         var lenErr = new Label { AutoSize = true, ForeColor = Ui.Amber, Padding = new Padding(4, 4, 0, 0) };
@@ -460,14 +460,14 @@ public static class RunDialog
             // A likely time is shown only for steady runs where it is at most 85 % of the maximum.
             // With Minutes 40, a LikelyMinutes of 30 shows "likely 30, at most 40", but 36 shows
             // only the maximum.
-            bool knowPause = !full.Transient && full.LikelyMinutes > 0 && full.LikelyMinutes <= 0.85 * full.Minutes;
-            rTime.Set(knowPause ? "likely " + Fmt.About(cases * full.LikelyMinutes) : Fmt.About(cases * full.Minutes), null, null,
+            bool showLikely = !full.Transient && full.LikelyMinutes > 0 && full.LikelyMinutes <= 0.85 * full.Minutes;
+            rTime.Set(showLikely ? "likely " + Fmt.About(cases * full.LikelyMinutes) : Fmt.About(cases * full.Minutes), null, null,
                 (cases > 1 ? $"{cases} cases, one after the other · " : "")
-                + (knowPause ? "at most " + Fmt.About(cases * full.Minutes) + " · stops when converged"
+                + (showLikely ? "at most " + Fmt.About(cases * full.Minutes) + " · stops when converged"
                 : (full.Transient ? Fmt.F(full.Iterations, "N0") + " time steps" : Fmt.F(full.Iterations, "N0") + " iterations")));
             rQuick.Set(Fmt.About(quick.Minutes), null, null, sim.Transient ? "Draft mesh, a tenth of the time (" + Ui.S(0.1 * sim.EndTime) + " s): checks the set-up"
                                                         : "Draft mesh, few iterations: checks the set-up before a long run");
-            if (runBtn != null) runBtn.Text = (cases > 1 ? $"Run {cases} cases" : runBase) + " · " + (knowPause ? Fmt.About(cases * full.LikelyMinutes) : Fmt.About(cases * full.Minutes));
+            if (runBtn != null) runBtn.Text = (cases > 1 ? $"Run {cases} cases" : runBase) + " · " + (showLikely ? Fmt.About(cases * full.LikelyMinutes) : Fmt.About(cases * full.Minutes));
             if (longNote != null)
             {
                 // passS is 0 for external flow, so the note never shows there.
