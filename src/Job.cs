@@ -274,7 +274,7 @@ public static class Job
         return null;
     }
 
-    private static readonly Dictionary<FlowType, int> likelyIt = new();
+    private static readonly Dictionary<FlowType, int> likelyItByType = new();
 
     /// <summary>The iterations a finished run reads in its own log, per kind of flow: the median
     /// of the ten most recent that auto-stopped, which is the number the Likely line is built on
@@ -284,7 +284,7 @@ public static class Job
     {
         // The value is cached per flow type for the life of the process, so runs that finish later
         // in the same session leave it unchanged.
-        if (likelyIt.TryGetValue(t, out var v)) return v;
+        if (likelyItByType.TryGetValue(t, out var v)) return v;
         var endAt = new List<(DateTime, int)>();
         try
         {
@@ -314,7 +314,7 @@ public static class Job
         var recent = endAt.OrderByDescending(x => x.Item1).Take(10).Select(x => x.Item2).OrderBy(x => x).ToList();
         // For example, sorted counts 280, 310, 420 give 310. A lone run of 250 gives 300.
         int n = recent.Count == 0 ? 500 : Math.Max(300, recent[recent.Count / 2]);
-        likelyIt[t] = n;
+        likelyItByType[t] = n;
         return n;
     }
 
@@ -613,7 +613,7 @@ public static class Job
             args += string.Format(inv, " --temp-ref {0:g} --pr {1:g}", fl.TempC, pr);
         // Only runs keep a copy of the design. Mesh jobs record null.
         object? designSave = meshOnly ? null : KeepDesign(doc, dir);        // geometry only, no computation
-        var car = new
+        var jobRecord = new
         {
             schema = 2, status = "queued", created_utc = DateTime.UtcNow.ToString("u"),
             plugin = "Calsavel add-in v" + AddInServer.Ver + " Beta",
@@ -658,7 +658,7 @@ public static class Job
         // job.json is written after the geometry and the design copy are in place. LastJobFolder
         // and Busy only look at folders that hold this file.
         Disk.WriteAllText(System.IO.Path.Combine(dir, "job.json"),
-            System.Text.Json.JsonSerializer.Serialize(car, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+            System.Text.Json.JsonSerializer.Serialize(jobRecord, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
         // A mesh job ends here, with no run folder, run record or entry in the study.
         if (meshOnly) return new JobState { Folder = dir, Submitted = DateTime.UtcNow.ToString("u") };
         System.IO.Directory.CreateDirectory(runFolder);
