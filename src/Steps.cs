@@ -72,8 +72,8 @@ public static class Steps
     public static ResultsWanted AllGoals(Study s)
     {
         bool anyForces = s.Solids.Count > 0;                                  // a body there, and that's a load path
-        bool anies = s.Inlets.Any() && s.Outlets.Any();                       // a flow to send through
-        return new ResultsWanted { Forces = anyForces, PressureDrop = anies || s.Type == FlowType.Internal, Pictures = true };
+        bool inletAndOutlet = s.Inlets.Any() && s.Outlets.Any();                       // a flow to send through
+        return new ResultsWanted { Forces = anyForces, PressureDrop = inletAndOutlet || s.Type == FlowType.Internal, Pictures = true };
     }
 
     /// <summary>
