@@ -403,10 +403,10 @@ public static class Exporter
       var i = new[] { idx[3 * t] - 1, idx[3 * t + 1] - 1, idx[3 * t + 2] - 1 };
       var v = i.Select (k => new[] { coords[3 * k] / 100.0, coords[3 * k + 1] / 100.0, coords[3 * k + 2] / 100.0 }).ToArray ();
       // keep the winding that agrees with Inventor's vertex normals, flip it otherwise
-      var invN = Normal (v[0], v[1], v[2]).n;
+      var triN = Normal (v[0], v[1], v[2]).n;
       // Dot of the triangle's own normal with the sum of Inventor's three vertex normals. A tie at
       // zero keeps the winding as it is.
-      double d = 0; for (int k = 0; k < 3; k++) d += invN[k] * (normals[3 * i[0] + k] + normals[3 * i[1] + k] + normals[3 * i[2] + k]);
+      double d = 0; for (int k = 0; k < 3; k++) d += triN[k] * (normals[3 * i[0] + k] + normals[3 * i[1] + k] + normals[3 * i[2] + k]);
       // Swapping the last two corners reverses the winding, so the facet normal agrees with the
       // face.
       tris.Add (d >= 0 ? v : [v[0], v[2], v[1]]);
