@@ -242,11 +242,11 @@ public static class Job
                          (sim.Transient ? 1.45 : 1.0) *
                          (st.Type == FlowType.Internal ? NativeInside : NativeAround) *
                          jointF * threadFit;
-        int likelyIt = sim.Transient | quick ? (int)iters
-                     : Math.Min((int)iters, jointHeat ? Math.Max(800, LikelyIterations(st.Type))
+        int likelyIt = sim.Transient | quick ? iters
+                     : Math.Min(iters, jointHeat ? Math.Max(800, LikelyIterations(st.Type))
                                                      : LikelyIterations(st.Type));
         // BgPerH grows as the grid gets finer: multiplier 1 gives 5, and 0.5 gives 10.
-        return new Estimate { CellM = cm, Cells = n, Iterations = (int)iters,
+        return new Estimate { CellM = cm, Cells = n, Iterations = iters,
             Minutes = minutes * iters, LikelyMinutes = minutes * likelyIt,
             Transient = sim.Transient, Fineness = fineness, Quick = quick,
             BgPerH = 5.0 / c, Target = target };         // how often to look at the background

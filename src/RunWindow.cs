@@ -121,7 +121,7 @@ namespace Calsavel
                     if (dw == null)
                     {
                         dw = app.UserInterfaceManager.DockableWindows.Add(clientId,
-                            "Calsavel.RunStatus", (string)"CalsavelCFD: run status");
+                            "Calsavel.RunStatus", "CalsavelCFD: run status");
                         // The pane hosts the same ui as the plain window would, so Build runs only
                         // once per ui whichever host shows it.
                         dw.AddChild(ui.Handle.ToInt64());
