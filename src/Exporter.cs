@@ -345,11 +345,10 @@ public static class Exporter
   /// <summary>One opening's row: where it is, its size, and what the user set on it.</summary>
   static Dictionary<string, object> PortMeta (Study.Port p, double[] centre, double[] inwardNormal, double D, double area)
   {
-    var m = new Dictionary<string, object> { ["name"] = p.Patch, ["label"] = p.Label, ["role"] = p.Role == Role.Inlet ? "inlet" : "outlet",
+    return new Dictionary<string, object> { ["name"] = p.Patch, ["label"] = p.Label, ["role"] = p.Role == Role.Inlet ? "inlet" : "outlet",
       ["centre"] = centre, ["normal"] = inwardNormal, ["D"] = D, ["area_m2"] = area,
       ["speed_m_s"] = p.Speed, ["pressure_pa"] = p.PressurePa, ["dir"] = p.Dir, ["side"] = p.Side, ["temp_c"] = p.TempC,
       ["fan_curve"] = p.FanCurve?.Select (x => new[] { x.q, x.dp }).ToArray (), ["total_pa"] = p.TotalPa, ["fan_linear"] = p.FanLinear };
-    return m;
   }
 
   /// <summary>The study's ports on their own, as ports.json.</summary>

@@ -174,7 +174,7 @@ public static class RunDialog
         // Where it runs: this PC, or a remote solver.
         string remote = Job.RemoteSolver();
         bool local = remote == null;
-        var cp = Cpu.Info(); int logic = cp.Item1;
+        int logic = Cpu.Info().Item1;
         // The cores shown are capped by the setting, by the logical count and by 12. With 16
         // logical cores and a setting of 32, this reads "12 of 16 · 4 left".
         int shown = System.Math.Min(System.Math.Min(UserSettings.Load().Cores, logic), 12);

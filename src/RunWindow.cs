@@ -757,9 +757,8 @@ namespace Calsavel
                 // A missing TSePct compares as false, so the button stays secondary.
                 if (r.TSePct < 1) Card.AsPrimary(goodBtn); else Card.AsSecondary(goodBtn);
             }
-            var mesh = showMeshBtn;
             runBtn2.Visible = inspectBtn.Visible = r.IsMesh && r.Status == "done";
-            mesh.Visible = runBtn2.Visible;
+            showMeshBtn.Visible = runBtn2.Visible;
             // Enter then means "Next: Run" on a finished mesh, and "Save" on a finished run
             // (below).
             if (r.IsMesh && r.Status == "done" && ui?.FindForm() is Form mf) mf.AcceptButton = runBtn2;
