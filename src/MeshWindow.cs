@@ -204,13 +204,13 @@ public sealed class MeshWindow : Form
     }
 
     /// <summary>Target cells from 20 k to the hard cap: logarithmic in the slider.</summary>
-    static double SliderFor(long n) => 1000.0 * Math.Log(n / 20000.0) / Math.Log(Job.MaxCells / 20000.0);
+    static double SliderFor(long n) => 1000.0 * Math.Log(n / (double)Job.MinCells) / Math.Log(Job.MaxCells / (double)Job.MinCells);
 
     /// <summary>
     /// The inverse of SliderFor. Slider 0 gives 20 000 cells and 1000 gives Job.MaxCells. 500 gives their
     /// geometric mean, √(20 000 · MaxCells).
     /// </summary>
-    static long CellsFor(int t) => (long)Math.Round(20000.0 * Math.Pow(Job.MaxCells / 20000.0, t / 1000.0));
+    static long CellsFor(int t) => (long)Math.Round(Job.MinCells * Math.Pow(Job.MaxCells / (double)Job.MinCells, t / 1000.0));
 
     // ----- face 1: the mesh settings, picked before meshing ----
 
@@ -257,7 +257,7 @@ public sealed class MeshWindow : Form
         resolves = tbl.Add("Smallest opening", "");
         levelR = tbl.Add("Level", "");
         limR = tbl.Add("Limits", "");
-        limR.Set(Fmt.F(20.0, "0") + " k – " + Fmt.F(Job.MaxCells / 1e6, "0.#") + " M cells",
+        limR.Set(Fmt.F(Job.MinCells / 1000.0, "0") + " k – " + Fmt.F(Job.MaxCells / 1e6, "0.#") + " M cells",
             note: Job.RemoteSolver() is not null ? "what the solver PC's memory allows" : "what this PC's memory allows");
         g.Controls.Add(tbl);
 
