@@ -47,7 +47,7 @@ public partial class AddInServer : ApplicationAddInServer
             var run = RunState.Read(active?.JobFolder);
             // Keeps the previous live state so the end-of-run branch below runs once, on the tick
             // where the run stops being live.
-            bool was = liveParts.Remove(doc);
+            bool wasLive = liveParts.Remove(doc);
             // Another part's live run no longer owns the run button: it is drawn afresh for this one.
             if (runLive && !run.Live) { shownRun = null; shownRunTip = null; shownState[4] = null; }
             runLive = run.Live;
@@ -122,7 +122,7 @@ public partial class AddInServer : ApplicationAddInServer
                     try { stepBtn[4].DescriptionText = tip; } catch { }
                 }
             }
-            else if (was)
+            else if (wasLive)
             {
                 // Clears the cached icon key and tip so the next run repaints both from scratch.
                 shownRun = null; shownRunTip = null; shownState[4] = null;
@@ -424,8 +424,8 @@ public partial class AddInServer : ApplicationAddInServer
                 () => preFace != null,
                 () => { try { if (app.ActiveDocument is PartDocument d) ClearOwn(d, true); } catch { } });
         // True only for internal flow with heat on. A failed read leaves it false.
-        bool internal_ = false; try { var flow = Store.ReadFlow(doc); internal_ = flow != null && flow.HeatOn && flow.Type == FlowType.Internal; } catch { }
-        faceBar.ShowFor(summary, roles.Count == 1 ? BoundaryColours.Preview(roles[0]) : BoundaryColours.Wall, at, internal_);
+        bool internalHeat = false; try { var flow = Store.ReadFlow(doc); internalHeat = flow != null && flow.HeatOn && flow.Type == FlowType.Internal; } catch { }
+        faceBar.ShowFor(summary, roles.Count == 1 ? BoundaryColours.Preview(roles[0]) : BoundaryColours.Wall, at, internalHeat);
     }
 
     void ClearOwn(PartDocument doc, bool marks)

@@ -37,9 +37,9 @@ public partial class AddInServer : ApplicationAddInServer
             try { MeshView.ClearIfStale(doc); }
             catch (Exception mx) { Log.Write($"mesh view: {mx.Message}"); }
             var steps = Steps.Evaluate(doc);
-            bool cased = Studies.HasAny(doc);
+            bool hasStudy = Studies.HasAny(doc);
             var (cue, cueName) = Steps.Next(steps);
-            if (cased && Tagger.Active == null && BoundaryWindow.Current == null)
+            if (hasStudy && Tagger.Active == null && BoundaryWindow.Current == null)
                 try
                 {
                     // Do not touch the status bar while an operation is talking to it.
@@ -58,14 +58,14 @@ public partial class AddInServer : ApplicationAddInServer
                 string state = steps[i].State;
                 // The "next:" prefix makes the suggested step a state of its own. So when the cue
                 // moves, both the old and new buttons get redrawn.
-                if (cased && i == cue && state != "done") state = "next:" + state;
+                if (hasStudy && i == cue && state != "done") state = "next:" + state;
                 string? summary = null;
-                string? doc_ = null;                 // the internal name a summary is stored under
-                try { doc_ = doc.InternalName; } catch { }
+                string? internalName = null;                 // the internal name a summary is stored under
+                try { internalName = doc.InternalName; } catch { }
                 // Summaries apply only to steps 1 to 4, and only when they were stored for this
                 // same document. The key is the active study id and the 1-based step number, e.g.
                 // "abc:2" for step 2.
-                if (cased && i <= 3 && StudyBrowser.SummaryDoc == doc_)
+                if (hasStudy && i <= 3 && StudyBrowser.SummaryDoc == internalName)
                 {
                     StudyBrowser.Summary.TryGetValue($"{Studies.ActiveId(doc)}:{i + 1}", out summary);
                 }
@@ -445,9 +445,9 @@ public partial class AddInServer : ApplicationAddInServer
             notes.Add($"'{Studies.PartName(doc)}' is not saved yet: its results go to Documents\\Calsavel\\Results. "
                 + "Save the part first to keep them beside it.");
         var levelName = Store.ReadMeshLevel(doc) ?? "Standard";
-        var (_, cells, how2) = Steps.CurrentMesh(doc, levelName);
+        var (_, cells, meshStatus) = Steps.CurrentMesh(doc, levelName);
         var estimate = RunDialog.Show(study, sim, levelName, suggested, notes,
-                                      how2 == "ok" ? cells : 0);
+                                      meshStatus == "ok" ? cells : 0);
         if (estimate == null) return;
         // The run length is stored before the save prompt, so it is kept even if the run goes no
         // further.

@@ -151,21 +151,21 @@ public partial class AddInServer
         public string PostEval(string js) => s.browser.OnUi(() =>
         {
             var t = PostWindow.TestEval(js);
-            var z = DateTime.Now.AddSeconds(20);
+            var deadline = DateTime.Now.AddSeconds(20);
             // The task is polled with DoEvents rather than waited on, because this runs on the UI
             // thread and a blocking wait would stop the messages the script may need to finish.
             // After 20 seconds the reply is "timeout" and the task is left running.
-            while (!t.IsCompleted && DateTime.Now < z) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            while (!t.IsCompleted && DateTime.Now < deadline) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
             return t.IsCompleted ? t.Result : "timeout";
         });
         public string PostLastView() => s.browser.OnUi(() => PostWindow.TestLastView());
         public string PostPicture(string path) => s.browser.OnUi(() =>
         {
             var t = PostWindow.TestPicture(path);
-            var z = DateTime.Now.AddSeconds(60);
+            var deadline = DateTime.Now.AddSeconds(60);
             // This uses the same polling as PostEval, with 60 seconds allowed. A faulted task is
             // reported by its first inner exception's message.
-            while (!t.IsCompleted && DateTime.Now < z) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            while (!t.IsCompleted && DateTime.Now < deadline) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
             if (!t.IsCompleted) return "timeout";
             return t.IsFaulted ? "error: " + t.Exception?.InnerException?.Message : t.Result;
         });

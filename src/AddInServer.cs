@@ -634,10 +634,10 @@ public partial class AddInServer : ApplicationAddInServer
         if (study.Type == FlowType.Internal)
         {
             // Keep the end within a 4–200 flow passes band; otherwise use the suggested end.
-            double mdot = Job.FlowPassS(study);
+            double flowPass = Job.FlowPassS(study);
             // Example: with a flow pass of 0.5 s, an end time between 2 s and 100 s is kept;
             // anything outside that range is replaced by the suggested end.
-            if (sim.EndTime > 200 * mdot || sim.EndTime < 4 * mdot)
+            if (sim.EndTime > 200 * flowPass || sim.EndTime < 4 * flowPass)
                 sim.EndTime = Job.SuggestedEndS(study);
         }
 
