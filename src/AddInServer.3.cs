@@ -51,7 +51,7 @@ public partial class AddInServer : ApplicationAddInServer
                 }
                 catch { }
             try { browser.Refresh(doc); } catch { }
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < StepMarkCount; i++)
             {
                 // Index 4 is the fifth button. Its state is left untouched while a run is live.
                 if (i == 4 && runLive) continue; // the live run window owns this step

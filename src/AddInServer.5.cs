@@ -218,8 +218,7 @@ namespace Calsavel
         }
 
         /// <summary>
-        /// shownState is sized with a literal 6 and Tips has six entries; both must change together
-        /// with this count.
+        /// Tips has six entries; it must change together with this count.
         /// </summary>
         private const int StepMarkCount = 6;
         private readonly ButtonDefinition[] stepBtn = new ButtonDefinition[StepMarkCount];
@@ -229,7 +228,7 @@ namespace Calsavel
             new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
         private List<string> menuBnd = new List<string>();
         /// <summary>Last state each step mark was given.</summary>
-        private readonly string[] shownState = new string[6];
+        private readonly string[] shownState = new string[StepMarkCount];
         private readonly List<(ButtonDefinition def, Func<int, object> fn)> iconFns =
             new List<(ButtonDefinition def, Func<int, object> fn)>();
         private int browserWas = -1;

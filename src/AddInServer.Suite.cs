@@ -17,7 +17,7 @@ public partial class AddInServer
             // Each level shows its target cell count, its text and the cell count Job.Make
             // estimates from the current analysis and the stored settings, with defaults when none
             // are stored.
-            return $"min {20000L} · max {Job.MaxCells} · " +
+            return $"min {Job.MinCells} · max {Job.MaxCells} · " +
                 string.Join(", ", new[] { "Draft", "Standard", "Fine", "350k", "1.2M", "5k" }.Select(l =>
                     $"{l}→{Job.TargetCells(l)} ({Job.LevelText(l)}, est {Job.Make(Study.Analyse(Doc), Store.ReadSim(Doc) ?? new SimSettings(), l, false).Cells})"));
         }

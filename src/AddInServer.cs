@@ -415,7 +415,7 @@ public partial class AddInServer : ApplicationAddInServer
             ours = (long)(Job.MaxCells / 2.5);   // the fine step must keep its headroom
         // Below 50,000 cells the coarse mesh would fall under 20,000, so the base is raised to
         // 50,000. That gives 20,000 · 50,000 · 125,000.
-        if (ours / 2.5 < 20_000) ours = 50_000;  // and the coarse step is not too little to mean anything
+        if (ours / 2.5 < Job.MinCells) ours = 50_000;  // and the coarse step is not too little to mean anything
 
         // These are level names, not cell counts. E.g. 400,000 asks LevelFor for 160,000, 400,000
         // and 1,000,000, and each estimate's cells then come from its level.
@@ -511,7 +511,7 @@ public partial class AddInServer : ApplicationAddInServer
         // The finer target is capped at MaxCells and the coarser one floored at 20,000. E.g.
         // 400,000 cells give 160,000 coarser or 1,000,000 finer, while 30,000 cells give 20,000
         // and not 12,000.
-        long target = finer ? (long)Math.Min(Job.MaxCells, ours * 2.5) : (long)Math.Max(20_000, ours / 2.5);
+        long target = finer ? (long)Math.Min(Job.MaxCells, ours * 2.5) : (long)Math.Max(Job.MinCells, ours / 2.5);
 
         var vsim = new SimSettings
         {
