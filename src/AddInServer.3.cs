@@ -111,7 +111,7 @@ public partial class AddInServer : ApplicationAddInServer
         else if (n.Kind == "licence")
             Guard(() =>
             {
-                Licence.Show((string?)null);
+                Licence.Show(null);
                 browser!.Refresh(doc);
             });
         else if (n.Kind == "bnd")

@@ -399,7 +399,7 @@ public partial class AddInServer : ApplicationAddInServer
                     fs.SunDate = date; fs.SunTime = time; fs.SunTz = tz;
                     fs.SunLat = lat; fs.SunLon = lon; fs.SunG = g;
                     // -273 or below means no room temperature: -300 stores null, 20 stores 20.
-                    fs.RoomC = roomC <= -273 ? null : (double?)roomC;
+                    fs.RoomC = roomC <= -273 ? null : roomC;
                     Store.WriteFlow(Doc, fs);
                     return 0;
                 });
@@ -417,7 +417,7 @@ public partial class AddInServer : ApplicationAddInServer
                     var fs = Store.ReadFlow(Doc) ?? new FlowSettings { Type = FlowType.Internal };
                     fs.HeatOn = on; fs.Gravity = gravity; fs.Radiation = radiation;
                     // zero or below clears the limit, e.g. 0 stores null, 80 stores 80.
-                    fs.LimitC = limitC <= 0 ? null : (double?)limitC;
+                    fs.LimitC = limitC <= 0 ? null : limitC;
                     Store.WriteFlow(Doc, fs);
                     return 0;
                 });
@@ -436,7 +436,7 @@ public partial class AddInServer : ApplicationAddInServer
                 {
                     // always writes a wall tag over whatever the face had; an empty preset and a
                     // taC of -273 or below are stored as null.
-                    Roles.Write(f, new Roles.Tag { Role = Role.Wall, Kind = kind, Value = value, Preset = string.IsNullOrEmpty(preset) ? null : preset, TaC = taC <= -273 ? null : (double?)taC });
+                    Roles.Write(f, new Roles.Tag { Role = Role.Wall, Kind = kind, Value = value, Preset = string.IsNullOrEmpty(preset) ? null : preset, TaC = taC <= -273 ? null : taC });
                     return 0;
                 });
                 s.Refresh();

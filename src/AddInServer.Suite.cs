@@ -266,7 +266,7 @@ public partial class AddInServer
                 var t = Roles.Read(f);
                 if (t == null || t.Role != Role.Inlet) return "not an inlet";
                 // NaN clears the face's temperature.
-                t.TempC = double.IsNaN(c) ? (double?)null : c;
+                t.TempC = double.IsNaN(c) ? null : c;
                 s.Tx(Doc, "inlet temperature", () => { Roles.Write(f, t); Roles.SetGroup(f, Roles.NewGroupId()); return 0; });
                 return "ok " + Roles.Read(f).TempC;
             });
