@@ -270,9 +270,8 @@ public partial class AddInServer : ApplicationAddInServer
         try
         {
             if (!InCalsavel()) return;
-            int n = FaceCount(sel);
             // With faces already selected, the menu face is cleared so the selection wins.
-            menuFace = n == 0 ? preFace : null;
+            menuFace = FaceCount(sel) == 0 ? preFace : null;
         }
         catch { }
     }

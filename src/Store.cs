@@ -110,7 +110,7 @@ public static class Store
         if (d == null || d.Count == 0) return null;
         // Only the exact text "SlipSymmetry" gives a slip boundary. Anything else, a missing key
         // included, reads as a no-slip wall, and an unknown role reads as Unclassified.
-        var t = new BodyTag
+        return new BodyTag
         {
             Role     = System.Enum.TryParse<BodyRole>(d.GetValueOrDefault("role", ""), out var r) ? r : BodyRole.Unclassified,
             Medium   = d.GetValueOrDefault("medium", ""),
@@ -134,7 +134,6 @@ public static class Store
             OutsidePreset = d.GetValueOrDefault("outsidePreset", ""),
             ContactR = D(d, "contactR", 0), CoatMm = D(d, "coatMm", 0), CoatK = D(d, "coatK", 0),
         };
-        return t;
     }
 
     /// <summary>Rewrites the body's set for the active study.</summary>
