@@ -111,7 +111,7 @@ public partial class AddInServer : ApplicationAddInServer
         else if (n.Kind == "licence")
             Guard(() =>
             {
-                Licence.Show(null);
+                Licence.Show((string?)null);
                 browser!.Refresh(doc);
             });
         else if (n.Kind == "bnd")
