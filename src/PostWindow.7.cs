@@ -73,7 +73,7 @@ void SendGeometry()
         int segments = 0, tris = 0;
         foreach (var body in bodies)
         {
-            // By 49: only the wire the surfaces were built from, every sheet edge.
+            // Only the wire the surfaces were built from, every sheet edge.
             foreach (Edge e in body.Edges)
             {
                 try
@@ -98,7 +98,7 @@ void SendGeometry()
                 }
                 catch { }
             }
-            // 43: the faces themselves, triangulated by Inventor's own facets, for
+            // The faces themselves, triangulated by Inventor's own facets, for
             //     the view and the cut's cap, with a normal at each vertex.
             foreach (Face face in body.Faces)
             {
@@ -127,7 +127,7 @@ void SendGeometry()
                 catch (Exception fe) { Log.Write("geometry facets: " + fe.Message); }
             }
         }
-        // 48: work planes and axes, from the part's own feature list: every visible
+        // Work planes and axes, from the part's own feature list: every visible
         // plane and every axis, bar the coordinate system's three planes / three axes.
         var feat = new StringBuilder();
         try
@@ -171,7 +171,7 @@ void SendGeometry()
         // Integer division: under 1024 characters shows as 0 kB.
         GeometryResult = $"{segments} segments, {tris} triangles, {js.Length / 1024} kB, {sw.ElapsedMilliseconds} ms";
         Log.Write("geometry: " + GeometryResult);
-        // 48: sent only once the page has reported ready.
+        // Sent only once the page has reported ready.
             _ = SendGeometryJs(js);
     }
     catch (Exception ex)
