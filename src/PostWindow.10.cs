@@ -14,7 +14,7 @@ namespace Calsavel
         #region The page
 
         /// <summary>Sizing of the request page: the brief grows with its text, the chips take what they need.</summary>
-        private sealed partial class td
+        private sealed partial class RequestPageLayout
         {
             internal void LayoutPage(object s, LayoutEventArgs e)
             {
@@ -25,7 +25,7 @@ namespace Calsavel
                     int width = Math.Max(Ui.Px(200), rep.ClientSize.Width - rep.Padding.Horizontal);
                     int cols = width < Ui.Px(600) ? 2 : 4;
                     if (cols != chipCols && chipRows.Count > 0)
-                        dvc(cols);
+                        LayOutChips(cols);
                     TextBox brief = window.brief;
                     Size text = TextRenderer.MeasureText(brief.Text + "W", brief.Font, new Size(Math.Max(50, width - Ui.Px(8)), 0), TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl);
                     int lines = Math.Max(3, Math.Min(10, text.Height / Math.Max(1, brief.Font.Height) + 1));
@@ -104,7 +104,7 @@ namespace Calsavel
         {
             public string key;
             public CheckBox box;
-            public td page;
+            public RequestPageLayout page;
 
             internal void Checked(object s, EventArgs e)
             {
@@ -269,7 +269,7 @@ namespace Calsavel
         }
 
         /// <summary>The result card, the views and the tray.</summary>
-        private sealed partial class uk
+        private sealed partial class StageHandlers
         {
             public PostWindow window;
             public TableLayoutPanel r1;

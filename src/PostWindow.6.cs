@@ -60,7 +60,7 @@ public sealed partial class PostWindow : Form
         r1.Controls.Add(qualityHost);
 
         r1.Controls.Add(NextBar("Next: Explore and pick the report's pictures ›", 1));
-        r1.Layout += new uk { window = this, r1 = r1 }.FitResult;
+        r1.Layout += new StageHandlers { window = this, r1 = r1 }.FitResult;
         resultPage.Controls.Add(r1);
 
         // ---------- Page ② Explore: the cut and the views of the study ----------
@@ -193,7 +193,7 @@ public sealed partial class PostWindow : Form
         report.Controls.Add(NextBar("Next: Arrange the report ›", 2));
 
         explorePage.Controls.Add(report);
-        new uk { window = this }.FitExplore(report);
+        new StageHandlers { window = this }.FitExplore(report);
 
         // ---------- The report's figures: what to add, in which order, with which caption ----------
         var side = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(Ui.Px(6)) };
@@ -281,7 +281,7 @@ public sealed partial class PostWindow : Form
             Text = "The figures are made from these views when you click Make it in ④, in this order, with these captions; the writing follows the outline." });
         side.Controls.Add(NextBar("Next: Make the report ›", 3));
         trayPage.Controls.Add(side);
-        new uk { window = this }.FitExplore(side);
+        new StageHandlers { window = this }.FitExplore(side);
 
         reportPage.Text = StageNames[3];
 

@@ -145,7 +145,7 @@ public sealed partial class PostWindow : Form
         Control stages = StageHost();
 
         // ---- ④: the request (brief, chips, files), the button, and what was made so far
-        var page = new td { window = this };
+        var page = new RequestPageLayout { window = this };
         var rep = page.rep = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, AutoScroll = true, Padding = new Padding(Ui.Px(8)) };
         rep.RowStyles.Add(new RowStyle(SizeType.AutoSize));              // what the report is made from
         rep.RowStyles.Add(new RowStyle(SizeType.Absolute, Ui.Px(60)));   // the brief, as high as its text
@@ -266,7 +266,7 @@ public sealed partial class PostWindow : Form
             try { Poll(); }
             catch (Exception ex) { Log.Write("post poll: " + ex.Message); }
         };
-        FormClosed += new uk { window = this }.Closed;
+        FormClosed += new StageHandlers { window = this }.Closed;
         FormClosed += (_, _) =>
         {
             timer.Stop(); timer.Dispose();
@@ -396,7 +396,7 @@ public sealed partial class PostWindow : Form
     }
 
     /// <summary>Sizing of the request page: the closure's own state.</summary>
-    private sealed partial class td
+    private sealed partial class RequestPageLayout
     {
         internal PostWindow window;
         internal TableLayoutPanel rep, chips;
@@ -410,7 +410,7 @@ public sealed partial class PostWindow : Form
         double frac => window.splitFrac;
 
         /// <summary>Lay the chips out in cols columns, a row of them per kind.</summary>
-        internal void dvc(int cols)
+        internal void LayOutChips(int cols)
         {
             chipCols = cols;
             chips.SuspendLayout();
