@@ -49,11 +49,11 @@ public sealed partial class PostWindow : Form
                 // implies, scaled by lo/Cd and hi/Cd. Example: 10 N at Cd 0.50 with lo 0.45 and hi
                 // 0.55 gives 9 – 11 N. A "hi" is assumed whenever "lo" is present. Cd 0 falls back
                 // to the single value.
-                var dragV = !headlineScale || cd == 0 ? Dv(dragN) : Fmt.Sig4(Units.Out(Q.Force, dragN * Num(cv, "lo")!.Value / cd, us)) + " – " + Dv(dragN * Num(cv, "hi")!.Value / cd);
+                var dragV = !headlineScale || cd == 0 ? ForceText(dragN) : Fmt.Sig4(Units.Out(Q.Force, dragN * Num(cv, "lo")!.Value / cd, us)) + " – " + ForceText(dragN * Num(cv, "hi")!.Value / cd);
                 var dragS = !us ? null : !headlineScale || cd == 0 ? Fmt.Sig4(dragN) + " N" : Fmt.Sig4(dragN * Num(cv, "lo")!.Value / cd) + " – " + Fmt.Sig4(dragN * Num(cv, "hi")!.Value / cd) + " N";
-                Tile("Drag", dragV, dragS, Detail(Fresh("Cd"), "drag_N"));
-                Tile("Cd", headlineScale ? Fmt.Sig4(Num(cv, "lo")) + " – " + Fmt.Sig4(Num(cv, "hi")) : Fmt.Sig4(cd), null, Detail(Fresh("Cd"), "Cd"));
-                Tile("Lift", Dv(Num(fEl.Value, "lift_N") ?? 0), us ? Fmt.Sig4(Num(fEl.Value, "lift_N") ?? 0) + " N" : null);
+                Tile("Drag", dragV, dragS, Detail(ConvergenceText("Cd"), "drag_N"));
+                Tile("Cd", headlineScale ? Fmt.Sig4(Num(cv, "lo")) + " – " + Fmt.Sig4(Num(cv, "hi")) : Fmt.Sig4(cd), null, Detail(ConvergenceText("Cd"), "Cd"));
+                Tile("Lift", ForceText(Num(fEl.Value, "lift_N") ?? 0), us ? Fmt.Sig4(Num(fEl.Value, "lift_N") ?? 0) + " N" : null);
                 // Only the first entry under "forces" gets tiles.
                 break;
             }
@@ -77,7 +77,7 @@ public sealed partial class PostWindow : Form
                     avgDetail = "time average";
                 else
                     avgDetail = "rough: stopped in the start-up";
-            var dpDetail = avgDetail ?? Detail(Fresh("Δp"), "dp_total_Pa");
+            var dpDetail = avgDetail ?? Detail(ConvergenceText("Δp"), "dp_total_Pa");
             // The digit count comes from the detail's percent and is reused for K, so both tiles
             // show the same precision.
             int dpDigits = Fmt.DigitsFor(PctOf(dpDetail));
@@ -93,7 +93,7 @@ public sealed partial class PostWindow : Form
                 var kvVal = us ? Fmt.SigN(Num(pd, "cv") ?? kv0 * 1.156, 3) : Fmt.SigN(kv0, 3) + " m³/h";
                 var kvUnit = us ? "Kv " + Fmt.SigN(kv0, 3) + " m³/h" : "Cv " + Fmt.SigN(Num(pd, "cv") ?? kv0 * 1.156, 3);
                 Tile(us ? "Cv (flow coefficient)" : "Kv (flow coefficient)", kvVal, kvUnit,
-                    Detail(Fresh("Δp"), "kv_m3_h"),
+                    Detail(ConvergenceText("Δp"), "kv_m3_h"),
                     "the flow at 1 bar drop, from this run's flow and total-pressure drop", kind: "kv");
             }
             // The loss coefficient, with the velocity it's measured at — so two different runs say what each used.
@@ -118,10 +118,10 @@ public sealed partial class PostWindow : Form
             // From Δp = K·½ρv², v = √(2Δp/(ρK)). Example: 120 Pa, ρ 1.2 and K 2 give v = √100 = 10
             // m/s. Without K or a density the text names no velocity.
             var kFrom = kTotal > 0 && rhoA > 0 ? "at v = " + Units.Show(Q.Speed, Math.Sqrt(2 * totalPa / (rhoA * kTotal)), us) + ", the mean inlet velocity" : "at the mean inlet velocity";
-            Tile("Loss coefficient K", Fmt.SigN(kTotal, dpDigits), null, Detail(Fresh("Δp"), "K_total"), kFrom, kind: "K");
+            Tile("Loss coefficient K", Fmt.SigN(kTotal, dpDigits), null, Detail(ConvergenceText("Δp"), "K_total"), kFrom, kind: "K");
 
             double? massBal = hasPrec && prec.TryGetProperty("mass_balance_pct", out var mb) && mb.ValueKind == JsonValueKind.Number ? mb.GetDouble() : null;
-            var flowDetail = Fresh("flow total") ?? Fresh("flow *");
+            var flowDetail = ConvergenceText("flow total") ?? ConvergenceText("flow *");
             int flDigits = Fmt.DigitsFor(PctOf(flowDetail));
             Tile("Flow rate",
                 us ? Fmt.SigN(Units.Out(Q.FlowRate, flowM3, true), flDigits) + " " + Units.Unit(Q.FlowRate, true) : Fmt.SigN(flowM3 * 1000, flDigits) + " l/s",
@@ -210,9 +210,9 @@ public sealed partial class PostWindow : Form
             if (heat.TryGetProperty("hottest", out var hot2) && hot2.ValueKind == JsonValueKind.Object && Num(hot2, "T_max_c") is {} tmax)
             {
                 bool over = Num(heat, "limit_c") is {} limA && tmax > limA;
-                Tile("Hottest: " + hot2.GetProperty("label").GetString(), Dt(tmax), null, hotBand != null ? "± " + Fd(hotBand.Value, 2) : null, "its mean " + Dt(Num(hot2, "T_avg_c") ?? tmax) + " · ambient " + Dt(tAmb), "hottest", warn: over);
+                Tile("Hottest: " + hot2.GetProperty("label").GetString(), TemperatureText(tmax), null, hotBand != null ? "± " + DeltaText(hotBand.Value, 2) : null, "its mean " + TemperatureText(Num(hot2, "T_avg_c") ?? tmax) + " · ambient " + TemperatureText(tAmb), "hottest", warn: over);
                 if (Num(heat, "limit_c") is {} lim)
-                    Tile("Margin to your limit", over ? Fd(tmax - lim, 3) + " over" : Fd(lim - tmax, 3), null, null, "limit " + Dt(lim), warn: over);
+                    Tile("Margin to your limit", over ? DeltaText(tmax - lim, 3) + " over" : DeltaText(lim - tmax, 3), null, null, "limit " + TemperatureText(lim), warn: over);
             }
             // Every face's own temperature (the Max row already states the worst one): its value and its share of the heating.
             if (heat.TryGetProperty("faces", out var faces) && faces.ValueKind == JsonValueKind.Array)
@@ -224,10 +224,10 @@ public sealed partial class PostWindow : Form
                     foreach (var face in own.Take(5))
                     {
                         var label = "  " + face.GetProperty("label").GetString();
-                        var val = Num(face, "T_max_c") is {} tfh ? Dt(tfh) : "–";
+                        var val = Num(face, "T_max_c") is {} tfh ? TemperatureText(tfh) : "–";
                         var heatBit = Num(face, "heat_W") is {} qW ? "gives " + Fmt.SigN(qW, 3) + " W" : "";
-                        var meanBit = Num(face, "T_avg_c") is {} tavg ? " · mean " + Dt(tavg) : "";
-                        Tile(label, val, null, null, heatBit + meanBit + Fr(face));
+                        var meanBit = Num(face, "T_avg_c") is {} tavg ? " · mean " + TemperatureText(tavg) : "";
+                        Tile(label, val, null, null, heatBit + meanBit + FilmText(face));
                     }
             }
             // Every solid's hottest point: each part fails at its own temperature, so each gets its own answer.
@@ -237,14 +237,14 @@ public sealed partial class PostWindow : Form
                 {
                     var slMat = sl.TryGetProperty("material", out var slm) && slm.ValueKind == JsonValueKind.String ? slm.GetString() : null;
                     var label = "  " + sl.GetProperty("label").GetString();
-                    var val = Num(sl, "T_max_c") is { } tp ? Dt(tp) : "–";
+                    var val = Num(sl, "T_max_c") is { } tp ? TemperatureText(tp) : "–";
                     // The room figure adds any sun the solid takes in. Example: 10 W to the room
                     // plus 2 W of sun reads "12 W to the room (2 W sun taken in)".
                     Tile(label, val, null, null,
-                         (Num(sl, "T_avg_c") is { } ta ? "mean " + Dt(ta) : "") +
-                         (Num(sl, "T_surface_c") is { } ts ? " · surface " + Dt(ts) : "") +
+                         (Num(sl, "T_avg_c") is { } ta ? "mean " + TemperatureText(ta) : "") +
+                         (Num(sl, "T_surface_c") is { } ts ? " · surface " + TemperatureText(ts) : "") +
                          (Num(sl, "power_W") is { } pw && pw > 0 ? " · makes " + Fmt.SigN(pw, 3) + " W" : "") +
-                         (Num(sl, "heat_W") is { } hw ? " · " + Fmt.SigN(hw, 3) + " W to the fluid" : "") + Fr(sl) +
+                         (Num(sl, "heat_W") is { } hw ? " · " + Fmt.SigN(hw, 3) + " W to the fluid" : "") + FilmText(sl) +
                          (Num(sl, "to_room_W") is { } rw2 ? " · " + Fmt.SigN(rw2 + (Num(sl, "sun_W") ?? 0), 3) + " W to the room" + (Num(sl, "sun_W") is { } swh && swh > 0 ? " (" + Fmt.SigN(swh, 3) + " W sun taken in)" : "") : "") +
                          (slMat != null ? " · " + slMat : ""),
                          "material");
@@ -258,12 +258,12 @@ public sealed partial class PostWindow : Form
                 {
                     var olabel = op.TryGetProperty("label", out var olv) && olv.ValueKind == JsonValueKind.String ? olv.GetString()! : "Outlet";
                     var mixLo = Num(op, "T_lo_c"); var mixHi = Num(op, "T_hi_c");
-                    var mixTxt = mixLo is { } mlo && mixHi is { } mhi ? Dt(mlo) + " to " + Dt(mhi) + " across it" : "flow-weighted";
+                    var mixTxt = mixLo is { } mlo && mixHi is { } mhi ? TemperatureText(mlo) + " to " + TemperatureText(mhi) + " across it" : "flow-weighted";
                     var mixDeg = Num(op, "mixing") is { } mx ? " · mixing " + Fmt.F(mx, "0.00") + " (1 = even)" : "";
-                    var mixFin = mixTxt + mixDeg + " · comes in at " + Dt(Num(heat, "T_in_c") ?? tAmb);
+                    var mixFin = mixTxt + mixDeg + " · comes in at " + TemperatureText(Num(heat, "T_in_c") ?? tAmb);
                     // T_c must be present on every open outlet, because .Value on a missing number
                     // throws.
-                    Tile(open.Count > 1 ? olabel + ": leaves at" : "The fluid leaves at", Dt(Num(op, "T_c")!.Value), null, null, mixFin, "outletMix");
+                    Tile(open.Count > 1 ? olabel + ": leaves at" : "The fluid leaves at", TemperatureText(Num(op, "T_c")!.Value), null, null, mixFin, "outletMix");
                 }
 
                 // Shown only with gravity on and an outflow above zero. Multiplying kg/s by 1000

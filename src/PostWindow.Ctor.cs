@@ -286,17 +286,17 @@ public sealed partial class PostWindow : Form
     ResultFormat Rf => new() { hasPrec = hasPrec, prec = prec, meshU = meshU, us = us, window = this, r = run };
 
     /// <summary>A temperature in the part's units.</summary>
-    string Dt(double c) => Rf.TemperatureText(c);
+    string TemperatureText(double c) => Rf.TemperatureText(c);
     /// <summary>A temperature difference in K or °F, with d significant digits.</summary>
-    string Fd(double k, int d = 2) => Rf.DeltaText(k, d);
+    string DeltaText(double k, int d = 2) => Rf.DeltaText(k, d);
     /// <summary>" · h …" for a face or a solid that states its film coefficient.</summary>
-    string Fr(JsonElement x) => Rf.FilmText(x);
+    string FilmText(JsonElement x) => Rf.FilmText(x);
     /// <summary>A force in the part's units.</summary>
-    string Dv(double si) => Rf.ForceText(si);
+    string ForceText(double si) => Rf.ForceText(si);
     /// <summary>The convergence band and this mesh's uncertainty, as one text; null: neither.</summary>
     string Detail(string conv, string meshKey) => Rf.UncertaintyText(conv, meshKey);
     /// <summary>The widest convergence band among the keys (a trailing * matches a prefix).</summary>
-    string Fresh(params string[] keys) => Rf.ConvergenceText(keys);
+    string ConvergenceText(params string[] keys) => Rf.ConvergenceText(keys);
     /// <summary>A link clicked on the study quality page: its action on this run.</summary>
     void QualityLink(string action, RunInfo r) => new ResultFormat { window = this, r = r }.RunAction(action);
 
