@@ -320,9 +320,9 @@ namespace Calsavel
             if (current != null && !current.IsDisposed && current.doc == doc)
             { current.Load(jobFolder); current.Activate(); return; }
             try { current?.Close(); } catch { }
-            var us = UserSettings.Load();
+            var settings = UserSettings.Load();
             // The opt-in is asked once. The answer is saved, so "ask" is not seen again.
-            if (us.AiReports == "ask") { us.AiReports = OptIn() ? "yes" : "no"; us.Save(); }
+            if (settings.AiReports == "ask") { settings.AiReports = OptIn() ? "yes" : "no"; settings.Save(); }
             current = new PostWindow(app, doc);
             current.Load(jobFolder);
             current.Show(Ui.Owner);

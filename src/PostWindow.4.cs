@@ -12,10 +12,10 @@ public sealed partial class PostWindow : Form
         try { using var d = JsonDocument.Parse(File.ReadAllText(Path.Combine(ResDir, "summary.json"))); j = d.RootElement.Clone(); }
         catch { head.Text = "The results of this run could not be read."; return; }
         // The unsteady-flow video only means something for a run in flow-time mode.
-        var hasTransient2 = j.TryGetProperty("transient", out var _tr2) && _tr2.ValueKind == JsonValueKind.Object;
+        var hasTransient = j.TryGetProperty("transient", out var tr) && tr.ValueKind == JsonValueKind.Object;
         // Hiding the video chip also unticks it, so a run without a transient object can't keep a
         // ticked, invisible video.
-        foreach (var c in chipButtons) if (c.Text == "Flow in time video") { c.Visible = hasTransient2; if (!hasTransient2) c.Checked = false; tip.SetToolTip(c, hasTransient2 ? "The flow on the plane along the part at each saved time, with the time and the passes in the corner." + (j.TryGetProperty("notes", out var tn) && tn.ToString().Contains("hardly changes in time") ? " This flow is steady in time: the frames will look alike." : "") : ""); }
+        foreach (var c in chipButtons) if (c.Text == "Flow in time video") { c.Visible = hasTransient; if (!hasTransient) c.Checked = false; tip.SetToolTip(c, hasTransient ? "The flow on the plane along the part at each saved time, with the time and the passes in the corner." + (j.TryGetProperty("notes", out var tn) && tn.ToString().Contains("hardly changes in time") ? " This flow is steady in time: the frames will look alike." : "") : ""); }
 
         head.Text = j.TryGetProperty("headline", out var hl) ? hl.GetString() : "Result";
         head.Text = UsHeadline(head.Text);

@@ -64,16 +64,16 @@ public sealed partial class PostWindow : Form
         resultPage.Controls.Add(r1);
 
         // ---------- Page ② Explore: the cut and the views of the study ----------
-        var report = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(Ui.Px(6)) };
+        var explore = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(Ui.Px(6)) };
         for (var i = 0; i < 7; i++)
-            report.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        report.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        report.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        report.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            explore.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        explore.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        explore.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        explore.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
         var explTitle = new Label { AutoSize = true, Font = new Font("Segoe UI", 9.5f),
             Text = "Turn, cut and colour the 3D view, then ＋ Add this view to the report." };
-        report.Controls.Add(Info.Labelled(explTitle, "explore"));
+        explore.Controls.Add(Info.Labelled(explTitle, "explore"));
 
         var cutPanel = new TableLayoutPanel
         {
@@ -97,7 +97,7 @@ public sealed partial class PostWindow : Form
         cutPanel.Controls.Add(pickStatus);
         planesRow.Margin = new Padding(0, Ui.Px(4), 0, 0);
         cutPanel.Controls.Add(planesRow);
-        report.Controls.Add(cutPanel);
+        explore.Controls.Add(cutPanel);
         FillPlanes();
 
         var addBtn = new Button { Text = "Add to the report…", AutoSize = true };
@@ -112,8 +112,8 @@ public sealed partial class PostWindow : Form
         tip.SetToolTip(keepBtn, "Saved with the study, not in the report; tick it in the list below to add it.");
         tip.SetToolTip(pngBtn, "A 3840 × 2160 picture of the 3D view as it is now, with the legend, a title and a caption, saved to the report folder.");
         tip.SetToolTip(copyBtn, "The same picture on the clipboard: paste it into Word, PowerPoint or an e-mail.");
-        report.Controls.Add(ChipRow("This view:", new[] { addBtn, keepBtn }));
-        report.Controls.Add(ChipRow("Picture of this view:", new[] { pngBtn, copyBtn }));
+        explore.Controls.Add(ChipRow("This view:", new[] { addBtn, keepBtn }));
+        explore.Controls.Add(ChipRow("Picture of this view:", new[] { pngBtn, copyBtn }));
 
         var statusRow = new FlowLayoutPanel { AutoSize = true, WrapContents = true, Margin = new Padding(0) };
         exploreStatus.MaximumSize = new Size(Ui.Px(520), 0);
@@ -124,9 +124,9 @@ public sealed partial class PostWindow : Form
         statusRow.Controls.Add(exploreStatus);
         statusRow.Controls.Add(picOpen);
         statusRow.Controls.Add(picFolder);
-        report.Controls.Add(statusRow);
+        explore.Controls.Add(statusRow);
 
-        report.Controls.Add(new Label
+        explore.Controls.Add(new Label
         {
             Text = "Views of this study (ticked = a figure in the report)",
             AutoSize = true, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold),
@@ -155,7 +155,7 @@ public sealed partial class PostWindow : Form
                     if ((it.Tag as SavedView)?.Id == selected) { filling = true; it.Selected = true; filling = false; }
             ViewLabels();
         };
-        report.Controls.Add(viewList);
+        explore.Controls.Add(viewList);
 
         var exploreBtns = new FlowLayoutPanel { AutoSize = true, WrapContents = true };
         var showV = new Button { Text = "Show", AutoSize = true };
@@ -188,12 +188,12 @@ public sealed partial class PostWindow : Form
             SaveStore(); FillViews(); FillTray();
         };
         exploreBtns.Controls.AddRange(new Control[] { showV, ren, del });
-        report.Controls.Add(exploreBtns);
+        explore.Controls.Add(exploreBtns);
 
-        report.Controls.Add(NextBar("Next: Arrange the report ›", 2));
+        explore.Controls.Add(NextBar("Next: Arrange the report ›", 2));
 
-        explorePage.Controls.Add(report);
-        new StageHandlers { window = this }.FitExplore(report);
+        explorePage.Controls.Add(explore);
+        new StageHandlers { window = this }.FitExplore(explore);
 
         // ---------- The report's figures: what to add, in which order, with which caption ----------
         var side = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(Ui.Px(6)) };
