@@ -75,7 +75,7 @@ public sealed partial class PostWindow
             meshViewer.Visible = mesh;
         if (viewer != null)
             viewer.Visible = !mesh;
-        Control shown = mesh ? (Control)meshViewer : viewer;
+        Control shown = mesh ? meshViewer : viewer;
         shown?.BringToFront();
         modeSwitch?.Select(mesh ? 1 : 0);
         // Polls every 100 ms for at most 300 rounds, so the view gets about 30 seconds to load

@@ -230,8 +230,8 @@ void SendGeometry()
         using (var img = Image.FromStream(ms))
             thumbs.Images.Add(v.Id, new Bitmap(img));
         // Items are matched to the view by reference through their Tag.
-        foreach (ListViewItem it in viewList.Items) if (it.Tag == (object)v) it.ImageKey = v.Id;
-        foreach (ListViewItem it in trayList.Items) if (it.Tag == (object)v) it.ImageKey = v.Id;
+        foreach (ListViewItem it in viewList.Items) if (it.Tag == v) it.ImageKey = v.Id;
+        foreach (ListViewItem it in trayList.Items) if (it.Tag == v) it.ImageKey = v.Id;
         viewList.Invalidate();
         trayList.Invalidate();
     }

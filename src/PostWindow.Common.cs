@@ -20,11 +20,11 @@ public sealed partial class PostWindow : Form
     void StopMeasurePick(string? msg)
     {
         mPicking = false;
-        ((Control)mCut).Text = "＋ Across a passage…";
+        mCut.Text = "＋ Across a passage…";
         // Stop may throw. The error is ignored so the state below is reset anyway.
         try { mIe?.Stop(); } catch { }
         mIe = null; mSel = null;
-        if (msg is not null) ((Control)measureNote).Text = msg;
+        if (msg is not null) measureNote.Text = msg;
     }
 
     // A cut from a picked object: a work plane, a pipe's round face (the plane across the pipe,
@@ -60,7 +60,7 @@ public sealed partial class PostWindow : Form
             double t = ((c[0] - p0[0]) * n[0] + (c[1] - p0[1]) * n[1] + (c[2] - p0[2]) * n[2]);
             double[] foot = [p0[0] + t * n[0], p0[1] + t * n[1], p0[2] + t * n[2]];
             // A radius of 1.25 cm gives 2 × 1.25 × 10 = 25 mm.
-            double dia = 2 * (double)cyl.Radius * 10;  // mm (Inventor's length unit is cm)
+            double dia = 2 * cyl.Radius * 10;  // mm (Inventor's length unit is cm)
             return new MeasureDef { Kind = "cut", Pick = "nearest", P0 = foot, N = n,
                 Name = "Across the Ø" + Fmt.Sig4(dia) + " mm pipe" };
         }
