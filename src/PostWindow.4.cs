@@ -112,8 +112,8 @@ public sealed partial class PostWindow : Form
                 // 2 % shows the power law. The default of 99 keeps a missing power fit from
                 // winning.
                 bool usePower = fitDev > 5 && powDev < fitDev && cPerLsN > 0;
-                string sval = "System curve", sunit = usePower ? "Δp = " + Fmt.Sig4(cPerLsN) + "·Q^" + Fmt.F(expo, "0.00") : "Δp = " + Fmt.Sig4(sa) + "·Q²";
-                Tile(sval, sunit, null, "Pa with Q in l/s · " + sw.GetProperty("points").GetArrayLength() + " cases · fit within " + Fmt.F(usePower ? powDev : fitDev, "0.#") + " %" + (usePower ? " (Q² fits within " + Fmt.F(fitDev, "0") + " %)" : ""));
+                string curve = usePower ? "Δp = " + Fmt.Sig4(cPerLsN) + "·Q^" + Fmt.F(expo, "0.00") : "Δp = " + Fmt.Sig4(sa) + "·Q²";
+                Tile("System curve", curve, null, "Pa with Q in l/s · " + sw.GetProperty("points").GetArrayLength() + " cases · fit within " + Fmt.F(usePower ? powDev : fitDev, "0.#") + " %" + (usePower ? " (Q² fits within " + Fmt.F(fitDev, "0") + " %)" : ""));
             }
             // From Δp = K·½ρv², v = √(2Δp/(ρK)). Example: 120 Pa, ρ 1.2 and K 2 give v = √100 = 10
             // m/s. Without K or a density the text names no velocity.

@@ -135,8 +135,7 @@ public sealed partial class PostWindow : Form
                 BackColor = Color.FromArgb(242, 245, 249)
             };
             resTab.Controls.Add(H("Result"), 0, 0); resTab.Controls.Add(H("Value"), 1, 0);
-            var eArrow = H("±");
-            resTab.Controls.Add(Info.Labelled(eArrow, "band"), 2, 0);
+            resTab.Controls.Add(Info.Labelled(H("±"), "band"), 2, 0);
             resTab.Controls.Add(H(""), 3, 0);
             tiles.Controls.Add(resTab);   // before any row, so the header never slips below one
         }

@@ -445,8 +445,7 @@ var done = await Task.WhenAny(tcs.Task, Task.Delay(ms));
         string r = await Call(js, id, 60000);
         // The text after the first comma is the base64 data; with no comma IndexOf gives −1 and
         // the whole string is decoded.
-        string b64 = r[(r.IndexOf(',') + 1)..];
-        return Convert.FromBase64String(b64);
+        return Convert.FromBase64String(r[(r.IndexOf(',') + 1)..]);
     }
     string CaptionFor(string name) =>
         $"{Studies.PartName(doc)} · {Studies.Active(doc)?.Name} · {run?.Label}";
