@@ -8,12 +8,12 @@ public sealed partial class PostWindow : Form
     /// <summary>The run's 3D view: the flow view in a panel of its own, with a switch to the mesh view
     /// when the run has one. While the 3D data is still arriving from the solver PC, a note on how far
     /// it has come, and a timer that looks again every few seconds.</summary>
-    void Fill3d(Control tv, RunInfo r)
+    void Fill3d(Control host, RunInfo r)
     {
         // This method is also the timer's own tick handler, so the previous timer is stopped and
         // disposed first. Otherwise each pass would leave one more timer calling back in.
         wait3d?.Stop(); wait3d?.Dispose(); wait3d = null;
-        tv.Controls.Clear();
+        host.Controls.Clear();
 
         Studies.CollectView3d(r);
         var dirs = new[]
@@ -44,12 +44,12 @@ public sealed partial class PostWindow : Form
                 // viewHost must be added before switchHost. WinForms docks the last-added control
                 // first, so the Top strip claims its height and the Fill panel takes what is left.
                 // In the other order the flow view would reach under the switch.
-                tv.Controls.Add(viewHost);
-                tv.Controls.Add(switchHost);
+                host.Controls.Add(viewHost);
+                host.Controls.Add(switchHost);
             }
             else
             {
-                tv.Controls.Add(viewHost);
+                host.Controls.Add(viewHost);
             }
             return;
         }
@@ -61,7 +61,7 @@ public sealed partial class PostWindow : Form
         // When no folder matches, FirstOrDefault returns the default tuple, whose folder is null.
         if (arriving.d == null)
         {
-            tv.Controls.Add(new Label
+            host.Controls.Add(new Label
             {
                 Text = "This run has no 3D view (made with an older version, or the 3D export failed: " +
                         "see the run log). Run it again for the 3D view.",
@@ -71,7 +71,7 @@ public sealed partial class PostWindow : Form
         }
 
         var s = arriving.Item2;
-        tv.Controls.Add(new Label
+        host.Controls.Add(new Label
         {
             AutoSize = true, Padding = new(12), ForeColor = Color.FromArgb(30, 96, 176),
             Text = s.total > 0
@@ -82,7 +82,7 @@ public sealed partial class PostWindow : Form
         wait3d = new System.Windows.Forms.Timer { Interval = 3000 };
         // A tick left over from a run the user has since left does nothing. Each tick rebuilds the
         // view, which replaces this timer, or ends waiting once the data is ready.
-        wait3d.Tick += (_, _) => { if (run == r && !IsDisposed) Fill3d(tv, r); };
+        wait3d.Tick += (_, _) => { if (run == r && !IsDisposed) Fill3d(host, r); };
         wait3d.Start();
     }
 

@@ -178,9 +178,9 @@ public sealed partial class PostWindow : Form
             // Each of the three value columns takes 22% of the inner width, with at least 70 px.
             // The name column gets the rest, with at least 90 px. An inner width of 500 gives 110,
             // 110, 110 and 170.
-            int kind = Math.Max(Ui.Px(70), (inner * 22) / 100);
-            measureList.Columns[1].Width = kind; measureList.Columns[2].Width = kind; measureList.Columns[3].Width = kind;
-            measureList.Columns[0].Width = Math.Max(Ui.Px(90), inner - 3 * kind);
+            int valueWidth = Math.Max(Ui.Px(70), (inner * 22) / 100);
+            measureList.Columns[1].Width = valueWidth; measureList.Columns[2].Width = valueWidth; measureList.Columns[3].Width = valueWidth;
+            measureList.Columns[0].Width = Math.Max(Ui.Px(90), inner - 3 * valueWidth);
         }
     }
 
