@@ -145,7 +145,7 @@ public sealed partial class PostWindow : Form
         Control stages = StageHost();
 
         // ---- ④: the request (brief, chips, files), the button, and what was made so far
-        var page = new td { window = this };
+        var page = new RequestPageLayout { window = this };
         var rep = page.rep = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, AutoScroll = true, Padding = new Padding(Ui.Px(8)) };
         rep.RowStyles.Add(new RowStyle(SizeType.AutoSize));              // what the report is made from
         rep.RowStyles.Add(new RowStyle(SizeType.Absolute, Ui.Px(60)));   // the brief, as high as its text
@@ -266,7 +266,7 @@ public sealed partial class PostWindow : Form
             try { Poll(); }
             catch (Exception ex) { Log.Write("post poll: " + ex.Message); }
         };
-        FormClosed += new uk { window = this }.Closed;
+        FormClosed += new StageHandlers { window = this }.Closed;
         FormClosed += (_, _) =>
         {
             timer.Stop(); timer.Dispose();
@@ -286,17 +286,17 @@ public sealed partial class PostWindow : Form
     ResultFormat Rf => new() { hasPrec = hasPrec, prec = prec, meshU = meshU, us = us, window = this, r = run };
 
     /// <summary>A temperature in the part's units.</summary>
-    string Dt(double c) => Rf.TemperatureText(c);
+    string TemperatureText(double c) => Rf.TemperatureText(c);
     /// <summary>A temperature difference in K or °F, with d significant digits.</summary>
-    string Fd(double k, int d = 2) => Rf.DeltaText(k, d);
+    string DeltaText(double k, int d = 2) => Rf.DeltaText(k, d);
     /// <summary>" · h …" for a face or a solid that states its film coefficient.</summary>
-    string Fr(JsonElement x) => Rf.FilmText(x);
+    string FilmText(JsonElement x) => Rf.FilmText(x);
     /// <summary>A force in the part's units.</summary>
-    string Dv(double si) => Rf.ForceText(si);
+    string ForceText(double si) => Rf.ForceText(si);
     /// <summary>The convergence band and this mesh's uncertainty, as one text; null: neither.</summary>
     string Detail(string conv, string meshKey) => Rf.UncertaintyText(conv, meshKey);
     /// <summary>The widest convergence band among the keys (a trailing * matches a prefix).</summary>
-    string Fresh(params string[] keys) => Rf.ConvergenceText(keys);
+    string ConvergenceText(params string[] keys) => Rf.ConvergenceText(keys);
     /// <summary>A link clicked on the study quality page: its action on this run.</summary>
     void QualityLink(string action, RunInfo r) => new ResultFormat { window = this, r = r }.RunAction(action);
 
@@ -396,7 +396,7 @@ public sealed partial class PostWindow : Form
     }
 
     /// <summary>Sizing of the request page: the closure's own state.</summary>
-    private sealed partial class td
+    private sealed partial class RequestPageLayout
     {
         internal PostWindow window;
         internal TableLayoutPanel rep, chips;
@@ -410,7 +410,7 @@ public sealed partial class PostWindow : Form
         double frac => window.splitFrac;
 
         /// <summary>Lay the chips out in cols columns, a row of them per kind.</summary>
-        internal void dvc(int cols)
+        internal void LayOutChips(int cols)
         {
             chipCols = cols;
             chips.SuspendLayout();

@@ -73,7 +73,7 @@ void SendGeometry()
         int segments = 0, tris = 0;
         foreach (var body in bodies)
         {
-            // By 49: only the wire the surfaces were built from, every sheet edge.
+            // Only the wire the surfaces were built from, every sheet edge.
             foreach (Edge e in body.Edges)
             {
                 try
@@ -98,7 +98,7 @@ void SendGeometry()
                 }
                 catch { }
             }
-            // 43: the faces themselves, triangulated by Inventor's own facets, for
+            // The faces themselves, triangulated by Inventor's own facets, for
             //     the view and the cut's cap, with a normal at each vertex.
             foreach (Face face in body.Faces)
             {
@@ -127,7 +127,7 @@ void SendGeometry()
                 catch (Exception fe) { Log.Write("geometry facets: " + fe.Message); }
             }
         }
-        // 48: work planes and axes, from the part's own feature list: every visible
+        // Work planes and axes, from the part's own feature list: every visible
         // plane and every axis, bar the coordinate system's three planes / three axes.
         var feat = new StringBuilder();
         try
@@ -171,7 +171,7 @@ void SendGeometry()
         // Integer division: under 1024 characters shows as 0 kB.
         GeometryResult = $"{segments} segments, {tris} triangles, {js.Length / 1024} kB, {sw.ElapsedMilliseconds} ms";
         Log.Write("geometry: " + GeometryResult);
-        // 48: sent only once the page has reported ready.
+        // Sent only once the page has reported ready.
             _ = SendGeometryJs(js);
     }
     catch (Exception ex)
@@ -230,8 +230,8 @@ void SendGeometry()
         using (var img = Image.FromStream(ms))
             thumbs.Images.Add(v.Id, new Bitmap(img));
         // Items are matched to the view by reference through their Tag.
-        foreach (ListViewItem it in viewList.Items) if (it.Tag == (object)v) it.ImageKey = v.Id;
-        foreach (ListViewItem it in trayList.Items) if (it.Tag == (object)v) it.ImageKey = v.Id;
+        foreach (ListViewItem it in viewList.Items) if (it.Tag == v) it.ImageKey = v.Id;
+        foreach (ListViewItem it in trayList.Items) if (it.Tag == v) it.ImageKey = v.Id;
         viewList.Invalidate();
         trayList.Invalidate();
     }
@@ -445,8 +445,7 @@ var done = await Task.WhenAny(tcs.Task, Task.Delay(ms));
         string r = await Call(js, id, 60000);
         // The text after the first comma is the base64 data; with no comma IndexOf gives −1 and
         // the whole string is decoded.
-        string b64 = r[(r.IndexOf(',') + 1)..];
-        return Convert.FromBase64String(b64);
+        return Convert.FromBase64String(r[(r.IndexOf(',') + 1)..]);
     }
     string CaptionFor(string name) =>
         $"{Studies.PartName(doc)} · {Studies.Active(doc)?.Name} · {run?.Label}";
