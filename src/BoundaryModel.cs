@@ -301,13 +301,13 @@ public static class BoundaryModel
             if (st.Fluid == null)
             foreach (var o in st.Openings.Select((o, n) => (o, n + 1)))
             {
-                var (oop, i) = o;
-                var loop = Geometry.OpeningLoop(oop.Item2);
+                var (opening, i) = o;
+                var loop = Geometry.OpeningLoop(opening.Item2);
                 var r = new BRow
                 {
-                    Key = "opening:" + oop.Item2.TransientKey.ToString(C), Kind = "opening",
-                    Label = $"Opening {i} on {oop.Item1.Name}" + (loop != null ? Inv($" (D_h {loop.HydraulicD * 1000:0.#} mm)") : ""),
-                    Body = oop.Item1, Edge = oop.Item2, Tag = oop.Item3, Indent = 0,
+                    Key = "opening:" + opening.Item2.TransientKey.ToString(C), Kind = "opening",
+                    Label = $"Opening {i} on {opening.Item1.Name}" + (loop != null ? Inv($" (D_h {loop.HydraulicD * 1000:0.#} mm)") : ""),
+                    Body = opening.Item1, Edge = opening.Item2, Tag = opening.Item3, Indent = 0,
                     OpeningArea = loop?.Area ?? 0,
                 };
                 Describe(r, st);
