@@ -23,8 +23,8 @@ public sealed class Tagger
     /// Failures while setting the status text are swallowed, so a status message never interrupts
     /// picking.
     /// </summary>
-    private sealed class MiniToolbarLabel_ { public MiniToolbarControl C; public void Set(string t) { try { C.DisplayName = t; } catch { } } }
-    private MiniToolbarLabel_ info;
+    private sealed class StatusLabel { public MiniToolbarControl C; public void Set(string t) { try { C.DisplayName = t; } catch { } } }
+    private StatusLabel info;
     private object? current;     // Edge (opening) or Face currently picked
     private bool auto;           // faces of the solid bodies are Wall by default
     public static Tagger? Active;     // at most one at a time
@@ -106,7 +106,7 @@ public sealed class Tagger
         mt.ShowOK = mt.ShowApply = false;
         mt.ShowCancel = true;
         mt.OnCancel += OnEscape;
-        info = new MiniToolbarLabel_ { C = mt.Controls.AddLabel("lam_info", "Click a face", "") };
+        info = new StatusLabel { C = mt.Controls.AddLabel("lam_info", "Click a face", "") };
         mt.Controls.AddNewLine();
         foreach (var (role, colour) in Palette)
         {
