@@ -56,7 +56,7 @@ public static class BoundaryColours
         {
             if (g.Tag is not { } t || (t.Role is not (Role.Inlet or Role.Outlet)) || g.Faces is not { Count: > 0 }) continue;
             if (!values.TryGetValue(t.Role, out var lst)) values[t.Role] = lst = new();
-            var sig = avs(t);  // same rounding as the panel name, so identical values always share a hue
+            var sig = ValueSig(t);  // same rounding as the panel name, so identical values always share a hue
             // Rows with the same signature count once, and the first one's value is the one kept.
             if (!lst.Any(x => x.sig == sig)) lst.Add((sig, t.Kind ?? "", t.Value));
         }
@@ -90,7 +90,7 @@ public static class BoundaryColours
             else if (Ramp.TryGetValue(t.Role, out var ramp) && values.TryGetValue(t.Role, out var lst))
             {
                 var n = lst.Count;
-                var i = lst.FindIndex(x => x.sig == avs(t));
+                var i = lst.FindIndex(x => x.sig == ValueSig(t));
                 // Six-shade ramp example: three values map i = 0, 1, 2 to k = 0, 2, 5, because
                 // Math.Round(2.5) rounds to even. A single value takes k = 6 / 2 - 1 = 2.
                 var k = n == 1 ? ramp.Length / 2 - 1 : (int)Math.Round((double)i * (ramp.Length - 1) / (n - 1));  // one distinct value sits in the middle, not pure white
@@ -102,7 +102,7 @@ public static class BoundaryColours
             }
             else  // a role with no gradient of its own still has to differ from the grey wall, one shade of its family per distinct value
             {
-                // Unlike avs, this rounds to nine decimal places, so values that share a panel
+                // Unlike ValueSig, this rounds to nine decimal places, so values that share a panel
                 // name can still get separate shades here.
                 var sig = $"{t.Kind}|{Math.Round(t.Value, 9).ToString("R", System.Globalization.CultureInfo.InvariantCulture)}|{t.Terrain}|{t.Dir}";
                 if (!wallVals.TryGetValue(t.Role, out var ws)) wallVals[t.Role] = ws = new();
@@ -184,6 +184,6 @@ public static class BoundaryColours
     public static string State(PartDocument doc) => shown.TryGetValue(doc, out var p) ? p.sets.Count + " colour sets" : "none";
 
     /// <summary>A boundary's value signature, rounded to three significant figures, so near-identical inputs share a shade.</summary>
-    internal static string avs(Roles.Tag t) =>
+    internal static string ValueSig(Roles.Tag t) =>
         $"{t.Kind}|{double.Parse(t.Value.ToString("G3", System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture).ToString("R", System.Globalization.CultureInfo.InvariantCulture)}|{t.Terrain}|{t.Dir}";
 }
