@@ -303,11 +303,11 @@ public sealed partial class BoundaryWindow : Form
                     Roles.Tag tg = r.Tag ?? new Roles.Tag { Role = Role.Inlet, Value = Roles.Info(Role.Inlet).Default };
                     double[] n = Orient(v, r);
                     // The sign says whether the picked direction had to be turned to point into the fluid.
-                    int out_ = Geometry.Dot(n, v) >= 0 ? 1 : -1;
+                    int sign = Geometry.Dot(n, v) >= 0 ? 1 : -1;
                     // A work plane or axis is stored by name and sign, so the direction follows
                     // the feature if it moves later; an edge is stored as the fixed vector n.
-                    tg.Dir = ent is WorkPlane wpp ? Roles.FeatureDir("wp", wpp.Name, out_)
-                        : ent is WorkAxis wax ? Roles.FeatureDir("wa", wax.Name, out_) : Roles.DirString(n);
+                    tg.Dir = ent is WorkPlane wpp ? Roles.FeatureDir("wp", wpp.Name, sign)
+                        : ent is WorkAxis wax ? Roles.FeatureDir("wa", wax.Name, sign) : Roles.DirString(n);
                     Edit("inlet direction", () => BoundaryModel.SetTag(doc, r, tg), null, r.Faces.FirstOrDefault());
                 }
                 StartBrowse();
