@@ -109,7 +109,7 @@ namespace Calsavel
             row.Controls.Add(what);
 
             var tips = new ToolTip();
-            foreach (var (act_, label, hint) in Items)
+            foreach (var (actName, label, hint) in Items)
             {
                 var b = new Button
                 {
@@ -123,7 +123,6 @@ namespace Calsavel
                 };
                 b.FlatAppearance.BorderColor = Color.FromArgb(85, 96, 112);
                 b.FlatAppearance.MouseOverBackColor = Color.FromArgb(30, 96, 176);
-                var actName = act_;
                 b.Click += (s, e) =>
                 {
                     // Hidden before the action runs; the next tick sees the bar hidden and stops
@@ -133,7 +132,7 @@ namespace Calsavel
                 };
                 tips.SetToolTip(b, hint);
                 row.Controls.Add(b);
-                if (act_ == "Heat")
+                if (actName == "Heat")
                 {
                     // Kept so ShowFor can show or hide the Heat button on each call.
                     heatBtn = b;
