@@ -140,7 +140,7 @@ public static class HeatSetup
         if (f == null || st.Type != FlowType.Internal)
             return ov;
         bool us = st.US;
-        string Ded(double c) => Units.Show(Q.Temperature, c, us);
+        string ShowTemp(double c) => Units.Show(Q.Temperature, c, us);
         double roomC = f.RoomC ?? Job.Fluid(st).Item4;
         bool anchor = false;
         double wayOutW = 0; bool anyWayOut = false;
@@ -154,7 +154,7 @@ public static class HeatSetup
         foreach (var p in st.Inlets)
         {
             anchor = true;
-            ov.In.Add(new Line { In = true, Text = (p.Label ?? p.Patch).Split(" (")[0] + ": the fluid comes in at " + Ded(p.TempC ?? Job.Fluid(st).Item4), RowKey = RowOf(rows, p.Faces) });
+            ov.In.Add(new Line { In = true, Text = (p.Label ?? p.Patch).Split(" (")[0] + ": the fluid comes in at " + ShowTemp(p.TempC ?? Job.Fluid(st).Item4), RowKey = RowOf(rows, p.Faces) });
         }
 
         // the cooling the fluid takes away starts as what comes in warming it: mdot·cp·dT
@@ -191,19 +191,19 @@ public static class HeatSetup
                 case "heat_flux": ov.In.Add(new Line { In = true, Text = $"{w}: {Fmt.SigN(t.Value, 3)} W/m² (= {Fmt.SigN(t.Value * a, 3)} W)", RowKey = r.Key }); ov.PowerW += t.Value * a; break;
                 // A held face is counted as a strong sink of 100 W/m²·K per m², so it dominates
                 // the estimate.
-                case "heat_temp": anchor = anyWayOut = true; ov.Out.Add(new Line { Text = w + ": held at " + Ded(t.Value) + " (takes or gives heat)", RowKey = r.Key }); wayOutW += 100 * a; break;
+                case "heat_temp": anchor = anyWayOut = true; ov.Out.Add(new Line { Text = w + ": held at " + ShowTemp(t.Value) + " (takes or gives heat)", RowKey = r.Key }); wayOutW += 100 * a; break;
                 case "heat_room":
                     anyWayOut = anchor = true;
                     // RoomUsers counts the ways out that fall back on the study's room
                     // temperature.
                     if (t.TaC == null) ov.RoomUsers++;
-                    ov.Out.Add(new Line { Text = w + ": to the still room air at " + Ded(t.TaC ?? roomC), RowKey = r.Key });
+                    ov.Out.Add(new Line { Text = w + ": to the still room air at " + ShowTemp(t.TaC ?? roomC), RowKey = r.Key });
                     // Still room air is taken as 6 W/m²·K.
                     wayOutW += 6 * a; break;
                 case "heat_h": // a fan, a breeze, a liquid or anything else moving
                     anyWayOut = anchor = true;
                     if (t.TaC == null) ov.RoomUsers++;
-                    ov.Out.Add(new Line { Text = $"{w}: {HeatCards.Title(t).ToLowerInvariant()}, h {Fmt.SigN(t.Value, 3)} W/m²·K to {Ded(t.TaC ?? roomC)}", RowKey = r.Key });
+                    ov.Out.Add(new Line { Text = $"{w}: {HeatCards.Title(t).ToLowerInvariant()}, h {Fmt.SigN(t.Value, 3)} W/m²·K to {ShowTemp(t.TaC ?? roomC)}", RowKey = r.Key });
                     wayOutW += t.Value * a; break;
             }
         }
@@ -221,7 +221,7 @@ public static class HeatSetup
                     anchor = anyWayOut = true;
                     if (bt.OutsideTaC == null) ov.RoomUsers++;
                     string to = bt.Outside == "room" ? "the still room air" : HeatCards.Title("heat_h", bt.OutsidePreset).ToLowerInvariant() + ", h " + Fmt.SigN(bt.OutsideH, 3) + " W/m²·K,";
-                    ov.Out.Add(new Line { Text = $"{body.Name} · all other faces: to {to} at {Ded(bt.OutsideTaC ?? roomC)}", RowKey = key });
+                    ov.Out.Add(new Line { Text = $"{body.Name} · all other faces: to {to} at {ShowTemp(bt.OutsideTaC ?? roomC)}", RowKey = key });
                     // Only half the body's total face area is counted as exposed.
                     wayOutW += (bt.Outside == "room" ? 6 : bt.OutsideH) * AreaOf(body) * 0.5;
                 }
@@ -253,7 +253,7 @@ public static class HeatSetup
             // a limit, roomLimit is NaN and the green line is used.
             double dT = ov.PowerW / wayOutW, roomLimit = f.LimitC == null ? double.NaN : f.LimitC.Value - roomC;
             if (!double.IsNaN(roomLimit) && dT > roomLimit)
-                ov.Checks.Add(($"{Fmt.SigN(ov.PowerW, 3)} W in, but what can leave takes only ~{Fmt.SigN(wayOutW, 2)} W per kelvin: about {Fmt.SigN(dT, 2)} K above the room, over your limit of {Ded(f.LimitC.Value)}. Give it more ways out (a fan, more area) or less power, unless that is what you want to find out.", "amber"));
+                ov.Checks.Add(($"{Fmt.SigN(ov.PowerW, 3)} W in, but what can leave takes only ~{Fmt.SigN(wayOutW, 2)} W per kelvin: about {Fmt.SigN(dT, 2)} K above the room, over your limit of {ShowTemp(f.LimitC.Value)}. Give it more ways out (a fan, more area) or less power, unless that is what you want to find out.", "amber"));
             else
                 ov.Checks.Add(($"{Fmt.SigN(ov.PowerW, 3)} W in: what can leave takes ~{Fmt.SigN(wayOutW, 2)} W per kelvin, so the fluid and the outside warm by roughly {Fmt.SigN(dT, 2)} K; the hottest place is warmer (the run gives it).", "green"));
         }
