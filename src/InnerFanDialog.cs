@@ -66,8 +66,8 @@ namespace Calsavel {
             t.Controls.Add(L("Work plane:"), 0, 1); t.Controls.Add(prow, 1, 1);
             // The stored sign is kept only when the stored plane is picked again; any other plane
             // starts at 0, the first entry.
-            plane.SelectedIndexChanged += delegate { string nm = WayName(); FillWay(nm, nm == cur?.Plane ? cur.Sign : 0); WayPreview(); };
-            FillWay(WayName(), cur?.Sign ?? 0);
+            plane.SelectedIndexChanged += delegate { string nm = PlaneName(); FillWay(nm, nm == cur?.Plane ? cur.Sign : 0); WayPreview(); };
+            FillWay(PlaneName(), cur?.Sign ?? 0);
             FormClosed += delegate { FanPreview.Clear(doc); }; // the rings go with the dialog
 
             // Which way it blows: where the plane has a downstream side, the choice is downstream or
@@ -90,7 +90,7 @@ namespace Calsavel {
             // it. With ds = −1, index 0 gives −1 and index 1 gives +1.
             int WaySign(string nm) { int ds = DownSign(nm); return ds == 0 ? (way.SelectedIndex == 1 ? -1 : +1) : (way.SelectedIndex == 1 ? -ds : ds); }
             void WayPreview() {
-                string nm = WayName(); if (nm == null) return;
+                string nm = PlaneName(); if (nm == null) return;
                 var probe = new InnerFan { Plane = nm, Sign = WaySign(nm) };
                 wayNote.Text = DownSign(nm) != 0 && way.SelectedIndex == 1 ? "Against the flow: this fan pushes the air back toward the inlets. Only for a fan that works against the main flow on purpose." : "";
                 if (missing.Contains(nm)) {
@@ -100,14 +100,14 @@ namespace Calsavel {
                     return;
                 }
                 FanPreview.Cut cut = FanPreview.CutOf(doc, probe);
-                var targs = InnerFans.Geometry(doc, probe); int sections = targs == null ? 0 : FanPreview.Section(doc, targs.Value.origin, targs.Value.normal).Count;
+                var geometry = InnerFans.Geometry(doc, probe); int sections = geometry == null ? 0 : FanPreview.Section(doc, geometry.Value.origin, geometry.Value.normal).Count;
                 cutL.ForeColor = Ui.Note;
                 // The factors take cut.A in square metres: 0.01 m² reads as 100 cm², or 15.5 in²
                 // when us is set.
                 cutL.Text = cut == null ? "" : "Cuts the duct: " + (us ? cut.A * 1550.0031 : cut.A * 10000).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " " + (us ? "in²" : "cm²") + (sections > 1 ? $" (it cuts the fluid {sections} times: the cut nearest the plane's origin is used)" : "") + "; the arrow in the model shows which way it blows.";
                 FanPreview.Show(doc, probe);
             }
-            string WayName() => plane.SelectedIndex < 0 ? null : planes[plane.SelectedIndex];
+            string PlaneName() => plane.SelectedIndex < 0 ? null : planes[plane.SelectedIndex];
             var wrow = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Margin = new Padding(0) };
             wrow.Controls.Add(way); wrow.Controls.Add(wayNote);
             t.Controls.Add(L("Blows:"), 0, 2); t.Controls.Add(wrow, 1, 2);
