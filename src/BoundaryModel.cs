@@ -410,7 +410,7 @@ public static class BoundaryModel
         var parent = faces.ToDictionary(f => f.TransientKey, f => f.TransientKey);
         // Find with path halving: each step points a node at its grandparent, so later lookups on
         // the same chain get shorter.
-        int X(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
+        int Find(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
         var patches = new List<List<Face>>();
         // Named patches are a deliberate choice by whoever built the part, so they
         // are never merged with whatever happens to sit behind them.
@@ -425,8 +425,8 @@ public static class BoundaryModel
                 foreach (Edge e in f.Edges) foreach (Face g in e.Faces)
                     if (g.TransientKey != f.TransientKey && restSet.Contains(g.TransientKey)
                         && sk[g.TransientKey] == sk[f.TransientKey]
-                        && Roles.Read(f)?.Role == Roles.Read(g)?.Role) parent[X(f.TransientKey)] = X(g.TransientKey);
-        patches.AddRange(rest.GroupBy(f => X(f.TransientKey)).Select(g => g.ToList()));
+                        && Roles.Read(f)?.Role == Roles.Read(g)?.Role) parent[Find(f.TransientKey)] = Find(g.TransientKey);
+        patches.AddRange(rest.GroupBy(f => Find(f.TransientKey)).Select(g => g.ToList()));
         var pos = new Dictionary<int, int>();
         for (int i = 0; i < faces.Count; i++) pos[faces[i].TransientKey] = i;
         // Patches are sorted by the earliest input position of any of their faces, so the rows
