@@ -236,7 +236,7 @@ public sealed partial class BoundaryWindow
 
     /// <summary>Typed turbulence is the inlet's own once it differs from Calsavel's suggestion (grey);
     /// "Use suggested" brings the suggestion back.</summary>
-    void PushNudge()
+    void UpdateTurbOwn()
     {
         if (study == null) return;
         try

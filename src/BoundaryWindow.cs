@@ -219,7 +219,7 @@ public sealed partial class BoundaryWindow : Form {
         faceCards.Visible = false;   // the picked face's cards lie down until a body carries one
         // Changes made while Loading come from filling the cards, not from the user, so they are
         // not pushed or reported.
-        faceCards.Changed += () => { if (!Loading) { PushNudge(); OnChanged(); } };
+        faceCards.Changed += () => { if (!Loading) { UpdateTurbOwn(); OnChanged(); } };
         ed.Controls.Add(termcol, 0, 4);
         ed.Controls.Add(termbox, 1, 4); ed.SetColumnSpan(termbox, 5);
         // The curve is committed before the hints are refreshed and the change is reported. Edits
@@ -260,7 +260,7 @@ public sealed partial class BoundaryWindow : Form {
         ed.Controls.Add(tempL, 0, 7); ed.Controls.Add(trow, 1, 7); ed.SetColumnSpan(trow, 5);
         // Like the turbulence boxes, it is skipped while Loading so the values filled in on
         // selection are not reported back as edits.
-        tempBox.TextChanged += (_, _) => { if (!Loading) { PushNudge(); OnChanged(); } };   // the 3D balloon follows the typed value, not the last one validated
+        tempBox.TextChanged += (_, _) => { if (!Loading) { UpdateTurbOwn(); OnChanged(); } };   // the 3D balloon follows the typed value, not the last one validated
         // Emissivity is reported as a change but, unlike temperature, is not pushed to the model's
         // balloon.
         emisBox.TextChanged += (_, _) => { if (!Loading) OnChanged(); };
@@ -331,9 +331,9 @@ public sealed partial class BoundaryWindow : Form {
         // An inlet's choice takes effect at once: the vector's box, or the pick of an edge, axis or plane (as F3).
         dir.SelectionChangeCommitted += (_, _) => { OnChanged(); if (Cur?.Kind == "side") return; SyncEditor(); if (dir.SelectedIndex == 1) PickRange(); };
         value.TextChanged += (_, _) => { UpdateHints(); OnChanged(); };
-        turbI.TextChanged += (_, _) => { if (!Loading) { PushNudge(); OnChanged(); } };
-        turbLen.TextChanged += (_, _) => { if (!Loading) { PushNudge(); OnChanged(); } };
-        turbReset.LinkClicked += (_, _) => { if (!Loading) { FillTurb(null); PushNudge(); OnChanged(); } };
+        turbI.TextChanged += (_, _) => { if (!Loading) { UpdateTurbOwn(); OnChanged(); } };
+        turbLen.TextChanged += (_, _) => { if (!Loading) { UpdateTurbOwn(); OnChanged(); } };
+        turbReset.LinkClicked += (_, _) => { if (!Loading) { FillTurb(null); UpdateTurbOwn(); OnChanged(); } };
         vec.TextChanged += (_, _) => { UpdateHints(); OnChanged(); };
         // Enter steps the value with NudgeStep(1), F3 picks a range and Shift+F3 picks a source.
         // Each clears ToolTime first and suppresses the key so the text box gets no beep or
