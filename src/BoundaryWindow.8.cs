@@ -318,7 +318,7 @@ public sealed partial class BoundaryWindow
 
     /// <summary>The tick of the boundary colours: the model's colours and this window's follow it at once
     /// (once the tick is saved, which its handler does next).</summary>
-    void PushEditSelection()
+    void ShowColours()
     {
         void Paint()
         {

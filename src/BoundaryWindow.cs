@@ -299,7 +299,7 @@ public sealed partial class BoundaryWindow : Form {
         colourTick.Checked = UserSettings.Load().BoundaryColours;
         // The model's colours are redrawn at once from the new tick, and the choice is saved so
         // the next window starts with it.
-        colourTick.CheckedChanged += (_, _) => { PushEditSelection(); var st = UserSettings.Load(); st.BoundaryColours = colourTick.Checked; st.Save(); };
+        colourTick.CheckedChanged += (_, _) => { ShowColours(); var st = UserSettings.Load(); st.BoundaryColours = colourTick.Checked; st.Save(); };
         cols.Controls.Add(colourTick, 0, 2);
         // GoBack is handed this form and runs before Close, so it can finish any unapplied
         // boundary while the form still exists.
