@@ -213,15 +213,15 @@ public sealed partial class BoundaryWindow
             else // perforated plate (Idelchik)
             {
                 Num(porHole.Text, out var dmm); Num(porThick.Text, out var tmm);
-                double ol = dmm > 0 ? tmm / dmm : 0;
-                var od = new[] { 0.0, .2, .4, .6, .8, 1, 1.2, 1.6, 2, 2.4 };
-                var oc = new[] { 1.35, 1.22, 1.10, .84, .42, .24, .16, .07, .02, .0 };
-                double os = 0;
-                for (var i = 0; i < od.Length - 1; i++)
-                    if (ol >= od[i] && ol <= od[i + 1])
-                        os = oc[i] + (oc[i + 1] - oc[i]) * (ol - od[i]) / (od[i + 1] - od[i]);
-                if (ol <= 0) os = 1.35;
-                K = (.5 * Math.Pow(1 - a, .75) + os * Math.Pow(1 - a, 1.375) + Math.Pow(1 - a, 2) + .02 * ol) / (a * a);
+                double td = dmm > 0 ? tmm / dmm : 0;
+                var tdSteps = new[] { 0.0, .2, .4, .6, .8, 1, 1.2, 1.6, 2, 2.4 };
+                var tauSteps = new[] { 1.35, 1.22, 1.10, .84, .42, .24, .16, .07, .02, .0 };
+                double tau = 0;
+                for (var i = 0; i < tdSteps.Length - 1; i++)
+                    if (td >= tdSteps[i] && td <= tdSteps[i + 1])
+                        tau = tauSteps[i] + (tauSteps[i + 1] - tauSteps[i]) * (td - tdSteps[i]) / (tdSteps[i + 1] - tdSteps[i]);
+                if (td <= 0) tau = 1.35;
+                K = (.5 * Math.Pow(1 - a, .75) + tau * Math.Pow(1 - a, 1.375) + Math.Pow(1 - a, 2) + .02 * td) / (a * a);
             }
             B = K * rho / 2;
             porNote.Text = $"Loss coefficient K ≈ {Fmt.SigN(K, 3)} (Idelchik, on the approach velocity)";
