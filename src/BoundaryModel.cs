@@ -168,8 +168,8 @@ public static class BoundaryModel
             pr.ValueText = pt.PorMode == "plate"
                 ? $"{Fmt.SigN(pt.PorOpen * 100, 3)} % open, holes {Fmt.SigN(pt.PorHoleMm, 3)} mm, {Fmt.SigN(pt.PorThickMm, 3)} mm thick"
                 : pt.PorMode == "screen" ? Fmt.SigN(pt.PorOpen * 100, 3) + " % open"
-                : pt.PorDp1 > 0 ? Fmt.SigN((double)pt.PorDp1, 4) + " Pa at " + Fmt.SigN(pt.PorV1, 3) + " m/s"
-                  + (pt.PorDp2 > 0 ? $", {Fmt.SigN((double)pt.PorDp2, 4)} Pa at {Fmt.SigN(pt.PorV2, 3)} m/s" : "")
+                : pt.PorDp1 > 0 ? Fmt.SigN(pt.PorDp1, 4) + " Pa at " + Fmt.SigN(pt.PorV1, 3) + " m/s"
+                  + (pt.PorDp2 > 0 ? $", {Fmt.SigN(pt.PorDp2, 4)} Pa at {Fmt.SigN(pt.PorV2, 3)} m/s" : "")
                 : "resistance not given yet";
             pr.DirText = "";
             // The face list is empty, so problems never show on a porous row. A given first
@@ -212,8 +212,8 @@ public static class BoundaryModel
                 suggested = heuristic && string.IsNullOrEmpty(t?.Material);
                 body.ValueText = mat.Name.Split(" (")[0]
                     + (heuristic && string.IsNullOrEmpty(t?.Material) ? " (suggested: confirm it)" : mat.Name.EndsWith(" (from Inventor)") ? " (from Inventor)" : "")
-                    + ((t?.PowerW ?? 0) > 0 ? " · makes " + Fmt.SigN((double)t!.PowerW, 3) + " W" : "")
-                    + ((t?.CoatMm ?? 0) > 0 ? " · coated " + Fmt.SigN((double)t!.CoatMm, 2) + " mm" : "");
+                    + ((t?.PowerW ?? 0) > 0 ? " · makes " + Fmt.SigN(t!.PowerW, 3) + " W" : "")
+                    + ((t?.CoatMm ?? 0) > 0 ? " · coated " + Fmt.SigN(t!.CoatMm, 2) + " mm" : "");
                 var outCard = t?.Outside switch
                 {
                     "room" => "heat_room", "h" => "heat_h", _ => "heat_none",

@@ -25,7 +25,7 @@ public static class BoundarySession
             try { onChanged?.Invoke(); } catch { }
         NoWork = !w.Unapplied;
         // A part that is no longer the active one gets no step opened for it.
-        try { if (app.ActiveDocument != (object)doc) return; } catch { return; }
+        try { if (app.ActiveDocument != doc) return; } catch { return; }
         w.GoToStep(1);
     }
 }
