@@ -300,12 +300,11 @@ public sealed partial class BoundaryWindow
     void BuildContact()
     {
         S.Label L(string t) => new() { Text = t, AutoSize = true, Padding = new(0, 6, 2, 0), UseMnemonic = false };
-        var P = cMm;
         contactPanel.Controls.Add(cPerfect);
         contactPanel.Controls.Add(cPaste);
         contactPanel.Controls.Add(cMetal);
         var rowP = new S.FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new S.Padding(0) };
-        cK.Width = P.Width = cRBox.Width = Ui.Px(50);
+        cK.Width = cMm.Width = cRBox.Width = Ui.Px(50);
         rowP.Controls.AddRange(new S.Control[] { cPad, cMm, L("mm thick, k"), cK, L("W/m·K (gap pads 1-6)") });
         var rowC = new S.FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new S.Padding(0) };
         rowC.Controls.AddRange(new S.Control[] { cR, cRBox, L("K·cm²/W (from the datasheet)") });
