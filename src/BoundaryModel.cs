@@ -168,8 +168,8 @@ public static class BoundaryModel
             pr.ValueText = pt.PorMode == "plate"
                 ? $"{Fmt.SigN(pt.PorOpen * 100, 3)} % open, holes {Fmt.SigN(pt.PorHoleMm, 3)} mm, {Fmt.SigN(pt.PorThickMm, 3)} mm thick"
                 : pt.PorMode == "screen" ? Fmt.SigN(pt.PorOpen * 100, 3) + " % open"
-                : pt.PorDp1 > 0 ? Fmt.SigN((double)pt.PorDp1, 4) + " Pa at " + Fmt.SigN(pt.PorV1, 3) + " m/s"
-                  + (pt.PorDp2 > 0 ? $", {Fmt.SigN((double)pt.PorDp2, 4)} Pa at {Fmt.SigN(pt.PorV2, 3)} m/s" : "")
+                : pt.PorDp1 > 0 ? Fmt.SigN(pt.PorDp1, 4) + " Pa at " + Fmt.SigN(pt.PorV1, 3) + " m/s"
+                  + (pt.PorDp2 > 0 ? $", {Fmt.SigN(pt.PorDp2, 4)} Pa at {Fmt.SigN(pt.PorV2, 3)} m/s" : "")
                 : "resistance not given yet";
             pr.DirText = "";
             // The face list is empty, so problems never show on a porous row. A given first
@@ -212,8 +212,8 @@ public static class BoundaryModel
                 suggested = heuristic && string.IsNullOrEmpty(t?.Material);
                 body.ValueText = mat.Name.Split(" (")[0]
                     + (heuristic && string.IsNullOrEmpty(t?.Material) ? " (suggested: confirm it)" : mat.Name.EndsWith(" (from Inventor)") ? " (from Inventor)" : "")
-                    + ((t?.PowerW ?? 0) > 0 ? " · makes " + Fmt.SigN((double)t!.PowerW, 3) + " W" : "")
-                    + ((t?.CoatMm ?? 0) > 0 ? " · coated " + Fmt.SigN((double)t!.CoatMm, 2) + " mm" : "");
+                    + ((t?.PowerW ?? 0) > 0 ? " · makes " + Fmt.SigN(t!.PowerW, 3) + " W" : "")
+                    + ((t?.CoatMm ?? 0) > 0 ? " · coated " + Fmt.SigN(t!.CoatMm, 2) + " mm" : "");
                 var outCard = t?.Outside switch
                 {
                     "room" => "heat_room", "h" => "heat_h", _ => "heat_none",
@@ -301,13 +301,13 @@ public static class BoundaryModel
             if (st.Fluid == null)
             foreach (var o in st.Openings.Select((o, n) => (o, n + 1)))
             {
-                var (oop, i) = o;
-                var loop = Geometry.OpeningLoop(oop.Item2);
+                var (opening, i) = o;
+                var loop = Geometry.OpeningLoop(opening.Item2);
                 var r = new BRow
                 {
-                    Key = "opening:" + oop.Item2.TransientKey.ToString(C), Kind = "opening",
-                    Label = $"Opening {i} on {oop.Item1.Name}" + (loop != null ? Inv($" (D_h {loop.HydraulicD * 1000:0.#} mm)") : ""),
-                    Body = oop.Item1, Edge = oop.Item2, Tag = oop.Item3, Indent = 0,
+                    Key = "opening:" + opening.Item2.TransientKey.ToString(C), Kind = "opening",
+                    Label = $"Opening {i} on {opening.Item1.Name}" + (loop != null ? Inv($" (D_h {loop.HydraulicD * 1000:0.#} mm)") : ""),
+                    Body = opening.Item1, Edge = opening.Item2, Tag = opening.Item3, Indent = 0,
                     OpeningArea = loop?.Area ?? 0,
                 };
                 Describe(r, st);
@@ -410,7 +410,7 @@ public static class BoundaryModel
         var parent = faces.ToDictionary(f => f.TransientKey, f => f.TransientKey);
         // Find with path halving: each step points a node at its grandparent, so later lookups on
         // the same chain get shorter.
-        int X(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
+        int Find(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
         var patches = new List<List<Face>>();
         // Named patches are a deliberate choice by whoever built the part, so they
         // are never merged with whatever happens to sit behind them.
@@ -425,8 +425,8 @@ public static class BoundaryModel
                 foreach (Edge e in f.Edges) foreach (Face g in e.Faces)
                     if (g.TransientKey != f.TransientKey && restSet.Contains(g.TransientKey)
                         && sk[g.TransientKey] == sk[f.TransientKey]
-                        && Roles.Read(f)?.Role == Roles.Read(g)?.Role) parent[X(f.TransientKey)] = X(g.TransientKey);
-        patches.AddRange(rest.GroupBy(f => X(f.TransientKey)).Select(g => g.ToList()));
+                        && Roles.Read(f)?.Role == Roles.Read(g)?.Role) parent[Find(f.TransientKey)] = Find(g.TransientKey);
+        patches.AddRange(rest.GroupBy(f => Find(f.TransientKey)).Select(g => g.ToList()));
         var pos = new Dictionary<int, int>();
         for (int i = 0; i < faces.Count; i++) pos[faces[i].TransientKey] = i;
         // Patches are sorted by the earliest input position of any of their faces, so the rows

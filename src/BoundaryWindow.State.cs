@@ -236,7 +236,7 @@ public sealed partial class BoundaryWindow
 
     /// <summary>Typed turbulence is the inlet's own once it differs from Calsavel's suggestion (grey);
     /// "Use suggested" brings the suggestion back.</summary>
-    void PushNudge()
+    void UpdateTurbOwn()
     {
         if (study == null) return;
         try
@@ -318,7 +318,7 @@ public sealed partial class BoundaryWindow
 
     /// <summary>The tick of the boundary colours: the model's colours and this window's follow it at once
     /// (once the tick is saved, which its handler does next).</summary>
-    void PushEditSelection()
+    void ShowColours()
     {
         void Paint()
         {
