@@ -565,7 +565,7 @@ public sealed partial class StudyBrowser
 
         // The table's values are the model's colours. One row says which is
         // which, and that they can be turned off, instead of four (inlet,
-        // outlet, far field, slip) telling the same story over and over (§4).
+        // outlet, far field, slip) telling the same story over and over.
         if (UserSettings.Load().BoundaryColours && rows.Count > 0)
             bRow.Kids.Add(new Row { Key = sid + ":colours", Icon = "col_1E88E5",
                 Label = "Colours: inlets blue, outlets orange (pale = low)",
@@ -707,7 +707,7 @@ public sealed partial class StudyBrowser
                            : StateDefault;
             // A line explains its own mark, by the same words the commands give
             // it in a message box: a hover is all the room there is, and saying
-            // what it means is what stops it reading as decoration (§4).
+            // what it means is what stops it reading as decoration.
             var meaning = r.Icon switch
             {
                 "done" => "✓ Done: set and confirmed.",
