@@ -2,7 +2,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.Json;
-using NetFab = global::Inventor;
 
 namespace Calsavel;
 
@@ -36,7 +35,7 @@ public static class Lost
         public int n { get; set; }
     }
 
-    private static string FileOf(NetFab.PartDocument doc, string sid)
+    private static string FileOf(Inventor.PartDocument doc, string sid)
     {
         string path;
         try { path = doc.InternalName; } catch { path = null; }
@@ -67,10 +66,10 @@ public static class Lost
     /// <summary>Signature of the body geometry: faces + volume. It detects whether
     /// the part actually changed, regardless of what it is (cut, chamfer, hole,
     /// fillet, extrusion...).</summary>
-    public static string Geom(NetFab.PartDocument doc)
+    public static string Geom(Inventor.PartDocument doc)
     {
         var sb = new StringBuilder();
-        foreach (NetFab.SurfaceBody b in doc.ComponentDefinition.SurfaceBodies)
+        foreach (Inventor.SurfaceBody b in doc.ComponentDefinition.SurfaceBodies)
             sb.Append($"{b.Name}|{b.Faces.Count}|{b.Volume[0.01].ToString("F4")};");
         return sb.ToString();
     }
@@ -96,12 +95,12 @@ public static class Lost
     }
 
     /// <summary>How many tagged faces each group of the study has (with label, for hints).</summary>
-    public static Dictionary<string, (string label, int n)> Counts(NetFab.PartDocument doc, Study st)
+    public static Dictionary<string, (string label, int n)> Counts(Inventor.PartDocument doc, Study st)
         => Groups(BoundaryModel.Build(doc, st)).ToDictionary(k => k.Key, v => (v.Value.label, v.Value.n));
 
     /// <summary>After Studies builds the boundaries: updates the memory and returns
     /// the "lost" notices (the ones to show).</summary>
-    public static List<string> Check(NetFab.PartDocument doc, List<BRow> rows)
+    public static List<string> Check(Inventor.PartDocument doc, List<BRow> rows)
     {
         var notices = new List<string>();
         try
@@ -184,7 +183,7 @@ public static class Lost
     }
 
     /// <summary>Clears the "lost" memory: the user accepted them as walls.</summary>
-    public static void Accept(NetFab.PartDocument doc)
+    public static void Accept(Inventor.PartDocument doc)
     {
         try
         {
