@@ -1034,9 +1034,9 @@ internal static partial class Ui
   static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid id, uint flags,
                                          IntPtr token, out IntPtr path);
   [StructLayout(LayoutKind.Sequential)]
-  struct RECTP { public int L, T, R, B; }
+  struct RECT { public int L, T, R, B; }
   [DllImport("user32.dll")]
-  static extern bool GetWindowRect(IntPtr h, out RECTP r);
+  static extern bool GetWindowRect(IntPtr h, out RECT r);
   [DllImport("user32.dll")]
   static extern bool RedrawWindow(IntPtr h, IntPtr r, IntPtr rgn, uint flags);
 
