@@ -15,25 +15,25 @@ public static class Examples
     /// Key is used as the pack folder name, the zip name and the lookup key, so it must be unique.
     /// File is null for the examples built from sketches.
     /// </summary>
-    public sealed class E { public string Key, Name, Blurb; public string? File; }
+    public sealed class Example { public string Key, Name, Blurb; public string? File; }
     /// <summary>All the examples: a new example is one entry here.</summary>
-    public static readonly E[] All = new[]
+    public static readonly Example[] All = new[]
     {
-        new E { Key = "expansion", Name = "Pipe with a sudden expansion", File = "Pipe with a sudden expansion v2.ipt",
+        new Example { Key = "expansion", Name = "Pipe with a sudden expansion", File = "Pipe with a sudden expansion v2.ipt",
                 Blurb = "Ø50 → Ø100 mm pipe, air at 10 m/s; the air inside is its own body. Pressure drop and loss coefficient (textbook K ≈ 0.56), and four measurements." },
-        new E { Key = "silo", Name = "Wind on a silo", File = "Wind on a silo.ipt",
+        new Example { Key = "silo", Name = "Wind on a silo", File = "Wind on a silo.ipt",
                 Blurb = "Ø3 m × 6 m silo on open ground, EN 1991-1-4 wind (v_b,0 25 m/s, terrain II). Drag, Cd, the pressure on it and its wake." },
-        new E { Key = "heatsink", Name = "Heat sink cooled by air", File = "Heat sink.ipt",
+        new Example { Key = "heatsink", Name = "Heat sink cooled by air", File = "Heat sink.ipt",
                 Blurb = "An aluminium plate (10 × 80 × 200 mm) making 50 W in a 40 × 100 mm air channel at 10 m/s: the hottest place, the heat balance, the heat transfer coefficient." },
-        new E { Key = "filter", Name = "Filter in a duct", File = "Filter in a duct.ipt",
+        new Example { Key = "filter", Name = "Filter in a duct", File = "Filter in a duct.ipt",
                 Blurb = "A 40 mm filter block (datasheet: 40 Pa at 1 m/s, 120 Pa at 2 m/s) in a 100 × 100 mm duct at 2 m/s: a porous part, the pressure drop across it." },
-        new E { Key = "diameter", Name = "A parameter study: pipe diameter", File = "Pipe diameter study.ipt",
+        new Example { Key = "diameter", Name = "A parameter study: pipe diameter", File = "Pipe diameter study.ipt",
                 Blurb = "A 1 m pipe at D = 60, 80 and 100 mm (a parameter study): the pressure drop of each, side by side, the best marked." },
-        new E { Key = "elbow", Name = "Water through a pipe bend", File = "Water through a pipe bend.ipt",
+        new Example { Key = "elbow", Name = "Water through a pipe bend", File = "Water through a pipe bend.ipt",
                 Blurb = "A 90° bend in a Ø50 mm water pipe (bend radius 75 mm) at 2 m/s, with straight pipe before and after: the pressure drop, the bend's loss coefficient and the Kv a valve or fitting datasheet would give." },
-        new E { Key = "tee", Name = "Hot and cold water mixing in a tee", File = "Hot and cold water mixing in a tee.ipt",
+        new Example { Key = "tee", Name = "Hot and cold water mixing in a tee", File = "Hot and cold water mixing in a tee.ipt",
                 Blurb = "Cold water (15 °C, 1 m/s) in a Ø50 mm pipe meets hot water (60 °C, 1.5 m/s) from a Ø32 mm branch: how well they mix before the outlet, the mixed temperature, and the pressure drop of each stream." },
-        new E { Key = "plate", Name = "Flat plate in free air (trust check)",
+        new Example { Key = "plate", Name = "Flat plate in free air (trust check)",
                 Blurb = "1 × 1 m plate square to a 20 m/s wind, no ground. Measured Cd ≈ 1.17 (Hoerner): see how close Calsavel gets." },
     };
 
@@ -45,13 +45,13 @@ public static class Examples
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Calsavel", "examples");
     /// <summary>The path of a packed example's part in the pack, or null for the ones that
     /// are built from their sketches.</summary>
-    private static string? PackPart(E e) => e.File is null ? null : Path.Combine(Pack, e.Key, e.File);
+    private static string? PackPart(Example e) => e.File is null ? null : Path.Combine(Pack, e.Key, e.File);
     /// <summary>
     /// Solved means the part file is present in the pack folder. The study data beside it is not
     /// checked.
     /// </summary>
-    public static bool Solved(E e) { var p = PackPart(e); return p != null && File.Exists(p); }
-    public static bool Downloadable(E e) => e.File != null;
+    public static bool Solved(Example e) { var p = PackPart(e); return p != null && File.Exists(p); }
+    public static bool Downloadable(Example e) => e.File != null;
     /// <summary>Where downloaded, case-by-case examples come from — your <c>examples=</c> line,
     /// or the default address.</summary>
     private static string BaseUrl { get {
@@ -63,7 +63,7 @@ public static class Examples
     /// <summary>Make sure a solved example's project is on disk: download its files once,
     /// if needed. On failure says why and returns false, so the caller falls back to
     /// starting a build instead.</summary>
-    public static bool Fetch(E e, bool quiet = false)
+    public static bool Fetch(Example e, bool quiet = false)
     {
         // An example already in the pack returns without showing any dialog.
         if (Solved(e)) return true;
@@ -176,7 +176,7 @@ public static class Examples
                                     _ => e.Name.ToLowerInvariant() })) + "), and the flat-plate trust check.";
 
     /// <summary>Let the user choose an example. Returns null on Cancel.</summary>
-    public static E? Pick()
+    public static Example? Pick()
     {
         var f = Ui.NewForm("example projects");
         var p = new System.Windows.Forms.TableLayoutPanel { ColumnCount = 1, AutoSize = true, Dock = System.Windows.Forms.DockStyle.Fill };
@@ -292,7 +292,7 @@ public static class Examples
     }
 
     /// <summary>Mark an example as already set up and declare geometry/boundaries/fluid, goals and mesh.</summary>
-    private static void MarkExample(PartDocument doc, E e)
+    private static void MarkExample(PartDocument doc, Example e)
     {
         var cur = Studies.Active(doc);
         // Pack examples keep the study name they ship with. The "Example" prefix test stops a

@@ -23,7 +23,7 @@ public class ExamplesTests
 
     /// <summary>Takes away what an earlier open left, so the example is built or fetched again:
     /// its pack folder, and its part, study folder and stamp among the worked examples.</summary>
-    static Examples.E Fresh(string key)
+    static Examples.Example Fresh(string key)
     {
         var e = Examples.All.Single(x => x.Key == key);
         string part = e.File ?? e.Name.Split('(')[0].Trim() + ".ipt";
