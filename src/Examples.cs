@@ -305,12 +305,12 @@ public static class Examples
     }
 
     // ---- The examples built from their sketches ------------------------------
-    private static PartComponentDefinition Cd(PartDocument d) => d.ComponentDefinition;
+    private static PartComponentDefinition Definition(PartDocument d) => d.ComponentDefinition;
 
     /// <summary>Ø3 × 6 m silo, wind +X (v_b,0 25 m/s, terrain II).</summary>
     private static void Silo(Application app, PartDocument doc)
     {
-        var def = Cd(doc); var tg = app.TransientGeometry;
+        var def = Definition(doc); var tg = app.TransientGeometry;
         var sk = def.Sketches.Add(def.WorkPlanes[3]);                        // Top plane
         // Inventor API lengths are in centimetres: radius 150 is 1.5 m, so Ø3 m, and the 600
         // extent makes the silo 6 m tall.
@@ -330,7 +330,7 @@ public static class Examples
     /// <summary>1 × 1 m plate, 25 mm thick, wind +X at 20 m/s, uniform, no ground (Hoerner's plate).</summary>
     private static void Plate(Application app, PartDocument doc)
     {
-        var def = Cd(doc); var tg = app.TransientGeometry;
+        var def = Definition(doc); var tg = app.TransientGeometry;
         var sk = def.Sketches.Add(def.WorkPlanes[3]);                        // Top plane
         // In centimetres: x from -1.25 to 1.25 is the 25 mm thickness, y from -50 to 50 is the 1 m
         // width, and the 100 extent below is the 1 m height.
@@ -353,7 +353,7 @@ public static class Examples
     /// with its inlet and outlet ends tagged.</summary>
     private static void Expansion(Application app, PartDocument doc)
     {
-        var def = Cd(doc); var tg = app.TransientGeometry;
+        var def = Definition(doc); var tg = app.TransientGeometry;
         var sk = def.Sketches.Add(def.WorkPlanes[2]);                        // Right plane (the X-Z half-section)
         // Half-section in centimetres as (radius, z): bore 2.5 (Ø50 mm) up to z 40, then 5.0 (Ø100
         // mm) up to z 120 (1200 mm). The wall is 3 mm thick (2.5→2.8, 5.0→5.3), and the outer
@@ -399,7 +399,7 @@ public static class Examples
     /// hot water (60 °C, 1.5 m/s); the far end of the run is the outlet.</summary>
     private static void Tee(Application app, PartDocument doc)
     {
-        var def = Cd(doc); var tg = app.TransientGeometry;
+        var def = Definition(doc); var tg = app.TransientGeometry;
         var runPlane = def.WorkPlanes.AddByPlaneAndOffset(def.WorkPlanes[1], -30.0);
         runPlane.Visible = false;
         var runSketch = def.Sketches.Add(runPlane);
@@ -468,7 +468,7 @@ public static class Examples
     /// 75 mm, then 500 mm straight along +Y; water at 2 m/s into the first end.</summary>
     private static void Elbow(Application app, PartDocument doc)
     {
-        var def = Cd(doc);
+        var def = Definition(doc);
         // Declared before End so the local function can capture it; it is assigned before End is
         // first called.
         SurfaceBody water;
