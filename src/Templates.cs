@@ -9,7 +9,7 @@ namespace Calsavel;
 /// </summary>
 public static class Templates
 {
-    public sealed class T
+    public sealed class Template
     {
         public string Name;
         /// <summary>Which use case the template is for.</summary>
@@ -24,7 +24,7 @@ public static class Templates
         public bool Pictures = true;
         public int Iterations = 1500;
     }
-    public static readonly T[] All =
+    public static readonly Template[] All =
     {
         new() { Name = "Wind load", Type = FlowType.ExternalAuto, WindKind = "en", Vb0 = 25, Ground = true, Terrain = "II", Forces = true, Pictures = true },
         new() { Name = "Pressure drop", Type = FlowType.Internal, PressureDrop = true, Pictures = true },
@@ -46,7 +46,7 @@ public static class Templates
         Store.WriteSim(doc, new SimSettings());     // steady by default
     }
 
-    public static void Apply(PartDocument doc, T t)
+    public static void Apply(PartDocument doc, Template t)
     {
         // The template's Medium must exactly match a preset name, or First throws.
         var m = Medium.Presets.First(p => p.Name == t.Medium);
