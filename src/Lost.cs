@@ -106,12 +106,12 @@ public static class Lost
         try
         {
             string file = FileOf(doc, Studies.ActiveId(doc));
-            Dictionary<string, Group> prev = Groups(rows);
+            Dictionary<string, Group> current = Groups(rows);
             string geom = Geom(doc);
             Memory m = Load(file);
             // With no usable memory, the current state becomes the baseline and nothing is
             // reported on this run.
-            if (m == null) { Save(file, new Memory { geom = geom, groups = prev }); return notices; }
+            if (m == null) { Save(file, new Memory { geom = geom, groups = current }); return notices; }
 
             bool dirty = false;
             if (m.geom != geom)
@@ -121,7 +121,7 @@ public static class Lost
                 foreach (KeyValuePair<string, Group> kv in m.groups)
                 {
                     string key = kv.Key; Group was = kv.Value;
-                    int curN = prev.TryGetValue(key, out Group now) ? now.n : 0;
+                    int curN = current.TryGetValue(key, out Group now) ? now.n : 0;
                     // The stored n stays the count from before the first loss, so a further drop
                     // does not lower the target needed to restore it.
                     if (curN < was.n && !m.lost.ContainsKey(key))  // already announced: doesn't advance again
@@ -142,8 +142,8 @@ public static class Lost
             foreach (string key in m.lost.Keys.ToList())
             {
                 Group l = m.lost[key];
-                int cur = prev.TryGetValue(key, out Group g) ? g.n : 0;
-                int roleNow = prev.Values.Where(x => x.role == l.role).Sum(x => x.n);
+                int cur = current.TryGetValue(key, out Group g) ? g.n : 0;
+                int roleNow = current.Values.Where(x => x.role == l.role).Sum(x => x.n);
                 // A loss clears when its own group is back to the stored count, or when its role's
                 // total over all groups reaches the total from before the change.
                 if (cur >= l.n || (m.lostRole.TryGetValue(l.role, out int roleWas) && roleNow >= roleWas))
@@ -152,21 +152,21 @@ public static class Lost
             // This must come after the loss scan, which compares against the old m.groups. The
             // baseline is replaced even without a geometry change, so count drops from retagging
             // alone are never recorded as losses.
-            if (!SameGroups(m.groups, prev)) { m.groups = prev; dirty = true; }
+            if (!SameGroups(m.groups, current)) { m.groups = current; dirty = true; }
             if (dirty) Save(file, m);
             foreach (Group l in m.lost.Values)
             {
                 int here = 0;
-                foreach (KeyValuePair<string, Group> kv in prev)
+                foreach (KeyValuePair<string, Group> kv in current)
                 {
                     if (kv.Value.label == l.label) here += kv.Value.n;
                 }
                 // here counts current faces with the same label, whatever their key. If a lost
                 // group of 4 now matches 1 face, the notice says "3 of the 4 faces"; if it matches
                 // none, the whole-group message is used.
-                int now = l.n - here;
-                notices.Add(now < l.n
-                    ? $"{now} of the {l.n} faces of the {l.label} lost their type in the last change to the part: set them again (they are walls now)."
+                int missing = l.n - here;
+                notices.Add(missing < l.n
+                    ? $"{missing} of the {l.n} faces of the {l.label} lost their type in the last change to the part: set them again (they are walls now)."
                     : $"{(l.n == 1 ? "1" : "The")} {l.label} lost {(l.n == 1 ? "its face" : $"its {l.n} faces")} in the last change to the part: set it again (it is a wall now).");
             }
         }
