@@ -61,14 +61,14 @@ public static class Cpu
                 {
                     // 24-byte entries on x86, 32 on x64.
                     int step = IntPtr.Size == 8 ? 32 : 24;
-                    int cores = 0, perf = 0, mask = 0;
+                    int cores = 0, perf = 0, threads = 0;
                     // A trailing partial entry is never read.
                     for (int off = 0; off + step <= len; off += step)
                     {
                         // Relationship follows the ProcessorMask, so it sits at offset
                         // IntPtr.Size. A value of 0 marks a core entry.
                         if (Marshal.ReadInt32(buf, off + IntPtr.Size) != 0) continue;   // RelationProcessorCore
-                        long cpus = IntPtr.Size == 8 ? Marshal.ReadInt64(buf, off) : Marshal.ReadInt32(buf, off);
+                        long coreMask = IntPtr.Size == 8 ? Marshal.ReadInt64(buf, off) : Marshal.ReadInt32(buf, off);
                         // Flags of the core entry: 1 = hyper-threaded core, which on hybrid CPUs
                         // marks the performance cores.
                         byte flags = Marshal.ReadByte(buf,
@@ -77,12 +77,12 @@ public static class Cpu
                         if (flags == 1) perf++;
                         // Each core's mask has one bit per logical processor, so 8 cores with 2
                         // threads each sum to 16.
-                        mask += System.Numerics.BitOperations.PopCount((ulong)cpus);
+                        threads += System.Numerics.BitOperations.PopCount((ulong)coreMask);
                     }
                     // A hybrid CPU is assumed only when some cores are flagged but not all. With 6
                     // flagged out of 14, that gives 6 performance and 8 efficiency cores. When all
                     // or none are flagged, every core counts as performance.
-                    if (cores > 0) { physical = cores; logical = Math.Max(mask, logical);
+                    if (cores > 0) { physical = cores; logical = Math.Max(threads, logical);
                                      perfCores = perf > 0 && perf < cores ? perf : cores;
                                      effCores = perf > 0 && perf < cores ? cores - perf : 0; }
                 }
