@@ -74,7 +74,7 @@ namespace Calsavel
         {
             // A figure the last run did not produce reads "?" in the slide instead of failing, so
             // a part that was never run still gets a complete tour.
-            string f2(string k, string dflt = "?") => f.TryGetValue(k, out var v) ? v : dflt;
+            string Fact(string k, string dflt = "?") => f.TryGetValue(k, out var v) ? v : dflt;
 
             // Each Row filter opens only the first matching row. The tee's two inlets are told
             // apart by temperature on either side of 30 °C (15 and 60 here), so an inlet at
@@ -101,8 +101,8 @@ namespace Calsavel
                       + "automatically from the Reynolds number (about 33 000 in the narrow pipe: turbulent). "
                       + "4 Mesh: Standard, fine enough for a pressure drop within a few percent.",
                         d => CloseEditors?.Invoke()),
-                    new($"The result in ① Check the result: the pressure drop {f2("dp", "?")} with its ±, and the "
-                      + $"loss coefficient K = {f2("K", "?")}. That is for the whole pipe: the step plus the friction "
+                    new($"The result in ① Check the result: the pressure drop {Fact("dp", "?")} with its ±, and the "
+                      + $"loss coefficient K = {Fact("K", "?")}. That is for the whole pipe: the step plus the friction "
                       + $"along 1.2 m of pipe.",
                         d => Post(d, 0)),
                     new("Four measurements are kept with this study (Measure in this run, below in ①): the inlet, the "
@@ -131,8 +131,8 @@ namespace Calsavel
                     new("The floor is the ground, with its roughness: terrain category II (open country, z0 = 0.05 m). "
                       + "A town (category IV) slows the wind near the ground and changes the load.",
                         d => Row(d, r => r.Kind == "side" && r.Side == "floor")),
-                    new($"The result in ① Check the result: the drag force on the silo {f2("drag", "?")} and its "
-                      + $"drag coefficient Cd = {f2("Cd", "?")}, each with its ±. The report sets the force beside "
+                    new($"The result in ① Check the result: the drag force on the silo {Fact("drag", "?")} and its "
+                      + $"drag coefficient Cd = {Fact("Cd", "?")}, each with its ±. The report sets the force beside "
                       + "the Eurocode's.",
                         d => { CloseEditors?.Invoke(); Post(d, 0); }),
                     new("② Explore and pick: the 3D view. The pressure on the silo (positive on the windward "
@@ -179,9 +179,9 @@ namespace Calsavel
                     new("The outlet, at 0 Pa, after 50 cm (10 diameters) of straight pipe: the flow needs that "
                       + "length to recover from the bend, and the loss it causes there belongs to the bend.",
                         d => Row(d, r => r.Tag?.Role == Role.Outlet && r.Kind != "side")),
-                    new($"The result in ① Check the result, answer first: the pressure drop {f2("dp", "?")} at {f2("Qh", "?")}, "
-                      + $"and the flow coefficient Kv = {f2("Kv", "?")} (Cv {f2("Cv", "?")}): the number a valve or fitting "
-                      + $"datasheet gives, so you can compare your part with a supplier's. K = {f2("K", "?")} is the same "
+                    new($"The result in ① Check the result, answer first: the pressure drop {Fact("dp", "?")} at {Fact("Qh", "?")}, "
+                      + $"and the flow coefficient Kv = {Fact("Kv", "?")} (Cv {Fact("Cv", "?")}): the number a valve or fitting "
+                      + $"datasheet gives, so you can compare your part with a supplier's. K = {Fact("K", "?")} is the same "
                       + "loss as a multiple of ½ρv².",
                         d => { CloseEditors?.Invoke(); Post(d, 0); }),
                     new("② Explore and pick: the 3D view. Colour a cut by velocity: the water is flung to the "
@@ -204,7 +204,7 @@ namespace Calsavel
                         d => Row(d, r => r.Kind == "body" && r.Body?.Name == "Heatsink")),
                     new("The inlet: 10 m/s of air at 20 °C. The inlet's temperature is the air's: type it here.",
                         d => Row(d, r => r.Tag?.Role == Role.Inlet && r.Kind != "side")),
-                    new("The result in ① Check the result: the hottest place is " + f2("tmax")
+                    new("The result in ① Check the result: the hottest place is " + Fact("tmax")
                       + " with its ±, the heat balance closes, and the heat transfer coefficient h is reported. Is it "
                       + "cool enough? Calsavel judges it against the temperature limit set in 3 Fluid & flow (here 150 °C).",
                         d => { CloseEditors?.Invoke(); Post(d, 0); }),
@@ -228,7 +228,7 @@ namespace Calsavel
                         d => Row(d, r => r.Kind == "porous")),
                     new("The inlet: 2 m/s straight in; the outlet at the far end is at 0 Pa. Everything else is a wall.",
                         d => Row(d, r => r.Tag?.Role == Role.Inlet && r.Kind != "side")),
-                    new("The result in ① Check the result: the duct's pressure drop " + f2("dp")
+                    new("The result in ① Check the result: the duct's pressure drop " + Fact("dp")
                       + ": the filter's 120 Pa at 2 m/s plus a little duct friction. ① also lists the flow "
                       + "through the filter and the pressure lost across it.",
                         d => { CloseEditors?.Invoke(); Post(d, 0); }),
@@ -246,7 +246,7 @@ namespace Calsavel
                       + "then 5 Run › What to run › A parameter study can vary it. Calsavel sets each value, lets the "
                       + "part rebuild, checks it, and runs it.",
                         d => Light(d, "Air")),
-                    new("① Check the result shows the cases side by side: the pressure drop at each diameter (" + f2("ps")
+                    new("① Check the result shows the cases side by side: the pressure drop at each diameter (" + Fact("ps")
                       + "), the best one marked, and the chart. Double-click a case to show it.",
                         d => Post(d, 0)),
                     new("Each case is a full run on its own mesh, with its own saved copy of the part at that value: "
