@@ -179,8 +179,8 @@ public static class GeometryDialog
         var fluidPick = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         fluidPick.Items.Add("Choose the fluid body from this list");
         var compOf = ComponentNames(bodies);
-        string Dn(SurfaceBody b) => compOf.TryGetValue(b, out var c2) ? b.Name + " (" + c2 + ")" : b.Name;
-        foreach (var b in bodies) fluidPick.Items.Add(Dn(b));
+        string DisplayName(SurfaceBody b) => compOf.TryGetValue(b, out var c2) ? b.Name + " (" + c2 + ")" : b.Name;
+        foreach (var b in bodies) fluidPick.Items.Add(DisplayName(b));
         // The list is as wide as its longest entry plus a scroll bar and padding, and at least
         // Ui.Px(200).
         fluidPick.Width = Math.Max(Ui.Px(200), fluidPick.Items.Cast<object>().Max(o => TextRenderer.MeasureText(o.ToString(), fluidPick.Font).Width)
@@ -207,7 +207,7 @@ public static class GeometryDialog
             cb.SelectedIndex = prev == BodyRole.Excluded ? 1 : prev == BodyRole.Porous ? 2 : 0;
             HookComing(cb);
             var material = MaterialOf(b);
-            match.Controls.Add(new Label { Text = Dn(b) + (string.IsNullOrEmpty(material) ? "" : "  ·  " + material), AutoSize = true, Anchor = AnchorStyles.Left, UseMnemonic = false }, 0, r); match.Controls.Add(cb, 1, r); r++;
+            match.Controls.Add(new Label { Text = DisplayName(b) + (string.IsNullOrEmpty(material) ? "" : "  ·  " + material), AutoSize = true, Anchor = AnchorStyles.Left, UseMnemonic = false }, 0, r); match.Controls.Add(cb, 1, r); r++;
             roleBox[b] = cb;
         }
         pnl.Controls.Add(match);
