@@ -177,7 +177,7 @@ public static class FluidDialog
             if (study?.Doc != null && canHeat) ovm = HeatSetup.Build(study.Doc, study);
         }
         catch { }
-        var mTipsF = new ToolTip();
+        var linkTips = new ToolTip();
         // the temperature the hottest place must stay below (optional)
         var limRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new System.Windows.Forms.Padding(Ui.Px(18), Ui.Px(2), 0, 0) };
         limRow.Controls.Add(new Label { Text = "The hottest place must stay below", AutoSize = true, Padding = new System.Windows.Forms.Padding(0, Ui.Px(5), Ui.Px(4), 0) });
@@ -199,8 +199,8 @@ public static class FluidDialog
         // on. The box shows "up", the opposite of the stored down, so a missing Down of "-Z" shows
         // as "+Z". Otherwise Inventor's up is preselected.
         bool upSet = cf.DownSet || (cf.HeatOn && cf.Gravity);
-        string ups_ = upSet ? FlowSettings.Opp(cf.Down ?? "-Z") : invUp;
-        int u_ = System.Array.IndexOf(ups, ups_);
+        string shownUp = upSet ? FlowSettings.Opp(cf.Down ?? "-Z") : invUp;
+        int u_ = System.Array.IndexOf(ups, shownUp);
         // An unknown direction (IndexOf gives -1) falls back to the first item, "+Z".
         down.SelectedIndex = System.Math.Max(0, u_);
         bool upChosen = upSet;
@@ -226,7 +226,7 @@ public static class FluidDialog
             double Ta = Job.Fluid(study).Item4;
             // Water uses a fixed expansion coefficient. Any other fluid is treated as an ideal
             // gas, with β = 1/T and T in kelvin.
-            double bet = (Job.Fluid(study).Item1 ?? "").StartsWith("Water") ? 2.1e-4 : 1.0 / (Ta + 273.15);
+            double beta = (Job.Fluid(study).Item1 ?? "").StartsWith("Water") ? 2.1e-4 : 1.0 / (Ta + 273.15);
             // The inlet-to-hottest-place difference is the limit minus the inlet temperature when
             // a limit above the inlet is set, else 20 K.
             double dTh = cf.LimitC is double lm && lm > Ta ? lm - Ta : 20; // the difference the parts settle at: the limit, if set, else an assumed 20 K
@@ -239,7 +239,7 @@ public static class FluidDialog
                 // The Richardson number is g·β·ΔT·d / U². For air at 20 °C (β = 1/293.15 ≈ 3.41e-3
                 // 1/K), ΔT = 20 K, d = 0.05 m and U = 1 m/s, that gives 9.81·3.41e-3·20·0.05/1 ≈
                 // 0.033, which is below 0.1, so the flow counts as forced.
-                double Ri = 9.81 * bet * dTh * dh / (sp * sp);
+                double Ri = 9.81 * beta * dTh * dh / (sp * sp);
                 gravNum.Text = "Ri ≈ " + Fmt.SigN(Ri, 2) + " (at " + Units.Show(Q.Speed, sp, us) + ", "
                     + (cf.LimitC is double ? "with the hottest place at your limit, " + Fmt.SigN(dTh, 2) + " K above the inlet"
                        : "for a place " + Fmt.SigN(dTh, 2) + " K warmer than the inlet")
@@ -370,7 +370,7 @@ public static class FluidDialog
                         var lk = new LinkLabel { Text = "· " + l.Text + " ›", AutoSize = true, MaximumSize = new System.Drawing.Size(Ui.Px(540), 0), UseMnemonic = false };
                         string k = l.RowKey;
                         lk.LinkClicked += (_, _) => GoTo(k);
-                        mTipsF.SetToolTip(lk, "Opens it in 2 Boundaries");
+                        linkTips.SetToolTip(lk, "Opens it in 2 Boundaries");
                         return lk;
                     }
                     var T2 = (string t) => new Label { Text = t, AutoSize = true, Font = new System.Drawing.Font("Segoe UI", 9F, System.Drawing.FontStyle.Bold), Padding = new System.Windows.Forms.Padding(0, Ui.Px(4), 0, 0) };
