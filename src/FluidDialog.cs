@@ -128,10 +128,9 @@ public static class FluidDialog
             // For n = 1 this reads " (1 inlet with its own temperature: …)", and for n = 3 it
             // reads " (3 inlets with their own temperature: …)".
             string tail = n > 0 ? $" ({n} inlet{(n > 1 ? "s" : "")} with {(n > 1 ? "their" : "its")} own temperature: mixing only, no buoyancy)." : ".";
-            string why = "The fluid's temperature comes from the inlets (2 Boundaries › the inlet › Temperature); several at different temperatures: " +
+            tempNoteRef = "The fluid's temperature comes from the inlets (2 Boundaries › the inlet › Temperature); several at different temperatures: " +
                 "their flow-weighted mean, and the temperature is carried with the flow. Walls pass no heat. " +
                 "Density and viscosity stay the fluid's: temperature is carried with the flow and does not change them" + tail;
-            tempNoteRef = why;
         }
         var inletNote = new Label
         {
@@ -200,9 +199,8 @@ public static class FluidDialog
         // as "+Z". Otherwise Inventor's up is preselected.
         bool upSet = cf.DownSet || (cf.HeatOn && cf.Gravity);
         string shownUp = upSet ? FlowSettings.Opp(cf.Down ?? "-Z") : invUp;
-        int u_ = System.Array.IndexOf(ups, shownUp);
         // An unknown direction (IndexOf gives -1) falls back to the first item, "+Z".
-        down.SelectedIndex = System.Math.Max(0, u_);
+        down.SelectedIndex = System.Math.Max(0, System.Array.IndexOf(ups, shownUp));
         bool upChosen = upSet;
         // SelectionChangeCommitted fires only on a user pick, not on the SelectedIndex set above,
         // so only a real choice marks the direction as set.

@@ -458,8 +458,7 @@ namespace Calsavel
             {
                 // The boundary rows are built from the part as it is now, so edits made during the
                 // tour are reflected. If no row matches, no dialog opens.
-                var run = Study.Analyse(d);
-                var r = BoundaryModel.Build(d, run, null).FirstOrDefault(pick);
+                var r = BoundaryModel.Build(d, Study.Analyse(d), null).FirstOrDefault(pick);
                 // The value OpenRow returns is not used here.
                 if (r != null) OpenRow?.Invoke(d, r.Key);
             }
