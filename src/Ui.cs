@@ -328,12 +328,12 @@ internal static partial class Ui
         dragTipShown = true;
         try
         {
-          var t2 = UserSettings.Load();
-          t2.Windows ??= new Dictionary<string, string>();
-          if (!t2.Windows.ContainsKey("tip.drag"))
+          var settings = UserSettings.Load();
+          settings.Windows ??= new Dictionary<string, string>();
+          if (!settings.Windows.ContainsKey("tip.drag"))
           {
-            t2.Windows["tip.drag"] = "1";
-            t2.Save();
+            settings.Windows["tip.drag"] = "1";
+            settings.Save();
             dragTip.Show("Drag here to move this panel", f, e.X + Px(12), hh + Px(4), 3000);
           }
         }
