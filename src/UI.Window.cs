@@ -324,10 +324,10 @@ public sealed partial class PostWindow : Form
         string prefix = Studies.PartName(doc) + " · " + new string(Studies.Active(doc).Name.Where(c => !Path.GetInvalidFileNameChars().Contains(c)).ToArray()) + " · ";
 
         List<string> kept = [];
-        foreach (string pictures in Directory.GetFiles(d).OrderBy(x => x))
+        foreach (string file in Directory.GetFiles(d).OrderBy(x => x))
         {
-            string extension = Path.GetExtension(pictures).ToLowerInvariant();
-            string base_ = Path.GetFileNameWithoutExtension(pictures);
+            string extension = Path.GetExtension(file).ToLowerInvariant();
+            string base_ = Path.GetFileNameWithoutExtension(file);
             if (!new[] { ".pdf", ".docx", ".pptx", ".html", ".mp4", ".gif" }.Contains(extension))
             {
                 continue;
@@ -355,7 +355,7 @@ public sealed partial class PostWindow : Form
             // An existing name gets " (2)", then " (3)" and so on. Nothing in the report folder is
             // overwritten.
             while (File.Exists(dest)) { dest = Path.Combine(ReportsRoot, $"{name} ({tries}){extension}"); tries++; }
-            Disk.Copy(pictures, dest);
+            Disk.Copy(file, dest);
             kept.Add(dest);
             if (extension == ".html" && Directory.Exists(Path.Combine(d, "pictures")))
             {
