@@ -84,8 +84,8 @@ public static class TutorBar
         f.Controls.Add(col);
         foreach (var l in col.Controls.OfType<Label>()) Ui.Wrap(l);
         // After the panel's own placing, and after every drag of the user's.
-        f.Shown += (s, e) => Clear(f);
-        f.ResizeEnd += (s, e) => Clear(f);
+        f.Shown += (s, e) => KeepClearOfRibbon(f);
+        f.ResizeEnd += (s, e) => KeepClearOfRibbon(f);
         return f;
     }
 
@@ -155,7 +155,7 @@ public static class TutorBar
     }
 
     // A bar over the ribbon would hide the very buttons it points at: it moves to just below them.
-    static void Clear(Form f)
+    static void KeepClearOfRibbon(Form f)
     {
         if (ButtonsRect() is Rectangle r && f.Bounds.IntersectsWith(r)) f.Top = r.Bottom + Ui.Px(6);
         Ui.KeepOnScreen(f);
@@ -202,7 +202,7 @@ public static class TutorBar
         var f = Current;
         if (f == null || !f.Visible) return "no bar";
         f.Location = new Point(x, y);
-        Clear(f);
+        KeepClearOfRibbon(f);
         return StateForTest();
     });
 
