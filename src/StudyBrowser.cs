@@ -577,16 +577,16 @@ public sealed partial class StudyBrowser
         var fl = Job.Fluid(g);
         var tchoice = Turb.Key((Store.ReadSim(doc) ?? new SimSettings()).Turbulence);
         var tname = tchoice == "auto" ? Turb.Name(Turb.Suggest(g).Item1) + " (automatic)" : Turb.Name(tchoice);
-        var fto = g.Flow;
-        var heatText = fto != null && fto.HeatOn && g.Type == FlowType.Internal
-            ? " · heat " + (fto.Conduction ? "through the solid parts" : "on faces")
-              + (fto.Gravity ? " · gravity" : "") + (fto.Radiation ? " · radiation" : "")
+        var flow = g.Flow;
+        var heatText = flow != null && flow.HeatOn && g.Type == FlowType.Internal
+            ? " · heat " + (flow.Conduction ? "through the solid parts" : "on faces")
+              + (flow.Gravity ? " · gravity" : "") + (flow.Radiation ? " · radiation" : "")
               // The inputs a type can need, named, or their absence names nothing
               // that was asked for.
-              + (fto.LimitC is double lim ? " · limit " + Units.Show(Q.Temperature, lim, Units.US(doc)) : "")
-              + (fto.RoomC is double room ? " · room " + Units.Show(Q.Temperature, room, Units.US(doc)) : "")
-              + (fto.SunOn ? " · sun " + Fmt.SigN(fto.SunG, 3) + " W/m² " + (fto.SunMode == "dir"
-                  ? "from (" + fto.SunDir + ")" : fto.SunDate + " " + fto.SunTime) : "")
+              + (flow.LimitC is double lim ? " · limit " + Units.Show(Q.Temperature, lim, Units.US(doc)) : "")
+              + (flow.RoomC is double room ? " · room " + Units.Show(Q.Temperature, room, Units.US(doc)) : "")
+              + (flow.SunOn ? " · sun " + Fmt.SigN(flow.SunG, 3) + " W/m² " + (flow.SunMode == "dir"
+                  ? "from (" + flow.SunDir + ")" : flow.SunDate + " " + flow.SunTime) : "")
             : "";
         yield return R(sid, 3, st[2].State, $"Fluid & flow · {fl.Item1} · {tname}{heatText}" +
             (st[2].State == "sug" ? " (suggested)" : ""));
