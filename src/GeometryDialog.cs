@@ -305,7 +305,7 @@ public static class GeometryDialog
             if (rOwn.Checked && pick == null)
             { Ui.Notice("note", "Pick the body that is your fluid volume.", true, f); f.DialogResult = DialogResult.None; return; }
             var chosen = new Result { Name = nameBox?.Text?.Trim(), Fluid = pick, Openings = false, Heat = mHeat?.Checked == true,
-                Question = mIn == null ? (string)null : mHeat.Checked ? "cooling" : "" };
+                Question = mIn == null ? null : mHeat.Checked ? "cooling" : "" };
             foreach (var kv in roleBox)
                 chosen.Roles[kv.Key] = (kv.Key == pick ? BodyRole.Fluid
                     : kv.Value.SelectedIndex == 1 ? BodyRole.Excluded

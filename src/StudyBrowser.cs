@@ -717,7 +717,7 @@ public sealed partial class StudyBrowser
                 "bad" => "✗ Blocks the run: fix this first.",
                 "run" => "▶ Running.",
                 "later" => "Opens after the first run.",
-                _ => (r.Icon?.StartsWith("col_") == true ? "■ A boundary, in its face's colour." : (string)null)
+                _ => (r.Icon?.StartsWith("col_") == true ? "■ A boundary, in its face's colour." : null)
             };
             var tip = meaning == null ? r.Tip
                     : r.Tip == null ? meaning

@@ -489,7 +489,7 @@ public sealed partial class PostWindow : Form
         // The pictures page with no saved view: a note with a link to picking them.
         {
             bool unpicked = cur == 3 && saved == 0;
-            ((Control)stageNote).Visible = unpicked;
+            stageNote.Visible = unpicked;
             if (unpicked)
             {
                 stageNote.Text = "No figures picked yet: the report uses Calsavel's standard pictures. Pick your own in ② Explore and pick.";
