@@ -176,7 +176,7 @@ internal static class Card
         {
             ColumnCount = 2, AutoSize = true, Dock = DockStyle.Fill,
             Margin = new(0, Ui.Px(14), 0, 0), Padding = new(0, Ui.Px(12), 0, 0),
-            Tag = "calsavel:bar",
+            Tag = Ui.BarTag,
         };
         // Column 0 absorbs the spare width, which pushes the right-hand action block against the
         // bar's right edge.

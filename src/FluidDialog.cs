@@ -397,7 +397,7 @@ public static class FluidDialog
                     foreach (var (t, k) in ovm.Checks)
                         ov.Controls.Add(new Label { Text = (k == "red" ? "✗ " : k == "amber" ? "! " : "✓ ") + t, AutoSize = true,
                             MaximumSize = new System.Drawing.Size(Ui.Px(540), 0), UseMnemonic = false,
-                            ForeColor = k == "red" ? System.Drawing.Color.FromArgb(198, 40, 40) : k == "amber" ? Ui.Amber : System.Drawing.Color.FromArgb(46, 125, 50),
+                            ForeColor = k == "red" ? Card.Bad : k == "amber" ? Ui.Amber : Card.Good,
                             Padding = new System.Windows.Forms.Padding(0, Ui.Px(2), 0, 0) });
                 }
             }

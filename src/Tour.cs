@@ -285,7 +285,7 @@ namespace Calsavel
             {
                 AutoSize = true,
                 Font = new Font("Segoe UI", 9.0f, FontStyle.Bold),
-                ForeColor = Color.FromArgb(0x1E, 0x60, 0xB0),
+                ForeColor = Card.Blue,
             };
             // UseMnemonic is off so an "&" in a slide shows as written. A height of 0 in
             // MaximumSize lets the text wrap at 400 scaled pixels and grow downward without limit.

@@ -480,7 +480,7 @@ public sealed partial class PostWindow : Form
             // Earlier stages get a check mark and green, the current one is blue with white text,
             // and later ones are grey.
             l.Text = (i < cur ? "✓ " : "") + t;
-            l.BackColor = i == cur ? System.Drawing.Color.FromArgb(30, 96, 176) : i < cur ? System.Drawing.Color.FromArgb(232, 245, 233) : System.Drawing.Color.FromArgb(240, 242, 245);
+            l.BackColor = i == cur ? Card.Blue : i < cur ? System.Drawing.Color.FromArgb(232, 245, 233) : System.Drawing.Color.FromArgb(240, 242, 245);
             l.ForeColor = i == cur ? System.Drawing.Color.White : i < cur ? System.Drawing.Color.FromArgb(27, 94, 32) : System.Drawing.Color.FromArgb(96, 102, 112);
         }
 
