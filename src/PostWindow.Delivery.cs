@@ -324,10 +324,10 @@ public sealed partial class PostWindow : Form
         string prefix = Studies.PartName(doc) + " · " + new string(Studies.Active(doc).Name.Where(c => !Path.GetInvalidFileNameChars().Contains(c)).ToArray()) + " · ";
 
         List<string> kept = [];
-        foreach (string pictures in Directory.GetFiles(d).OrderBy(x => x))
+        foreach (string file in Directory.GetFiles(d).OrderBy(x => x))
         {
-            string extension = Path.GetExtension(pictures).ToLowerInvariant();
-            string base_ = Path.GetFileNameWithoutExtension(pictures);
+            string extension = Path.GetExtension(file).ToLowerInvariant();
+            string base_ = Path.GetFileNameWithoutExtension(file);
             if (!new[] { ".pdf", ".docx", ".pptx", ".html", ".mp4", ".gif" }.Contains(extension))
             {
                 continue;
@@ -355,7 +355,7 @@ public sealed partial class PostWindow : Form
             // An existing name gets " (2)", then " (3)" and so on. Nothing in the report folder is
             // overwritten.
             while (File.Exists(dest)) { dest = Path.Combine(ReportsRoot, $"{name} ({tries}){extension}"); tries++; }
-            Disk.Copy(pictures, dest);
+            Disk.Copy(file, dest);
             kept.Add(dest);
             if (extension == ".html" && Directory.Exists(Path.Combine(d, "pictures")))
             {
@@ -480,7 +480,7 @@ public sealed partial class PostWindow : Form
             // Earlier stages get a check mark and green, the current one is blue with white text,
             // and later ones are grey.
             l.Text = (i < cur ? "✓ " : "") + t;
-            l.BackColor = i == cur ? System.Drawing.Color.FromArgb(30, 96, 176) : i < cur ? System.Drawing.Color.FromArgb(232, 245, 233) : System.Drawing.Color.FromArgb(240, 242, 245);
+            l.BackColor = i == cur ? Card.Blue : i < cur ? System.Drawing.Color.FromArgb(232, 245, 233) : System.Drawing.Color.FromArgb(240, 242, 245);
             l.ForeColor = i == cur ? System.Drawing.Color.White : i < cur ? System.Drawing.Color.FromArgb(27, 94, 32) : System.Drawing.Color.FromArgb(96, 102, 112);
         }
 
@@ -489,7 +489,7 @@ public sealed partial class PostWindow : Form
         // The pictures page with no saved view: a note with a link to picking them.
         {
             bool unpicked = cur == 3 && saved == 0;
-            ((Control)stageNote).Visible = unpicked;
+            stageNote.Visible = unpicked;
             if (unpicked)
             {
                 stageNote.Text = "No figures picked yet: the report uses Calsavel's standard pictures. Pick your own in ② Explore and pick.";

@@ -565,7 +565,7 @@ public sealed partial class StudyBrowser
 
         // The table's values are the model's colours. One row says which is
         // which, and that they can be turned off, instead of four (inlet,
-        // outlet, far field, slip) telling the same story over and over (§4).
+        // outlet, far field, slip) telling the same story over and over.
         if (UserSettings.Load().BoundaryColours && rows.Count > 0)
             bRow.Kids.Add(new Row { Key = sid + ":colours", Icon = "col_1E88E5",
                 Label = "Colours: inlets blue, outlets orange (pale = low)",
@@ -577,16 +577,16 @@ public sealed partial class StudyBrowser
         var fl = Job.Fluid(g);
         var tchoice = Turb.Key((Store.ReadSim(doc) ?? new SimSettings()).Turbulence);
         var tname = tchoice == "auto" ? Turb.Name(Turb.Suggest(g).Item1) + " (automatic)" : Turb.Name(tchoice);
-        var fto = g.Flow;
-        var heatText = fto != null && fto.HeatOn && g.Type == FlowType.Internal
-            ? " · heat " + (fto.Conduction ? "through the solid parts" : "on faces")
-              + (fto.Gravity ? " · gravity" : "") + (fto.Radiation ? " · radiation" : "")
+        var flow = g.Flow;
+        var heatText = flow != null && flow.HeatOn && g.Type == FlowType.Internal
+            ? " · heat " + (flow.Conduction ? "through the solid parts" : "on faces")
+              + (flow.Gravity ? " · gravity" : "") + (flow.Radiation ? " · radiation" : "")
               // The inputs a type can need, named, or their absence names nothing
               // that was asked for.
-              + (fto.LimitC is double lim ? " · limit " + Units.Show(Q.Temperature, lim, Units.US(doc)) : "")
-              + (fto.RoomC is double room ? " · room " + Units.Show(Q.Temperature, room, Units.US(doc)) : "")
-              + (fto.SunOn ? " · sun " + Fmt.SigN(fto.SunG, 3) + " W/m² " + (fto.SunMode == "dir"
-                  ? "from (" + fto.SunDir + ")" : fto.SunDate + " " + fto.SunTime) : "")
+              + (flow.LimitC is double lim ? " · limit " + Units.Show(Q.Temperature, lim, Units.US(doc)) : "")
+              + (flow.RoomC is double room ? " · room " + Units.Show(Q.Temperature, room, Units.US(doc)) : "")
+              + (flow.SunOn ? " · sun " + Fmt.SigN(flow.SunG, 3) + " W/m² " + (flow.SunMode == "dir"
+                  ? "from (" + flow.SunDir + ")" : flow.SunDate + " " + flow.SunTime) : "")
             : "";
         yield return R(sid, 3, st[2].State, $"Fluid & flow · {fl.Item1} · {tname}{heatText}" +
             (st[2].State == "sug" ? " (suggested)" : ""));
@@ -707,7 +707,7 @@ public sealed partial class StudyBrowser
                            : StateDefault;
             // A line explains its own mark, by the same words the commands give
             // it in a message box: a hover is all the room there is, and saying
-            // what it means is what stops it reading as decoration (§4).
+            // what it means is what stops it reading as decoration.
             var meaning = r.Icon switch
             {
                 "done" => "✓ Done: set and confirmed.",
@@ -717,7 +717,7 @@ public sealed partial class StudyBrowser
                 "bad" => "✗ Blocks the run: fix this first.",
                 "run" => "▶ Running.",
                 "later" => "Opens after the first run.",
-                _ => (r.Icon?.StartsWith("col_") == true ? "■ A boundary, in its face's colour." : (string)null)
+                _ => (r.Icon?.StartsWith("col_") == true ? "■ A boundary, in its face's colour." : null)
             };
             var tip = meaning == null ? r.Tip
                     : r.Tip == null ? meaning

@@ -328,12 +328,12 @@ internal static partial class Ui
         dragTipShown = true;
         try
         {
-          var t2 = UserSettings.Load();
-          t2.Windows ??= new Dictionary<string, string>();
-          if (!t2.Windows.ContainsKey("tip.drag"))
+          var settings = UserSettings.Load();
+          settings.Windows ??= new Dictionary<string, string>();
+          if (!settings.Windows.ContainsKey("tip.drag"))
           {
-            t2.Windows["tip.drag"] = "1";
-            t2.Save();
+            settings.Windows["tip.drag"] = "1";
+            settings.Save();
             dragTip.Show("Drag here to move this panel", f, e.X + Px(12), hh + Px(4), 3000);
           }
         }
@@ -1034,9 +1034,9 @@ internal static partial class Ui
   static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid id, uint flags,
                                          IntPtr token, out IntPtr path);
   [StructLayout(LayoutKind.Sequential)]
-  struct RECTP { public int L, T, R, B; }
+  struct RECT { public int L, T, R, B; }
   [DllImport("user32.dll")]
-  static extern bool GetWindowRect(IntPtr h, out RECTP r);
+  static extern bool GetWindowRect(IntPtr h, out RECT r);
   [DllImport("user32.dll")]
   static extern bool RedrawWindow(IntPtr h, IntPtr r, IntPtr rgn, uint flags);
 
