@@ -151,7 +151,7 @@ public sealed partial class BoundaryWindow : Form
 
     private void Tx(string what, Action a)
     {
-        Transaction t = app.TransactionManager.StartTransaction(doc, "CalsavelCFD: " + what);
+        Transaction t = app.TransactionManager.StartTransaction((_Document)doc, "CalsavelCFD: " + what);
         // On failure the transaction is aborted and the exception rethrown, so Edit's catch
         // reports it.
         try { a(); t.End(); }
