@@ -352,13 +352,15 @@ namespace Calsavel
             }
             // Derive reads the assembly from its file, so an assembly that has never been saved
             // cannot go on.
-            if (string.IsNullOrEmpty(asm.FullFileName) || (asm.Dirty && !Ui.Choice("assembly",
-                "Derive reads the assembly from its file: unsaved changes would not come across.\n\nSave the assembly first?", "Save it", "Go on without")))
+            if (string.IsNullOrEmpty(asm.FullFileName))
             {
-                if (string.IsNullOrEmpty(asm.FullFileName)) Show("assembly", "Save the assembly first: Derive reads it from its file.");
+                Show("assembly", "Save the assembly first: Derive reads it from its file.");
                 return;
             }
-            if (asm.Dirty) asm.Save();   // without asking the second time, or an answered "save" would demand a save again
+            // "Go on without" derives from the file as it was last saved.
+            if (asm.Dirty && Ui.Choice("assembly",
+                "Derive reads the assembly from its file: unsaved changes would not come across.\n\nSave the assembly first?", "Save it", "Go on without"))
+                asm.Save();
             // Leaf occurrences, so parts inside subassemblies are counted too. This is only the
             // number shown in the prompt.
             int n = asm.ComponentDefinition.Occurrences.AllLeafOccurrences.Count;

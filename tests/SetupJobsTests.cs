@@ -88,6 +88,20 @@ public class SetupJobsTests
         Assert.Equal(30, bodies[1].RangeBox.MinPoint.Z, 9);                 // each component where it sits
         Assert.EndsWith("· ExternalAuto", api.NewStudy11("Pair", "auto", null, null));
         Assert.All(bodies, x => Assert.Equal(BodyRole.Solid, Store.ReadBody(x)!.Role));
+
+        // The assembly ribbon's button on unsaved changes: "Go on without" derives it all the same
+        // and leaves the assembly unsaved.
+        asm.ComponentDefinition.Occurrences.AddByFile(a, 0, 0, 60);
+        app.ActiveDocument = asm;
+        using var answer = new System.Windows.Forms.Timer { Interval = 50 };
+        answer.Tick += (_, _) =>
+        {
+            foreach (var f in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal).ToList())
+                Controls(f).OfType<Button>().First(b => b.Text is "Go on without" or "Derive it into a part" or "Later").PerformClick();
+        };
+        answer.Start();
+        app.CommandManager.ControlDefinitions["Calsavel.Assembly"].Execute();
+        Assert.True(app.ActiveDocument is PartDocument derived && derived != part && asm.Dirty);
     }
 
     [Fact]
