@@ -78,11 +78,14 @@ namespace Calsavel
                     var m = System.Text.RegularExpressions.Regex.Match(
                         doc.UnitsOfMeasure.GetStringFromValue((double)param.ModelValue, pp.Unit.Length > 0 ? pp.Unit : "ul").Replace(',', '.'),
                         @"-?[0-9]+(\.[0-9]+)?([eE][-+]?[0-9]+)?");
-                    // The allowed difference is relative to the value but never below 1e-6. For v
-                    // = 250 it is 2.5e-4; for v = 0.3 it is 1e-6. If the read-back throws or finds
-                    // no number, the case is not rejected here.
+                    // The allowed difference is half a unit of the last digit read back (the
+                    // part's display precision) plus 1e-5 of the value, at least 1e-5 (the value
+                    // is written with six significant digits). For "250.333 mm" it is 5e-4 +
+                    // 2.5e-3. If the read-back throws or finds no number, the case is not
+                    // rejected here.
                     if (m.Success && Math.Abs(double.Parse(m.Value, System.Globalization.CultureInfo.InvariantCulture) - v)
-                                     > 1e-6 * Math.Max(1, Math.Abs(v)))
+                                     > 0.5 * Math.Pow(10, (m.Groups[2].Success ? int.Parse(m.Groups[2].Value.Substring(1), System.Globalization.CultureInfo.InvariantCulture) : 0) - Math.Max(0, m.Groups[1].Length - 1))
+                                       + 1e-5 * Math.Max(1, Math.Abs(v)))
                     { skipped.Add(tag + ": Inventor made it " + m.Value + (pp.Unit.Length > 0 ? " " + pp.Unit : "") + " instead"); continue; }
                 }
                 catch { }
