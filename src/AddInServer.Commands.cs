@@ -79,13 +79,14 @@ namespace Calsavel
                         doc.UnitsOfMeasure.GetStringFromValue((double)param.ModelValue, pp.Unit.Length > 0 ? pp.Unit : "ul").Replace(',', '.'),
                         @"-?[0-9]+(\.[0-9]+)?([eE][-+]?[0-9]+)?");
                     // The allowed difference is half a unit of the last digit read back (the
-                    // part's display precision) plus 1e-5 of the value, at least 1e-5 (the value
-                    // is written with six significant digits). For "250.333 mm" it is 5e-4 +
-                    // 2.5e-3. If the read-back throws or finds no number, the case is not
+                    // part's display precision: "250.333" gives 5e-4, "1.5e-05" 5e-7) plus 1e-5
+                    // of the value, at least 1e-5 (the value is written with six significant
+                    // digits). If the read-back throws or finds no number, the case is not
                     // rejected here.
+                    double shown = 0.5 * Math.Pow(10, (m.Groups[2].Success ? int.Parse(m.Groups[2].Value.Substring(1), System.Globalization.CultureInfo.InvariantCulture) : 0)
+                                                      - Math.Max(0, m.Groups[1].Length - 1));
                     if (m.Success && Math.Abs(double.Parse(m.Value, System.Globalization.CultureInfo.InvariantCulture) - v)
-                                     > 0.5 * Math.Pow(10, (m.Groups[2].Success ? int.Parse(m.Groups[2].Value.Substring(1), System.Globalization.CultureInfo.InvariantCulture) : 0) - Math.Max(0, m.Groups[1].Length - 1))
-                                       + 1e-5 * Math.Max(1, Math.Abs(v)))
+                                     > shown + 1e-5 * Math.Max(1, Math.Abs(v)))
                     { skipped.Add(tag + ": Inventor made it " + m.Value + (pp.Unit.Length > 0 ? " " + pp.Unit : "") + " instead"); continue; }
                 }
                 catch { }
